@@ -34,7 +34,7 @@ namespace nbasic
                 if (tokens[ip].attr == Token.TokenAttr.KEYWORD && tokens[ip].symbol.ToUpper().Equals("SELF") )
                 {
                     ip++;
-                    if (tokens[ip].symbol.Equals(".") && tokens[ip+1].attr == Token.TokenAttr.SYMBOL)
+                    if (tokens[ip].symbol.Equals(".") && tokens[ip+1].attr == Token.TokenAttr.ID)
                     {
                         ip++;
                         tokens[ip].symbol = "@" + tokens[ip].symbol;
@@ -42,7 +42,7 @@ namespace nbasic
                 }
                 // The keyword "new" is accepted as a name part so constructor-style names like
                 // Foo.new are collected as one Name.
-                while (tokens[ip].attr == Token.TokenAttr.SYMBOL
+                while (tokens[ip].attr == Token.TokenAttr.ID
                       || (tokens[ip].attr == Token.TokenAttr.KEYWORD && tokens[ip].symbol.ToLower().Equals("new"))
                     )
                 {
@@ -165,11 +165,11 @@ namespace nbasic
                             {
                                 // Shortcut for name[number] items: builds an array-item expression
                                 // directly and skips four tokens (name, "[", number, "]").
-                                if (tokens[ip].attr == Token.TokenAttr.SYMBOL && tokens[ip + 1].symbol.Equals("[") && tokens[ip + 2].attr == Token.TokenAttr.NUM)
+                                if (tokens[ip].attr == Token.TokenAttr.ID && tokens[ip + 1].symbol.Equals("[") && tokens[ip + 2].attr == Token.TokenAttr.NUM)
                                 {
                                     var ex = new Expr(logger, 1, true);
                                     int subscript = int.Parse(tokens[ip + 2].symbol);
-                                    ex.wrapArrayItem(tokens[ip].symbol, subscript);
+                                    ex.wrapArrayItem(tokens[ip].symbol, subscript, false, tokens[ip].lineNo);
                                     this.Add(ex);
                                     ip += 4;
                                     state = 2;
@@ -297,7 +297,7 @@ namespace nbasic
                     ip++;
                     // A symbol followed by ":" selects named mode; keys are then the given names
                     // instead of positions.
-                    if (tokens[ip].attr == Token.TokenAttr.SYMBOL && tokens[ip+1].symbol.Equals(":"))
+                    if (tokens[ip].attr == Token.TokenAttr.ID && tokens[ip+1].symbol.Equals(":"))
                     {
                         // (x:1, y:2, ...)
                         // {x:1, y:2, ...}
@@ -400,7 +400,7 @@ namespace nbasic
                     switch (state)
                     {
                         case 1:
-                            if (tokens[ip].attr != Token.TokenAttr.SYMBOL)
+                            if (tokens[ip].attr != Token.TokenAttr.ID)
                             {
                                 state = -1;
                                 break;
@@ -564,7 +564,7 @@ namespace nbasic
         /// </summary>
         public bool apply(Scanner tokens, ref int ip, ref int level)
         {
-            if ( tokens[ip].attr == Token.TokenAttr.SYMBOL )
+            if ( tokens[ip].attr == Token.TokenAttr.ID )
 			{
                 var n = new Name(logger);
                 
@@ -727,7 +727,7 @@ namespace nbasic
                     {
                         ((ShellClass)this.value).Stdin = tokens[ip].symbol;
                     }
-                    else if (tokens[ip].attr == Token.TokenAttr.SYMBOL)
+                    else if (tokens[ip].attr == Token.TokenAttr.ID)
                     {
                         ((ShellClass)this.value).Stdin = tokens[ip].symbol;
                         ((ShellClass)this.value).StdinIsSymbol = true;
@@ -1095,7 +1095,7 @@ namespace nbasic
                 {
                     case 1:
                         {
-                            if (tokens[startPos].symbol.Equals("(") && tokens[startPos - 1].attr == Token.TokenAttr.SYMBOL )
+                            if (tokens[startPos].symbol.Equals("(") && tokens[startPos - 1].attr == Token.TokenAttr.ID )
                             {
                                 state = 2;
                                 startPos--;
@@ -1119,7 +1119,7 @@ namespace nbasic
                         break;
                     case 2:
                         {
-                            if (tokens[startPos].symbol.Equals("(") && tokens[startPos - 1].attr == Token.TokenAttr.SYMBOL)
+                            if (tokens[startPos].symbol.Equals("(") && tokens[startPos - 1].attr == Token.TokenAttr.ID)
                             {
                                 return true;
                             }

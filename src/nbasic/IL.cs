@@ -2603,7 +2603,7 @@ namespace nbasic
                         inst = new Instruction(1, f.lineNo);
 
                         string sym = f.name.ToString();
-                        RefSymbol rsym = RefSymbol.findName(symbolList, sym);
+                        int rsym = RefSymbol.findName(symbolList, sym);
 
                         // Inside a method, a bare name is read from the receiving object held in
                         // the objName local.
@@ -2961,10 +2961,10 @@ namespace nbasic
 
                     foreach (object obj in lr)
                     {
-                        inst = toILInst(obj, "", LetStmt);
-                        if (inst != null)
+                        Instruction I = toILInst(obj, "", LetStmt);
+                        if (I != null)
                         {
-                            Add(inst);
+                            Add(I);
                         }
                     }
                 }

@@ -13,6 +13,7 @@ namespace nbasic
     {
         // Stage name
         public const string StageName = "Parser";
+        private LogClass logger;
 
         /// <summary>
         /// Constructor
@@ -46,7 +47,7 @@ namespace nbasic
             {
                 // A statement may start with an identifier, keyword, number or shell token;
                 // Statement.apply advances ptr past what it reads.
-                if (token.attr == Token.TokenAttr.IDENT || token.attr == Token.TokenAttr.KEYWORD || token.attr == Token.TokenAttr.NUM || token.attr == Token.TokenAttr.SHELL)
+                if (token.attr == Token.TokenAttr.ID || token.attr == Token.TokenAttr.KEYWORD || token.attr == Token.TokenAttr.NUM || token.attr == Token.TokenAttr.SHELL)
                 {
                     var stmt = new Statement(logger, 0, Statement.StmtType.NOP, null,"");
                     if (stmt.apply(tokens, ref ptr))

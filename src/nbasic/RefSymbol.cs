@@ -40,7 +40,7 @@ namespace nbasic
 		public override string ToString()
 		{
 			string scope = "";
-			if (Const && symType == RefSymbolType.l1)
+			if (Const && !Shared)
 				scope = "Const";
 			return string.Format(" {5} {1} {0}  level={2} classType={3} location={4} \n", name, symType, level, classType, location, scope);
 		}
