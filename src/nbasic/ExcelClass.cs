@@ -10,7 +10,7 @@ namespace nbasic
 	public class ExcelClass
 	{
 		Microsoft.Office.Interop.Excel.Application excel;
-		Microsoft.Office.Interop.Excel.Worksheet sheet;
+		dynamic sheet; // late-bound: the interop types Worksheets[i] and Cells[r, c] as object
 
 		/// <summary>
 		/// visible must be a boxed bool or the cast throws.

@@ -1142,6 +1142,36 @@ namespace nbasic
                 objName = paramCountSym; // as return value
             }
 
+            // The symbol is known before the body, so the body can call the routine itself.
+            string name = (stmt.parentName == "" ? stmt.name : (stmt.parentName + "." + stmt.name));
+
+
+            // The symbol's location is jmppoint, the Enter address, not the Br before it.
+            if (func)
+            {
+                if (stmt.parentName == "")
+                {
+                    rsym = new RefSymbol(name, RefSymbolType.FUNCTION, 0, null, jmppoint, true, stmt.sHared,stmt.pRivate);
+                }
+                else
+                {
+                    rsym = new RefSymbol(name, RefSymbolType.METHOD_F, 0, null, jmppoint, true, stmt.sHared,stmt.pRivate);
+                }
+            }
+            else
+            {
+                if (stmt.parentName == "")
+                {
+                    rsym = new RefSymbol(name, RefSymbolType.SUB, 0, null, jmppoint, true, stmt.sHared,stmt.pRivate);
+                }
+                else
+                {
+                    rsym = new RefSymbol(name, RefSymbolType.METHOD_S, 0, null, jmppoint, true, stmt.sHared,stmt.pRivate);
+                }
+            }
+
+            symbolList.Add(rsym);
+
             block = stmt.blocks[0];
 
             int CodeStart = Count;
@@ -1212,34 +1242,6 @@ namespace nbasic
             }
 
 
-            string name = (stmt.parentName == "" ? stmt.name : (stmt.parentName + "." + stmt.name));
-
-
-            // The symbol's location is jmppoint, the Enter address, not the Br before it.
-            if (func)
-            {
-                if (stmt.parentName == "")
-                {
-                    rsym = new RefSymbol(name, RefSymbolType.FUNCTION, 0, null, jmppoint, true, stmt.sHared,stmt.pRivate);
-                }
-                else
-                {
-                    rsym = new RefSymbol(name, RefSymbolType.METHOD_F, 0, null, jmppoint, true, stmt.sHared,stmt.pRivate);
-                }
-            }
-            else
-            {
-                if (stmt.parentName == "")
-                {
-                    rsym = new RefSymbol(name, RefSymbolType.SUB, 0, null, jmppoint, true, stmt.sHared,stmt.pRivate);
-                }
-                else
-                {
-                    rsym = new RefSymbol(name, RefSymbolType.METHOD_S, 0, null, jmppoint, true, stmt.sHared,stmt.pRivate);
-                }
-            }
-
-            symbolList.Add(rsym);
 
             return true;
         }
@@ -1482,6 +1484,7 @@ namespace nbasic
                 step = (int)getExprValue(stmt.exprs[2]);
             }
 
+            int stepAddr = Count;
             Add(Instruction.Ldc((object)step, stmt.lineNo));
             Add(Instruction.Ldl(new object[] { stmt.variable }, stmt.lineNo));
             inst = Instruction.Add(stmt.lineNo);
@@ -1511,8 +1514,8 @@ namespace nbasic
             Add(Instruction.Leave(-1));
             int jmpend = CurrentAddr;
 
-            // Continue placeholders resolve to jmpstart, the first instruction of the body.
-            setPendingAddress(jmpstart, jmpend);
+            // Continue placeholders resolve to stepAddr, where the variable is stepped.
+            setPendingAddress(jmpstart, jmpend, stepAddr);
 
             return true;
         }
@@ -1623,8 +1626,8 @@ namespace nbasic
 
             this[jmppoint].operand[0] = jmpend;
 
-            // Continue placeholders resolve to the first instruction of the body.
-            setPendingAddress(cntBlockCode, jmpend);
+            // Continue placeholders resolve to jmpstart, where the next item is fetched.
+            setPendingAddress(cntBlockCode, jmpend, jmpstart);
 
 
             return true;
@@ -1648,6 +1651,7 @@ namespace nbasic
                 }
             }
 
+            int testAddr = Count;
             Expr expr = stmt.exprs[0];
             Factor f = (Factor)expr.terms[0].factors[0];
 
@@ -1693,7 +1697,7 @@ namespace nbasic
 
             int jmpend = CurrentAddr;
 
-            setPendingAddress(jmpstart, jmpend);
+            setPendingAddress(jmpstart, jmpend, testAddr);
 
 
             return true;
@@ -1717,6 +1721,7 @@ namespace nbasic
                 }
             }
 
+            int testAddr = Count;
             Expr expr = stmt.exprs[0];
             Factor f = (Factor)expr.terms[0].factors[0];
 
@@ -1760,7 +1765,7 @@ namespace nbasic
 
             int jmpend = CurrentAddr;
 
-            setPendingAddress(jmpstart, jmpend);
+            setPendingAddress(jmpstart, jmpend, testAddr);
 
 
             return true;
@@ -1892,9 +1897,9 @@ namespace nbasic
             int enterpoint;
             int n;
             // if
-            if (stmt.exprs.Count > 0)
+            if (stmt.exprs.Count > 1)
             {
-                List<object> lr = stmt.exprs[0].toRPN();
+                List<object> lr = stmt.exprs[1].toRPN();
                 foreach (object obj in lr)
                 {
                     inst = toILInst(obj);
@@ -1921,7 +1926,7 @@ namespace nbasic
                 jmpAddr.Add(n.ToString(), lr);
             }
 
-            if (stmt.exprs.Count > 0)
+            if (stmt.exprs.Count > 1)
             {
                 inst = base[enterpoint];
                 inst.operand[0] = CurrentAddr + 1;
@@ -2004,7 +2009,7 @@ namespace nbasic
             int enterpoint;
 
             // if
-            if (stmt.exprs.Count > 0)
+            if (stmt.exprs.Count > 1)
             {
                 List<object> lr = stmt.exprs[0].toRPN();
                 foreach (object obj in lr)
@@ -2037,7 +2042,7 @@ namespace nbasic
                 Add(new Instruction((byte)0x7A, seq, stmt.lineNo));
             }
 
-            if (stmt.exprs.Count > 0)
+            if (stmt.exprs.Count > 1)
             {
                 inst = base[enterpoint];
                 inst.operand[0] = CurrentAddr + 1;
@@ -3301,11 +3306,11 @@ namespace nbasic
 
         /// <summary>
         /// Resolves loop placeholders between p0 and the last instruction. Br -2 (exit) becomes p1,
-        /// the loop's Leave, and Br -1 (continue) becomes p0. Inner loops call this before their
+        /// the loop's Leave, and Br -1 (continue) becomes p2, or p0 when none is given. Inner loops call this before their
         /// enclosing loop does, so each placeholder is consumed by the innermost loop around it.
         /// Every 0x2B in the range must carry an int operand, or the cast throws.
         /// </summary>
-        private void setPendingAddress(int p0, int p1)
+        private void setPendingAddress(int p0, int p1, int p2 = -1)
         {
             // The range stops before the last instruction, which is the loop's own Leave or
             // closing branch.
@@ -3317,7 +3322,7 @@ namespace nbasic
                 }
                 else if (this[i].code == (byte)0x2B && (int)this[i].operand[0] == -1)
                 {
-                    this[i].operand[0] = p0;
+                    this[i].operand[0] = p2 < 0 ? p0 : p2;
                 }
             }
         }
@@ -3878,7 +3883,7 @@ namespace nbasic
                         this.Add(Instruction.Lds(new object[] { gid }, -1));
                         this.Add(Instruction.Ldc(new object[] { m.Value}, -1));
                         this.Add(Instruction.Lds(new object[] { v}, -1));
-                        this.Add(Instruction.Brs(new object[] { "Replace" }, -1));
+                        this.Add(Instruction.Brs(new object[] { "Replace", CurrentAddr + 2 }, -1));
                         this.Add(Instruction.Sts(new object[] { gid }, -1));
                     }
                     else
@@ -3886,7 +3891,7 @@ namespace nbasic
                         this.Add(Instruction.Ldl(new object[] { gid }, -1));
                         this.Add(Instruction.Ldc(new object[] { m.Value }, -1));
                         this.Add(Instruction.Ldl(new object[] { v }, -1));
-                        this.Add(Instruction.Brs(new object[] { "Replace" }, -1));
+                        this.Add(Instruction.Brs(new object[] { "Replace", CurrentAddr + 2 }, -1));
                         this.Add(Instruction.Stl(new object[] { gid }, -1));
                     }
                 }

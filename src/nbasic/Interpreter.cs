@@ -1370,6 +1370,7 @@ namespace nbasic
             }
             catch (Exception ex)
             {
+                if (ex is TargetInvocationException && ex.InnerException != null) ex = ex.InnerException; // report what the called member threw
                 rc = ERROR;
                 FatalErrorMessage = string.Format("{0:0####}: {1}", IP, ex.Message);
                 logger.error(IP, StageName, "", ex.Message);
@@ -3612,7 +3613,7 @@ namespace nbasic
                 {
                     val = ty.InvokeMember(name, meth, Type.DefaultBinder, null, prm);
                 }
-                catch (Exception)
+                catch (MissingMethodException)
                 {
                     meth = System.Reflection.BindingFlags.GetField;
                     val = ty.InvokeMember(name, meth, Type.DefaultBinder, null, prm);
@@ -4973,6 +4974,7 @@ namespace nbasic
             proc.Start();
 
             string out_str = proc.StandardOutput.ReadToEnd();
+            proc.WaitForExit(); // ExitCode below throws while the process has not been reaped
             out_str = out_str.Replace("\r\n", "\n");
             stack.Push(out_str);
             stack.Push(proc.ExitCode);
@@ -4991,6 +4993,7 @@ namespace nbasic
             proc.Start();
 
             string out_str = proc.StandardOutput.ReadToEnd();
+            proc.WaitForExit(); // ExitCode below throws while the process has not been reaped
             out_str = out_str.Replace("\r\n", "\n");
             stack.Push(out_str);
             stack.Push(proc.ExitCode);

@@ -1458,12 +1458,12 @@ namespace nbasic
 
         public static void Alert(string message)
         {
-
+            Win32API.Alert(message);
         }
 
         public static bool Confirm(string message)
         {
-            bool yesno = false;
+            bool yesno = Win32API.Confirm(message) == Win32API.IDOK;
             return yesno;
         }
 
