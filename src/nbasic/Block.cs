@@ -23,7 +23,8 @@ namespace nbasic
         public Block(LogClass log, Statement.StmtType type, string parentName, int level, Factor.ParamList plist, string name)
         {
             logger = log;
-            this.type = type;
+            // A constructor's statements are those of a method.
+            this.type = type == Statement.StmtType.CONSTRUCTOR ? Statement.StmtType.METHOD_F : type;
             this.level = level;
             this.plist = plist;
             this.name = name;

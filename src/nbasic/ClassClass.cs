@@ -24,6 +24,11 @@ namespace nbasic
 			ItemType = type;
 			Address = -1;
 		}
+
+		public ClassItem Copy()
+		{
+			return (ClassItem)MemberwiseClone();
+		}
 	}
 
 	/// <summary>
@@ -43,6 +48,24 @@ namespace nbasic
 
 		protected ClassClass(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
+		}
+
+		/// <summary>
+		/// A new object of the class: its own copy of every member, with the members of its base
+		/// classes (found by classOf) that it does not have itself.
+		/// </summary>
+		public ClassClass NewObject(Func<string, ClassClass> classOf)
+		{
+			var obj = new ClassClass(Name, BaseClassName);
+			for (ClassClass c = this; c != null; c = string.IsNullOrEmpty(c.BaseClassName) ? null : classOf(c.BaseClassName))
+			{
+				foreach (var member in c)
+				{
+					if (!obj.ContainsKey(member.Key))
+						obj.Add(member.Key, member.Value.Copy());
+				}
+			}
+			return obj;
 		}
 
 		/// <summary>

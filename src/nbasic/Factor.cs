@@ -269,6 +269,10 @@ namespace nbasic
                 logger = log;
                 this.nest = nest;
             }
+            // Used when a saved IL file (-save) is loaded.
+            protected ParamList(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
+            {
+            }
             public ParamList(LogClass log, EList el)
             {
                 logger = log;
@@ -317,6 +321,8 @@ namespace nbasic
                         // (x, x, x, ...)
                         // {x, x, x, ...}
                         var x = new EList(logger, nest);
+                        // A list literal as the first argument: EList opens on "(" so the "[" stays an item.
+                        if (tokens[ip].symbol.Equals("[") && tokens[ip - 1].symbol.Equals("(")) ip--;
                         if (x.apply(tokens, ref ip))
                         {
                             // Positional items are stored only when the list ended on a closer or
@@ -564,7 +570,7 @@ namespace nbasic
         /// </summary>
         public bool apply(Scanner tokens, ref int ip, ref int level)
         {
-            if ( tokens[ip].attr == Token.TokenAttr.ID )
+            if ( tokens[ip].attr == Token.TokenAttr.ID || (tokens[ip].attr == Token.TokenAttr.KEYWORD && tokens[ip].symbol.ToUpper().Equals("SELF")) )
 			{
                 var n = new Name(logger);
                 

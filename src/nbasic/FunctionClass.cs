@@ -6,6 +6,7 @@ namespace nbasic
 	/// Describes an anonymous sub or function: its GUID name, parameters, parsed body and entry
 	/// point, which is -1 for anonymous bodies.
 	/// </summary>
+	[System.Serializable]
 	public class FunctionClass
 	{
 		public int EntryPoint;
@@ -13,6 +14,7 @@ namespace nbasic
         public bool Subroutine;
         public Factor.ParamList PList;
         public Block block;
+        [System.NonSerialized]
         private Interpreter intp;
 
 		public FunctionClass(string name, int entry, bool subr, Factor.ParamList plist)

@@ -47,6 +47,8 @@ namespace nbasic
         public string PrintMethodName = "WriteLine";
 
         private int tmpnum = 1;
+        private int loopLevel = 0;          // the level of the innermost loop being compiled
+        private int routineLevel = -1;      // the level of the Sub or Function being compiled
 
         public IL(LogClass log, SystemCore sc, bool include = true, string[] beginNames = null)
         {
@@ -149,6 +151,14 @@ namespace nbasic
             {
                 symbolList.Remove(r);
             }
+
+            int outerLoop = loopLevel, outerRoutine = routineLevel;
+            if (stmt.stmtType == Statement.StmtType.FOR || stmt.stmtType == Statement.StmtType.FOREACH || stmt.stmtType == Statement.StmtType.WHILE ||
+                stmt.stmtType == Statement.StmtType.DO_WHILE || stmt.stmtType == Statement.StmtType.DO_UNTIL)
+                loopLevel = stmt.level;
+            else if (stmt.stmtType == Statement.StmtType.SUB || stmt.stmtType == Statement.StmtType.FUNCTION || stmt.stmtType == Statement.StmtType.METHOD_S ||
+                stmt.stmtType == Statement.StmtType.METHOD_F || stmt.stmtType == Statement.StmtType.CONSTRUCTOR)
+                routineLevel = stmt.level;
 
             switch (stmt.stmtType)
             {
@@ -255,9 +265,22 @@ namespace nbasic
                 case Statement.StmtType.RETURN:
                     if (stmt.exprs.Count > 0)
                     {
-                        addExprCode(stmt.exprs[0]);
+                        addExprCode(stmt.exprs[0], objName);
                     }
-                    Add(Instruction.Ret(stmt.lineNo));
+                    if (routineLevel >= 0)
+                    {
+                        // Inside a Sub the blocks opened in its body are left, then the Sub ends
+                        // through its own Leave (the Br -10 that SubStmt points there).
+                        for (int i = routineLevel + 1; i < stmt.level; i++)
+                        {
+                            Add(Instruction.Leave(stmt.lineNo));
+                        }
+                        Add(Instruction.Br(-10, stmt.lineNo));
+                    }
+                    else
+                    {
+                        Add(Instruction.Ret(stmt.lineNo));
+                    }
                     break;
                 case Statement.StmtType.EXIT:
                     ExitStmt(stmt);
@@ -348,6 +371,8 @@ namespace nbasic
                     logger.error(stmt.lineNo, StageName, "IL001", "");
                     return false;
             }
+            loopLevel = outerLoop;
+            routineLevel = outerRoutine;
             return true;
         }
 
@@ -413,8 +438,8 @@ namespace nbasic
 
                 //modify parentname
 
-                if (stmt.parent == Statement.StmtType.METHOD_F ||
-                    stmt.parent == Statement.StmtType.METHOD_S)
+                if ((stmt.parent == Statement.StmtType.METHOD_F ||
+                    stmt.parent == Statement.StmtType.METHOD_S) && varName.IndexOf("@") != 0)
                 {
                     varName = stmt.parentName + "." + varName;
                 }
@@ -482,6 +507,16 @@ namespace nbasic
                 }
 
                 //make Add() List
+
+                // obj.member = value sets a member of an object variable (a lower-case first part).
+                if (main.name.Count > 1 && char.IsLower(main.name.outerNames[0]) && var[1] is int && (int)var[1] < 0)
+                {
+                    var value = new Factor.ParamList(logger);
+                    value.Add("0", tex);
+                    Add(Instruction.Invoke(new object[] { main.name.name, value, main.name.outerNames, null, 2 }, stmt.lineNo));
+                    Add(Instruction.Cls(1, stmt.lineNo));
+                    return true;
+                }
 
                 if (varName.IndexOf("@") == 0)
                 {
@@ -1064,7 +1099,7 @@ namespace nbasic
 
             // setSubLocations later points every call recorded in brsAddr under this name at this
             // address, which lets a call appear before the sub is compiled.
-            symbolAddr.Add(stmt.name, CurrentAddr);
+            symbolAddr.Add(stmt.parentName == "" ? stmt.name : stmt.parentName + "." + stmt.name, CurrentAddr);
 
             RefSymbol rsym;
             int jmppoint = CurrentAddr;
@@ -1951,9 +1986,9 @@ namespace nbasic
                 }
             }
             enterpoint = CurrentAddr;
-            // Emits level-1 Leave instructions before the jump, so the scopes opened between the
-            // Exit and its loop are closed. For example, an Exit at level 3 emits two Leaves.
-            for (int i = 1; i < stmt.level; i++)
+            // Emits a Leave for each block between the Exit and its loop before the jump. For
+            // example, an Exit at level 3 in a loop at level 0 emits two Leaves.
+            for (int i = loopLevel + 1; i < stmt.level; i++)
             {
                 Add(Instruction.Leave(stmt.lineNo));
             }
@@ -1986,8 +2021,8 @@ namespace nbasic
                 }
             }
             enterpoint = CurrentAddr;
-            // As in ExitStmt, one Leave per nesting level above 1 runs before the jump.
-            for (int i = 1; i < stmt.level; i++)
+            // As in ExitStmt, one Leave per block between the statement and its loop.
+            for (int i = loopLevel + 1; i < stmt.level; i++)
             {
                 Add(Instruction.Leave(stmt.lineNo));
             }
@@ -2203,11 +2238,11 @@ namespace nbasic
 
             if (stmt.baseClassName != null)
             {
-                def = new SymbolDef();
-                def.type = SymbolTable.CLASS;
-                def.readOnly = true;
-                def.value = new ClassClass(stmt.baseClassName.ToString(), "");
-                Add(Instruction.Gsym(new object[] { "_base_" + stmt.baseClassName.ToString(), def }, stmt.lineNo));
+                SymbolDef baseDef = new SymbolDef();
+                baseDef.type = SymbolTable.CLASS;
+                baseDef.readOnly = true;
+                baseDef.value = new ClassClass(stmt.baseClassName.ToString(), "");
+                Add(Instruction.Gsym(new object[] { "_base_" + stmt.baseClassName.ToString(), baseDef }, stmt.lineNo));
             }
 
             int enterpoint = CurrentAddr + 1;
@@ -2243,6 +2278,8 @@ namespace nbasic
 
             Add(Instruction.Enter(stmt.lineNo));
             int enterpoint = Count;
+            // Registers the catch at run time, for errors raised in routines called from the body.
+            Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_TRY, -1 }, stmt.lineNo));
             foreach (Statement s in block)
             {
                 if (!this.applyStmt(s))
@@ -2250,6 +2287,7 @@ namespace nbasic
                     return false;
                 }
             }
+            Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_END_TRY }, stmt.lineNo));
             Add(Instruction.Leave(stmt.lineNo));
             int exitpointstart = CurrentAddr;
 
@@ -2273,10 +2311,12 @@ namespace nbasic
                     }
                 }
                 Add(Instruction.Leave(stmt.lineNo));
-                // Every 0x7A raised in the try range gets the catch start as its handler.
+                base[enterpoint].operand[1] = catchcodestart;
+                // Every 0x7A raised in the try range and not caught by an inner Try gets the
+                // catch start as its handler.
                 for (int i = enterpoint; i <= exitpointstart; i++)
                 {
-                    if (base[i].code == 0x7A)
+                    if (base[i].code == 0x7A && base[i].operand.Length > 1 && (int)base[i].operand[1] < 0)
                     {
                         base[i].operand[1] = catchcodestart;
                     }
@@ -2501,7 +2541,7 @@ namespace nbasic
                 }
             }
 
-            if (stmt.name.Length > 0 && stmt.name[0] == '@')
+            if (stmt.name.Length > 0 && stmt.name[0] == '@' && jmpAddr2 < 0)
             {
                 // Count + 2 is the address of the block's Enter: the syscall lands at Count and
                 // the skipping Br at Count + 1. The block is registered for 124 events and then
@@ -2610,9 +2650,9 @@ namespace nbasic
                         string sym = f.name.ToString();
                         int rsym = RefSymbol.findName(symbolList, sym);
 
-                        // Inside a method, a bare name is read from the receiving object held in
-                        // the objName local.
-                        if (objName != "")
+                        // Inside a method, a field name (@x, Self.x) is read from the receiving
+                        // object held in the objName local.
+                        if (objName != "" && sym.IndexOf("@") == 0)
                         {
                             Add(Instruction.Ldl(new object[] { objName }, f.lineNo));
                             Add(Instruction.Getobj(new object[] { sym }, f.lineNo));
@@ -2882,6 +2922,12 @@ namespace nbasic
                                 seq[2] = null;
                                 seq[3] = onames;
                             }
+                            // Self.Method() inside a method calls it on the receiving object.
+                            if (objName != "" && f.name.name.IndexOf("@") == 0)
+                            {
+                                seq[0] = f.name.name.Substring(1);
+                                seq[2] = objName;
+                            }
 
                             // The last invoke operand selects the kind of access: 1 for a member
                             // read, 0 for a method call, and 4 for New.
@@ -2948,10 +2994,13 @@ namespace nbasic
                     }
 
                     var sblock = anoF.block;
+                    int outerRoutine = routineLevel;
+                    routineLevel = -1;
                     foreach (Statement stmt in sblock)
                     {
                         applyStmt(stmt);
                     }
+                    routineLevel = outerRoutine;
                     Add(Instruction.Leave(f.lineNo));
                     Add(Instruction.Ret(f.lineNo));
                     Add(Instruction.Nop(f.lineNo));
@@ -3389,7 +3438,7 @@ namespace nbasic
                             string names = (string)I.operand[0];
                             var names2 = names.Split('.');
                             object[] options = new object[2];
-                            options[0] = names2[names2.Length - 1];
+                            options[0] = names; // cCall looks the stub up in globals by its full name
                             options[1] = "";
                             if (names2.Length > 1)
                             {

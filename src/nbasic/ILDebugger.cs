@@ -328,22 +328,21 @@ q Quit (abort) program.
 			int lineNo = -1;
 			int lineNoOld = -1;
 			for ( int ic=start; ic<=end; ic++ ) {
-				// Instructions with a negative lineNo inherit the last seen source line, so a
-				// source line prints only when the line number changes, not for the first line in
-				// the window.
-				lineNo = ilist[ic].lineNo >= 0 ? ilist[ic].lineNo : lineNo;
+				// Instructions with no source line (0 or negative) inherit the last seen source line,
+				// so a source line prints only when the line number changes, not for the first line
+				// in the window.
+				lineNo = ilist[ic].lineNo > 0 ? ilist[ic].lineNo : lineNo;
 				if ( ic == current ) {
 					Console.WriteLine("> {0:#####} {1}", ic, ilist[ic]);
 					if ( lineNoOld >= 0 && lineNoOld != lineNo ) {
-						// srclist is null when no source file was loaded, and lineNo is used as a
-						// direct index into it.
-						Console.WriteLine(">  {0:#####} {1}", lineNo, srclist[lineNo]);
+						// srclist is null when no source file was loaded; line numbers start at 1.
+						Console.WriteLine(">  {0:#####} {1}", lineNo, srclist[lineNo - 1]);
 					}
 				} else {
 					Console.WriteLine("  {0:#####} {1}", ic, ilist[ic]);
 					if ( lineNoOld >= 0 && lineNoOld != lineNo ) {
 						SystemCore.TextColor((int)ConsoleColor.Green, (int)ConsoleColor.Black);
-						Console.WriteLine("  {0:#####} {1}", lineNo, srclist[lineNo]);
+						Console.WriteLine("  {0:#####} {1}", lineNo, srclist[lineNo - 1]);
 						SystemCore.TextColor((int)ConsoleColor.Gray, (int)ConsoleColor.Black);
 					}
 				}
@@ -424,7 +423,7 @@ other key:  To be canceled.
 			case '4':
 				for ( int i=0; i<local.Count; i++ ) {
 					var lc = local[i];
-					lc.EachValue((k) => {
+					lc.EachKey((k) => {
 						SymbolDef dat = local[i][(string)k];
 						Console.WriteLine("{0}: {1} {2}", i, k, dat.ToDetailString());
 					});
@@ -447,7 +446,9 @@ other key:  To be canceled.
 				}
 				break;
 			case '7':
-				refs.EachValue((v)=>Console.WriteLine("{0}", v.ToString()));
+				// refs is made on the first INVOKE.
+				if ( refs != null ) refs.EachValue((v)=>Console.WriteLine("{0}", v.ToString()));
+				else Console.WriteLine("Refs is Empty.");
 				break;
 			case '8':
 				Console.WriteLine("Start address: {0}", ilist.sysIncludeAddr);

@@ -346,6 +346,10 @@ namespace nbasic
 
         public const int SYSCALL_EXEC_NODEJS = 14; // Execute Node.js script
 
+        public const int SYSCALL_TRY = 15; // Try begins (operand: catch address)
+
+        public const int SYSCALL_END_TRY = 16; // Try body ends
+
         public const int CMP_EQ = 0; // Equal
 
         public const int CMP_NE = 1; // Not Equal
@@ -405,6 +409,11 @@ namespace nbasic
         /// Exception object
         /// </summary>
         public LocalException exception = null;
+
+        /// <summary>
+        /// The Try blocks running: {catch address, scopes, calls, stack depth} when each began
+        /// </summary>
+        private Stack<int[]> tryHandlers = new Stack<int[]>();
 
         /// <summary>
         /// Debugger object
@@ -1143,8 +1152,18 @@ namespace nbasic
                                     {
                                         if (inst.operand[1] != null && inst.operand[1] is Int32)
                                         {
+                                            // -1: no Try around the Raise in its own routine, so
+                                            // the innermost Try running in a caller catches it.
+                                            int handler = (int)inst.operand[1];
+                                            if (handler < 0 && !unwindToHandler(ref handler))
+                                            {
+                                                lastAddr = IP;
+                                                return code;
+                                            }
+                                            if ((int)inst.operand[1] >= 0 && tryHandlers.Count > 0)
+                                                tryHandlers.Pop();
                                             stack.Push(exception);
-                                            IP = (int)inst.operand[1];
+                                            IP = handler;
                                         }
                                     }
                                     else
@@ -1250,11 +1269,12 @@ namespace nbasic
                                         {
                                             proc.StandardInput.WriteLine(input_text);
                                         }
-                                        // Output is read to the end before ExitCode is read, so
-                                        // the process has finished writing. CRLF is turned into
+                                        // Output is read to the end and the process waited for
+                                        // before ExitCode is read. CRLF is turned into
                                         // LF, and two values are pushed: the text, then the exit
                                         // code on top.
                                         string out_str = proc.StandardOutput.ReadToEnd();
+                                        proc.WaitForExit();
                                         out_str = out_str.Replace("\r\n", "\n");
                                         stack.Push(out_str);
                                         stack.Push(proc.ExitCode);
@@ -1266,13 +1286,24 @@ namespace nbasic
                                         proc.StartInfo.UseShellExecute = true;
                                         proc.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
                                         proc.StartInfo.FileName = (string)inst.operand[0];
+                                        // Outside Windows nothing opens a .bat file (a block of
+                                        // commands): sh runs it.
+                                        if (Environment.OSVersion.Platform == PlatformID.Unix && proc.StartInfo.FileName.EndsWith(".bat"))
+                                        {
+                                            proc.StartInfo.Arguments = proc.StartInfo.FileName;
+                                            proc.StartInfo.FileName = "sh";
+                                        }
                                         proc.Start();
                                     }
                                     break;
                                 }
                             case INVOKE:
                                 {
-                                    cInvoke(inst.operand, ref IP, ref branch, IP);
+                                    if (cInvoke(inst.operand, ref IP, ref branch, IP) != 0)
+                                    {
+                                        lastAddr = IP;
+                                        return ERROR;
+                                    }
                                     break;
                                 }
                             case ENUM:
@@ -2127,7 +2158,7 @@ namespace nbasic
         /// <returns>String</returns>
         public string Diagnosis_DumpGlobalStorage()
         {
-            return global.ToString();
+            return string.Join("\n", global.Select(kv => kv.Key + ": " + kv.Value));
         }
 
         /// <summary>
@@ -2136,7 +2167,7 @@ namespace nbasic
         /// <returns>string</returns>
         public string Diagnosis_DumpLocalStorage(int level)
         {
-            return local[level].ToString();
+            return string.Join("\n", local[level].Select(kv => kv.Key + ": " + kv.Value));
         }
 
         /// <summary>
@@ -2455,12 +2486,12 @@ namespace nbasic
                 rtn = null;
                 try
                 {
-                   // The method is first called as a static member of cs. If that throws, it is
-                   // retried on the type of p[0] with p[0] removed from the arguments; the second
-                   // attempt also has a null target.
+                   // The method is first called as a static member of cs. If it cannot be bound,
+                   // it is retried on the type of p[0] with p[0] removed from the arguments; the
+                   // second attempt also has a null target. What the method itself throws is passed on.
                    rtn = ty.InvokeMember(method, BindingFlags.InvokeMethod, null, null, p);
                 }
-                catch (Exception)
+                catch (Exception e) when (!(e is TargetInvocationException))
                 {
                     retry = true;
                 }
@@ -2758,6 +2789,9 @@ namespace nbasic
                             def.value = (ClassClass)def.info;
                         else
                             def.value = (ClassClass)(new ClassClass(null, ""));
+                        // LDS class, 1 (a constructor) makes a new object of the class.
+                        if (operand.Length > 1)
+                            def.value = ((ClassClass)def.value).NewObject(c => global.ContainsKey(c) ? global[c].info as ClassClass : null);
                         stack.Push(def.value);
                     }
                 }
@@ -3553,6 +3587,8 @@ namespace nbasic
                             break;
                         case BindingFlags.SetProperty:
                             def = cc.getClassItem(name, ClassItemType.SET_PROP);
+                            if (def == null)
+                                def = cc.getClassItem(name, ClassItemType.GET_FIELD);
                             break;
                         case BindingFlags.GetField:
                             def = cc.getClassItem(name, ClassItemType.GET_FIELD);
@@ -3563,7 +3599,11 @@ namespace nbasic
                     if(def != null)
                     {
                         if (def.ItemType == ClassItemType.GET_FIELD)
+                        {
+                            if (meth == BindingFlags.SetProperty)
+                                def.Value = prm[0];
                             val = def.Value;
+                        }
                         else
                         {
                             // A script class method is entered like a subroutine: the arguments
@@ -4118,9 +4158,9 @@ namespace nbasic
                             if (taken)
                                 Monitor.Exit(forLock);
                         }
-                        // p is incremented without setting no_increment, so the main loop adds
-                        // another 1 and skips the instruction after SYSCALL.
-                        p++;
+                        // p goes to the closing SYSCALL where the body stopped, so the main
+                        // loop goes on after it.
+                        p = rc;
                         break;
                     }
                 case SYSCALL_QUERY:
@@ -4169,6 +4209,17 @@ namespace nbasic
                     {
                         break;
                     }
+                case SYSCALL_TRY:
+                    {
+                        tryHandlers.Push(new int[] { (int)operand[1], local.Count, called.Count, stack.Count });
+                        break;
+                    }
+                case SYSCALL_END_TRY:
+                    {
+                        if (tryHandlers.Count > 0)
+                            tryHandlers.Pop();
+                        break;
+                    }
                 default:
                     logger.error(p, StageName, "IP018", "");
                     FatalErrorMessage = string.Format("{0:0####}: IP018: {1}", p,
@@ -4177,6 +4228,28 @@ namespace nbasic
             } // switch 
 
             return OK;
+        }
+
+        /// <summary>
+        /// Drops the scopes, calls and values made since the innermost running Try began and gives
+        /// its catch address. Entries of Try blocks left by Return or Exit are passed over.
+        /// </summary>
+        private bool unwindToHandler(ref int handler)
+        {
+            while (tryHandlers.Count > 0)
+            {
+                int[] h = tryHandlers.Pop();
+                if (h[0] < 0 || h[1] > local.Count || h[2] > called.Count)
+                    continue;
+                local.RemoveRange(h[1], local.Count - h[1]);
+                while (called.Count > h[2])
+                    called.Pop();
+                while (stack.Count > h[3])
+                    stack.Pop();
+                handler = h[0];
+                return true;
+            }
+            return false;
         }
 
         private int cConvert(object[] operand)

@@ -54,8 +54,7 @@ namespace nbasic
         public LogClass(string filename=null,bool nolog = false)
         {
             // With nolog set the constructor returns here, so logger, messages and messageList
-            // stay null; every other member checks NoLog before touching them except getMessage
-            // and getErrorMessages.
+            // stay null; every other member checks NoLog before touching them except getMessage.
             NoLog = nolog;
             if (NoLog)
             {
@@ -355,6 +354,10 @@ namespace nbasic
         /// <returns></returns>
         public string getErrorMessages()
         {
+            if (NoLog)
+            {
+                return "";
+            }
             StringBuilder builder = new StringBuilder();
             foreach (string item in messageList)
             {
@@ -413,9 +416,10 @@ namespace nbasic
                 log = new Microsoft.VisualBasic.Logging.Log(name);
             }
             // Custom location is required for CustomLocation to take effect; logdir names the
-            // directory the log file goes to.
+            // directory the log file goes to. It is made absolute, as Mono's free-space check
+            // takes a drive from it and a relative one such as "." has none.
             log.DefaultFileLogWriter.Location = Microsoft.VisualBasic.Logging.LogFileLocation.Custom;
-            log.DefaultFileLogWriter.CustomLocation = logdir;
+            log.DefaultFileLogWriter.CustomLocation = Path.GetFullPath(logdir);
             // Index 1 assumes the default file writer is the second listener of the Log's trace
             // source; it gets a date-time stamp on each entry.
             log.TraceSource.Listeners[1].TraceOutputOptions = TraceOptions.DateTime;

@@ -45,7 +45,9 @@ namespace nbasic
             pipeServer.Flush();
 
             //パイプが空になるまで待機
-            pipeServer.WaitForPipeDrain();
+            // Mono's Unix pipes (sockets) have no drain wait and throw PlatformNotSupportedException.
+            if (System.Environment.OSVersion.Platform != System.PlatformID.Unix)
+                pipeServer.WaitForPipeDrain();
         }
 
         public string ReceiveFromClient(int bytes = 1024)
@@ -78,7 +80,8 @@ namespace nbasic
             pipeClient.Flush();
 
             //パイプが空になるまで待機
-            pipeClient.WaitForPipeDrain();
+            if (System.Environment.OSVersion.Platform != System.PlatformID.Unix)
+                pipeClient.WaitForPipeDrain();
         }
 
         public string ReceiveFromServer(int bytes=1024)

@@ -22,6 +22,9 @@ namespace nbasic
         private int lineNo;
         private bool error;
         private List<string> history;
+        // #if nesting: the skip state outside each open #if
+        private Stack<bool> ifStack;
+        private bool skip;
 
         public Dictionary<string, string> pragmaOptions;
 
@@ -43,10 +46,10 @@ namespace nbasic
         // Launch pre-processor
         public bool apply(string srcFile, string ppFile)
         {
-            // Symbols are reset here, so names passed to the constructor as defines are dropped
-            // before the first line is read.
-            symbols = new Dictionary<string, string>();
+            // Symbols are copied here, so names passed to the constructor as defines reach #if.
+            symbols = new Dictionary<string, string>(symbols);
             history = new List<string>();
+            ifStack = new Stack<bool>();
             // Matches lines whose first non-blank char is "#" followed by a word char and more
             // text; a bare "#x" of two characters does not match.
             Regex sharpRegx = new Regex(@"^\s*#\w.+");
@@ -73,27 +76,28 @@ namespace nbasic
                             switch (parts[0])
                             {
                                 case "#define":
-                                    registerSymbol(parts);
+                                    if (!skip) registerSymbol(parts);
                                     break;
                                 case "#undef":
-                                    unRegisterSymbol(parts);
+                                    if (!skip) unRegisterSymbol(parts);
                                     break;
                                 case "#include":
-                                    includeFile(parts, writer);
+                                    if (!skip) includeFile(parts, writer);
                                     break;
                                 case "#if":
-                                    // #if and #else only look the symbol up; lines are never
-                                    // skipped, and parts[1] throws when the directive has no
+                                    // Lines up to #else or #endif are dropped unless the symbol
+                                    // is defined; parts[1] throws when the directive has no
                                     // argument.
-                                    if (symbols.ContainsKey(parts[1])) {; }
+                                    ifStack.Push(skip); skip = skip || !symbols.ContainsKey(parts[1]);
                                     break;
                                 case "#else":
-                                    if (symbols.ContainsKey(parts[1])) {; }
+                                    skip = ifStack.Peek() || !skip;
                                     break;
                                 case "#pragma":
-                                    pragmaOption(parts,writer);
+                                    if (!skip) pragmaOption(parts,writer);
                                     break;
                                 case "#endif":
+                                    skip = ifStack.Pop();
                                     break;
                                 default:
                                     logger.warn(lineNo, StageName, "W001", "");
@@ -105,7 +109,8 @@ namespace nbasic
                         }
                         else
                         {
-                            writer.WriteLine(line);
+                            // A dropped line is copied out as a comment, like a directive.
+                            writer.WriteLine(skip ? "'" + line : replaceSymbols(line));
                         }
                     }
                 }
@@ -159,14 +164,14 @@ namespace nbasic
         // Replace symbols
         private string replaceSymbols(string line)
         {
-            string result = "";
-            // Replacement uses the original line each time, so only the last non-empty symbol's
-            // replacement survives; empty-valued symbols are skipped.
+            string result = line;
+            // Each symbol with a value replaces the whole word NAME; empty-valued symbols are
+            // skipped.
             foreach (string item in symbols.Keys)
             {
                 if (symbols[item] != "")
                 {
-                    result = line.Replace(item, symbols[item]);
+                    result = Regex.Replace(result, @"\b" + Regex.Escape(item) + @"\b", symbols[item]);
                 }
             }
             return result;          
@@ -259,22 +264,23 @@ namespace nbasic
             switch (key)
             {
                 case "stdlib":
-                    // Standard Library Option
+                    // Standard Library Option: the assignment is written in front of the directive's
+                    // comment on the same line, so line numbers still match the source.
                     if (option == "no")
                     {
                         pragmaOptions.Add("stdlib", "no");
-                        writer.WriteLine("$Stdlib = False");
+                        writer.Write("$Stdlib = False ");
                     }
                     else if (option == "yes")
                     {
                         pragmaOptions.Add("stdlib", "yes");
-                        writer.WriteLine("$Stdlib = True");
+                        writer.Write("$Stdlib = True ");
                     }
                     else
                     {
                         // Any value other than yes or no, including none, keeps the standard
                         // library on and warns W003.
-                        writer.WriteLine("$Stdlib = True");
+                        writer.Write("$Stdlib = True ");
                         logger.warn(lineNo, StageName, "W003", "");
                     }
                     break;

@@ -125,6 +125,8 @@ namespace nbasic
 									exitcode = ERROR;
 									return exitcode;
 								}
+								IL.score = score;
+								setSystemValues(il, score);
 							}
 							else
 							{
@@ -169,6 +171,7 @@ namespace nbasic
 								}
 								if ((option & OPTION_token) != 0)
 								{
+									Console.WriteLine(sc.ToString());
 									log.info(0, "Scanner", "\n" + sc.ToString() + "\n");
 									log.flush();
 								}
@@ -191,6 +194,7 @@ namespace nbasic
 								}
 								if ((option & OPTION_syntax) != 0)
 								{
+									Console.WriteLine(ps.ToString());
 									log.info(0, "", "\n" + ps.ToString() + "\n");
 									log.flush();
 								}
@@ -308,7 +312,7 @@ namespace nbasic
 		{
 			System.IO.FileInfo fi = new System.IO.FileInfo(srcfile);
 			string ret = fi.DirectoryName + Path.DirectorySeparatorChar +
-				fi.Name.Replace(".bas", ".log");
+				fi.Name.Replace(".bas", ".log").Replace(".bil", ".log");
 			return ret;
 		}
 
@@ -367,7 +371,7 @@ namespace nbasic
 				{
 					if (!srcfileSeted)
 					{
-						if (args[i].LastIndexOf(".bas") > 0)
+						if (args[i].LastIndexOf(".bas") > 0 || args[i].LastIndexOf(".bil") > 0)
 						{
 							srcfile = args[i];
 							srcfileSeted = true;
@@ -425,8 +429,9 @@ namespace nbasic
 			bool result = true;
 			try
 			{
-				IFormatter formatter = new BinaryFormatter();
+				IFormatter formatter = newFormatter();
 				Stream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+				setSystemValues(il, null);
 				formatter.Serialize(stream, il);
 				stream.Close();
 			}
@@ -435,7 +440,50 @@ namespace nbasic
 				result = false;
 				Console.WriteLine(e.Message);
 			}
+			setSystemValues(il, score);
 			return result;
+		}
+
+		/// <summary>
+		/// ILファイル用のBinaryFormatter。シェル文のProcessStartInfoは直列化できないので、設定値だけを保存・復元する。
+		/// </summary>
+		private static IFormatter newFormatter()
+		{
+			SurrogateSelector selector = new SurrogateSelector();
+			selector.AddSurrogate(typeof(ProcessStartInfo), new StreamingContext(StreamingContextStates.All), new StartInfoSurrogate());
+			return new BinaryFormatter(selector, new StreamingContext(StreamingContextStates.All));
+		}
+
+		private class StartInfoSurrogate : ISerializationSurrogate
+		{
+			static readonly string[] names = { "FileName", "Arguments", "CreateNoWindow", "RedirectStandardOutput",
+				"RedirectStandardError", "RedirectStandardInput", "UseShellExecute", "WindowStyle" };
+
+			public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
+			{
+				foreach (string name in names)
+					info.AddValue(name, typeof(ProcessStartInfo).GetProperty(name).GetValue(obj));
+			}
+
+			public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
+			{
+				ProcessStartInfo psi = new ProcessStartInfo();
+				foreach (string name in names)
+					typeof(ProcessStartInfo).GetProperty(name).SetValue(psi, info.GetValue(name, typeof(object)));
+				return psi;
+			}
+		}
+
+		/// <summary>
+		/// システム変数・定数の値 (コンソールのストリーム、$Args、$Envなど) はILファイルに保存せず、
+		/// 実行時のSystemCoreから設定する。scがnullなら値を消す。
+		/// </summary>
+		private static void setSystemValues(IL il, SystemCore sc)
+		{
+			foreach (Instruction I in il)
+				if (I.code == Instruction.GSYM && I.operand[1] is SymbolDef && ((SymbolDef)I.operand[1]).system
+					&& ((SymbolDef)I.operand[1]).type == SymbolTable.SCALAR)
+					((SymbolDef)I.operand[1]).value = (sc == null) ? null : sc.getItem((string)I.operand[0]);
 		}
 		/// <summary>
 		/// IL(バイナリ)ファイルをロード
@@ -447,7 +495,7 @@ namespace nbasic
 			IL result = null;
 			try
 			{
-				IFormatter formatter = new BinaryFormatter();
+				IFormatter formatter = newFormatter();
 				Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
 				result = (IL)formatter.Deserialize(stream);
 				stream.Close();

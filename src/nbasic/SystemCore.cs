@@ -226,7 +226,6 @@ namespace nbasic
             paramList.Add("end", typeof(int));
             Add("Diagnosis.DumpIL", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "nbasic.Interpreter", "Diagnosis_DumpIL" }, paramList);
             paramList = new Dictionary<string, object>();
-            paramList.Add("idx", typeof(int));
             Add("Diagnosis.GetLocalDepth", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "nbasic.Interpreter", "Diagnosis_GetLocalDepth" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("key", typeof(string));
@@ -334,7 +333,7 @@ namespace nbasic
             Add("GetDateTime", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "nbasic.SystemCore", "GetDateTime" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("path", typeof(string));
-            Add("GetDirectory", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "System.IO.Path", "GetDirectory" }, paramList);
+            Add("GetDirectory", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "System.IO.Path", "GetDirectoryName" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("dir", typeof(string));
             paramList.Add("pattern", typeof(string));
@@ -359,7 +358,7 @@ namespace nbasic
             paramList.Add("path", typeof(string));
             Add("GetFullPath", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "System.IO.Path", "GetFullPath" }, paramList);
             paramList = new Dictionary<string, object>();
-            Add("GetGlocalVars", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "nbasic.Interpreter", "GetGlocalVars" }, paramList);
+            Add("GetGlocalVars", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "nbasic.Interpreter", "GetGlobalVars" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("url", typeof(string));
             Add("GetHttpClient", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "nbasic.Interpreter", "GetHttpClient" }, paramList);
@@ -706,7 +705,7 @@ namespace nbasic
             Add("UnloadVar", SystemItem.SystemItemType.SUB, -1, new string[] { "nbasic.Interpreter", "UnloadVar" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("x", typeof(StreamReader));
-            Add("UnlockFile", SystemItem.SystemItemType.SUB, -1, new string[] { "nbasic.SystemCore", "UnlockFile" }, paramList);
+            Add("UnlockFile", SystemItem.SystemItemType.SUB, -1, new string[] { "nbasic.SystemCore", "Unlock" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("dt", typeof(DateTime));
             Add("Utc", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "nbasic.SystemCore", "Utc" }, paramList);
@@ -797,7 +796,8 @@ namespace nbasic
 
         /// <summary>
         /// Only the arguments after the script file are kept: the first argument containing ".bas"
-        /// past its first character switches on collection, and that argument itself is left out.
+        /// or ".bil" past its first character switches on collection, and that argument itself is
+        /// left out.
         /// For "nbasic.exe test.bas a b" the result is ["a", "b"].
         /// </summary>
         public string[] getArguments()
@@ -813,7 +813,7 @@ namespace nbasic
                 }
                 // LastIndexOf must be above zero, not zero or above, so an argument that starts
                 // with ".bas" does not count as the script name.
-                if (args[i].LastIndexOf(".bas") > 0)
+                if (args[i].LastIndexOf(".bas") > 0 || args[i].LastIndexOf(".bil") > 0)
                 {
                     flag = true;
                 }
@@ -1600,9 +1600,8 @@ namespace nbasic
             // SortedDictionary needs keys that compare with one another, so mixing key types such
             // as int and string throws.
             var sortedDictionary = new SortedDictionary<Object, Object>(hash);
-            // Only the local parameter is replaced, so the caller's dictionary keeps its original
-            // order and contents.
-            hash = new Dictionary<object, object>();
+            // The caller's dictionary is emptied and refilled in key order.
+            hash.Clear();
             foreach (var key in sortedDictionary.Keys)
             {
                 hash.Add(key, sortedDictionary[key]);
@@ -1611,12 +1610,12 @@ namespace nbasic
 
         public static void SortByValue(Dictionary<object, object> hash)
         {
-            // The entries are ordered by key, the same way as SortByKey, not by value.
-            var sortedDictionary = new SortedDictionary<Object, Object>(hash);
-            hash = new Dictionary<object, object>();
-            foreach (var key in sortedDictionary.Keys)
+            // The caller's dictionary is emptied and refilled in value order.
+            var sortedDictionary = hash.OrderBy(kv => kv.Value).ToList();
+            hash.Clear();
+            foreach (var kv in sortedDictionary)
             {
-                hash.Add(key, sortedDictionary[key]);
+                hash.Add(kv.Key, kv.Value);
             }
         }
 
@@ -1900,17 +1899,17 @@ namespace nbasic
             return ret;
         }
 
-        public static void Lock(StreamReader x)
+        public static void Lock(object x)
         {
-            // The reader must wrap a FileStream, or the cast throws; the lock covers the file's
-            // length at the time of the call.
-            var stream = (FileStream)x.BaseStream;
+            // The reader or writer must wrap a FileStream, or the cast throws; the lock covers the
+            // file's length at the time of the call. Mono can lock only a stream open for writing.
+            var stream = (FileStream)(x is StreamReader ? ((StreamReader)x).BaseStream : ((StreamWriter)x).BaseStream);
             stream.Lock(0, stream.Length);
         }
 
-        public static void Unlock(StreamReader x)
+        public static void Unlock(object x)
         {
-            var stream = (FileStream)x.BaseStream;
+            var stream = (FileStream)(x is StreamReader ? ((StreamReader)x).BaseStream : ((StreamWriter)x).BaseStream);
             stream.Unlock(0, stream.Length);
         }
 

@@ -1,0 +1,234 @@
+using Xunit;
+
+namespace nbasic.Tests
+{
+    public class StructureTests
+    {
+        static string Run(string source, string options = "")
+        {
+            var (code, output) = Basic.Run(source, options);
+            Assert.True(code == 0, output);
+            return output;
+        }
+
+        [Fact]
+        public void ClassesKeepObjectsApartAndInherit()
+        {
+            Assert.Equal("1\na:4\nb:2\n2\ncounter\nz\nb\nrex says woof\ncat says ...\n", Run(@"
+Class Counter
+  Dim name = """"
+  Dim hits = 0
+  Shared total = 0
+  Const KIND = ""counter""
+  Sub New(n)
+    Self.name = n
+    total += 1
+  End Sub
+  Function Hit()
+    Self.hits += 1
+    Return Self.hits
+  End Function
+  Function Label()
+    Return Self.name + "":"" + Self.Twice()
+  End Function
+  Function Twice()
+    Return Self.hits * 2
+  End Function
+End Class
+Class Animal
+  Dim name = ""?""
+  Sub New(n)
+    Self.name = n
+  End Sub
+  Function Describe()
+    Return Self.name + "" says "" + Self.Sound()
+  End Function
+  Function Sound()
+    Return ""...""
+  End Function
+End Class
+Class Dog(Animal)
+  Sub New(n)
+    Self.name = n
+  End Sub
+  Function Sound()
+    Return ""woof""
+  End Function
+End Class
+a = Counter.New(""a"")
+b = Counter.New(""b"")
+a.Hit()
+a.Hit()
+Print b.Hit()
+Print a.Label()
+Print b.Label()
+Print Counter.total
+Print Counter.KIND
+a.name = ""z""
+Print a.name
+Print b.name
+d = Dog.New(""rex"")
+Print d.Describe()
+c = Animal.New(""cat"")
+Print c.Describe()
+"));
+        }
+
+        [Fact]
+        public void ModulesEnumsImportsAndUsing()
+        {
+            Assert.Equal("15\nshow it\n6\nblue\n.txt\nhello file\n", Run(@"
+Module MathUtil
+  Const FACTOR = 3
+  Function Triple(x)
+    Return x * MathUtil.FACTOR
+  End Function
+  Sub Show(x)
+    Print ""show "" + x
+  End Sub
+End Module
+Print MathUtil.Triple(5)
+MathUtil.Show(""it"")
+Enum Color
+  Red
+  Green = 5
+  Blue
+End Enum
+c = Color.Blue
+Print c
+Select c
+  Case Color.Red
+    Print ""red""
+  Case Color.Blue
+    Print ""blue""
+End Select
+Imports System.IO.Path
+Print GetExtension(""a.txt"")
+Include ""other.bas""
+Using f = Open(""u.txt"", ""w"")
+  WriteLine(f, ""hello file"")
+End Using
+Print Trim(ReadFile(""u.txt""))
+"));
+        }
+
+        [Fact]
+        public void ErrorsAreCaughtHereAndInCallers()
+        {
+            Assert.Equal("caught 5\nfinally\noops\ncaller caught bad arg\ninner\nouter\nalways\n", Run(@"
+Try
+  Raise 5
+  Print ""not here""
+Catch
+  Print ""caught "" + $e.code
+Finally
+  Print ""finally""
+End Try
+Try
+  Raise ""oops""
+Catch
+  Print $e.Message
+End Try
+Sub Fail(x)
+  Raise ""bad arg""
+End Sub
+Try
+  Fail(""arg"")
+Catch
+  Print ""caller caught "" + $e.Message
+End Try
+Try
+  Try
+    Raise ""inner""
+  Catch
+    Print $e.Message
+  End Try
+  Raise ""outer""
+Catch
+  Print $e.Message
+End Try
+Try
+  x = 1
+Finally
+  Print ""always""
+End Try
+"));
+        }
+
+        [Fact]
+        public void EventsAndBeginBlocks()
+        {
+            Assert.Equal("posted\ntick 5\n1\nevent got 7\n", Run(@"
+OnTick = Sub(x)
+  Print ""tick "" + x
+End Sub
+a = [5]
+PostEvent(""OnTick"", ToArray(a))
+Print ""posted""
+Print DoEvents()
+h = Sub(v)
+  Print ""event got "" + v
+End Sub
+Event h(7)
+"));
+            string blocks = @"
+Begin @first
+  For i = 1 To 2
+    Synchronized
+      Print ""first "" + i
+    End Synchronized
+    Sleep(50)
+  Next
+End
+Begin @second
+  Synchronized
+    Print ""second""
+  End Synchronized
+End
+Begin main
+  Print ""main""
+End
+Sleep(600)
+Print ""done""
+";
+            string all = Run(blocks);
+            Assert.Contains("first 1\n", all);
+            Assert.Contains("first 2\n", all);
+            Assert.Contains("second\n", all);
+            Assert.EndsWith("done\n", all);
+            Assert.Equal("main\ndone\n", Run(blocks, "-begin=main"));
+        }
+
+        [Fact]
+        public void ShellCommandsAndILBlocks()
+        {
+            Assert.Equal("hi\n0\n3\none\ntwo\n42\n", Run(@"
+x = `echo hi`
+Print Trim(x)
+Print $ExitCode
+y = `sh -c ""exit 3""`
+Print $ExitCode
+`echo one > two.txt
+echo two >> two.txt`
+Sleep(1000)
+Print Trim(ReadFile(""two.txt""))
+`#!IL
+  LDC 40
+  LDC 2
+  ADD
+  CALL System.Console WriteLine
+`
+"));
+        }
+
+        [Theory]
+        [InlineData("Class P\n  Dim x = 1\n  Sub New()\n  End Sub\nEnd Class\np = P.New()\nPrint p.y\n", "IP015")]
+        [InlineData("Class P\n  Dim x = 1\n", "Line=1 \"Parser\" ST023")]
+        public void MisspeltMembersAndUnclosedClassesFail(string source, string message)
+        {
+            var (code, output) = Basic.Run(source);
+            Assert.Equal(9, code);
+            Assert.Contains(message, output);
+        }
+    }
+}
