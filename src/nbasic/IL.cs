@@ -105,7 +105,7 @@ namespace nbasic
                 List<string> subNames = setSubLocations();
                 if (subNames.Count > 0)
                 {
-                    logger.error(0, StageName, "IL003", "");
+                    logger.error(0, StageName, "IL003", string.Join(", ", subNames));
                     ret = false;
                 }
             }
@@ -3305,7 +3305,7 @@ namespace nbasic
         /// <summary>
         /// Gives system FUNCTION and SUB definitions with no address the address of the last 0x28
         /// in the whole list. It then retargets every recorded call site whose name matches a
-        /// compiled sub. The returned list is always empty.
+        /// compiled sub. It returns the names of the calls that are left with no target.
         /// </summary>
         private List<string> setSubLocations()
         {
@@ -3347,6 +3347,16 @@ namespace nbasic
                         n = this[KEY2];
                         n.operand[0] = symbolAddr[KEY];
                     }
+                }
+            }
+
+            // A Call statement (no Factor operand) still at -1 names no Sub.
+            foreach (int KEY2 in brsAddr.Keys)
+            {
+                n = this[KEY2];
+                if (n.operand.Length < 3 && n.operand[0] is int && (int)n.operand[0] < 0)
+                {
+                    ls.Add(brsAddr[KEY2] + " (line " + n.lineNo + ")");
                 }
             }
 
