@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace nbasic.Tests
+{
+    public class OptionTests
+    {
+        [Fact]
+        public void PreprocessorIncludesDefinesAndSelectsLines()
+        {
+            string dir = Basic.NewFolder();
+            Directory.CreateDirectory(Path.Combine(dir, "lib"));
+            File.WriteAllText(Path.Combine(dir, "lib", "util.bas"), "Print \"util\"\n");
+            File.WriteAllText(Path.Combine(dir, "inc.bas"), "Print \"inc\"\n");
+            Environment.SetEnvironmentVariable("INCLUDE_BASIC", "lib");   // relative to the program's folder
+            string src = "#include \"inc.bas\"\n#include <util.bas>\n#define MAX 3\nPrint MAX\nMAXIMUM = 7\nPrint MAXIMUM\n" +
+                "#if DEBUG\nPrint \"debug\"\n#else\nPrint \"release\"\n#endif\n#define ON\n#undef ON\n#if ON\nPrint \"on\"\n#endif\nEnd\n";
+            Assert.Equal((0, "inc\nutil\n3\n7\nrelease\n"), Basic.Run(src, dir: dir));
+            Assert.Equal((0, "inc\nutil\n3\n7\ndebug\n"), Basic.Run(src, "-define=DEBUG", dir: dir));
+        }
+
+        [Fact]
+        public void PragmaStdlibTurnsTheLibraryOnAndOff()
+        {
+            Assert.Equal((0, "True\n2\n"), Basic.Run("#pragma stdlib yes\nPrint $Stdlib\nPrint Len(\"ab\")\nEnd\n"));
+            Assert.Equal(9, Basic.Run("#pragma stdlib no\nPrint Len(\"ab\")\nEnd\n").code);
+            Assert.Contains("Line=5 \"Parser\" ST001", Basic.Run("#pragma stdlib no\n#if X\nPrnt 2\n#endif\nPrnt 3\n").output);
+        }
+
+        [Fact]
+        public void CheckBuildsWithoutRunning()
+        {
+            Assert.Equal((100, ""), Basic.Run("Print 1\nEnd\n", "-check"));
+            Assert.Equal(9, Basic.Run("Prnt 1\n", "-check").code);
+        }
+
+        [Fact]
+        public void SavedIlRunsWithTheSameOutput()
+        {
+            string dir = Basic.NewFolder();
+            string src = "f = Function(a)\nReturn a + 1\nEnd Function\nPrint f(Eval(\"1+1\"))\nPrint $Args[0]\nEnd\n";
+            Assert.Equal((0, "3\nx\n"), Basic.Run(src, "-save", "x", dir));
+            Assert.Equal((0, "3\ny\n"), Basic.Start("test.bil y", dir));
+        }
+
+        [Fact]
+        public void BeginRunsOnlyTheNamedBlocks()
+        {
+            string src = "Begin A\nPrint \"A\"\nEnd\nBegin B\nPrint \"B\"\nEnd\nPrint \"main\"\nEnd\n";
+            Assert.Equal((0, "B\nmain\n"), Basic.Run(src, "-begin=B"));
+        }
+
+        [Fact]
+        public void MissingOrMisnamedFileAndNologErrorExit9()
+        {
+            string dir = Basic.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "test.txt"), "Print 1\n");
+            var missing = Basic.Start("nofile.bas", dir);
+            Assert.Equal(9, missing.code);
+            Assert.Contains("nofile.bas", missing.output);
+            Assert.Equal(9, Basic.Start("test.txt", dir).code);
+            Assert.Equal(9, Basic.Run("Prnt 1\n", "-nolog").code);
+        }
+    }
+}
