@@ -1481,7 +1481,7 @@ namespace nbasic
                                 }
                                 else if (o1 is Double || o2 is Double)
                                 {
-                                    if ((double)o2 == (double)o1)
+                                    if (Convert.ToDouble(o2) == Convert.ToDouble(o1))
                                     {
                                         branchAddr = (int)inst.operand[0];
                                     }
@@ -1554,7 +1554,7 @@ namespace nbasic
                                 }
                                 else if (o1 is Double || o2 is Double)
                                 {
-                                    if ((double)o2 != (double)o1)
+                                    if (Convert.ToDouble(o2) != Convert.ToDouble(o1))
                                     {
                                         branchAddr = (int)inst.operand[0];
                                     }
@@ -1619,7 +1619,7 @@ namespace nbasic
                         }
                         else if (o1 is Double || o2 is Double)
                         {
-                            if ((double)o1 > (double)o2)
+                            if (Convert.ToDouble(o1) > Convert.ToDouble(o2))
                                 branchAddr = (int)inst.operand[0];
                         }
                         else if (o1 is DateTime && o2 is DateTime)
@@ -1650,7 +1650,7 @@ namespace nbasic
                         }
                         else if (o1 is Double || o2 is Double)
                         {
-                            if ((double)o1 >= (double)o2)
+                            if (Convert.ToDouble(o1) >= Convert.ToDouble(o2))
                                 branchAddr = (int)inst.operand[0];
                         }
                         else if (o1 is DateTime && o2 is DateTime)
@@ -1681,7 +1681,7 @@ namespace nbasic
                         }
                         else if (o1 is Double || o2 is Double)
                         {
-                            if ((double)o1 < (double)o2)
+                            if (Convert.ToDouble(o1) < Convert.ToDouble(o2))
                                 branchAddr = (int)inst.operand[0];
                         }
                         else if (o1 is DateTime && o2 is DateTime)
@@ -1712,7 +1712,7 @@ namespace nbasic
                         }
                         else if (o1 is Double || o2 is Double)
                         {
-                            if ((double)o1 <= (double)o2)
+                            if (Convert.ToDouble(o1) <= Convert.ToDouble(o2))
                                 branchAddr = (int)inst.operand[0];
                         }
                         else if (o1 is DateTime && o2 is DateTime)
@@ -2488,7 +2488,7 @@ namespace nbasic
                 {
                    // The method is first called as a static member of cs. If it cannot be bound,
                    // it is retried on the type of p[0] with p[0] removed from the arguments; the
-                   // second attempt also has a null target. What the method itself throws is passed on.
+                   // second attempt also has a null target. What the method throws is passed on.
                    rtn = ty.InvokeMember(method, BindingFlags.InvokeMethod, null, null, p);
                 }
                 catch (Exception e) when (!(e is TargetInvocationException))
