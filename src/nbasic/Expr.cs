@@ -88,7 +88,7 @@ namespace nbasic
 						}
 						phase = 2;
 						if (exprList) {
-							if (level > 0 && (tokens[ip-1].symbol.Equals("]") || tokens[ip-1].symbol.Equals(")") || tokens[ip-1].symbol.Equals("}"))) {
+							if (level > 0 && terms[terms.Count - 1].closed) {
 								return bRet;
 							}
 						}
@@ -113,7 +113,7 @@ namespace nbasic
 							return false;
 						}
 						// A boolean term stops the chain after one operator pair.
-						if (boolean || (exprList && level>0 && (tokens[ip-1].symbol.Equals("]") || tokens[ip-1].symbol.Equals(")") || tokens[ip-1].symbol.Equals("}")))) {
+						if (boolean || (exprList && level>0 && terms[terms.Count - 1].closed)) {
 							return bRet;
 						}
 						phase = 4;

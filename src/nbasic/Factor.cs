@@ -163,9 +163,9 @@ namespace nbasic
                     {
                         case 1:
                             {
-                                // Shortcut for name[number] items: builds an array-item expression
-                                // directly and skips four tokens (name, "[", number, "]").
-                                if (tokens[ip].attr == Token.TokenAttr.ID && tokens[ip + 1].symbol.Equals("[") && tokens[ip + 2].attr == Token.TokenAttr.NUM)
+                                // Shortcut for name[number] items followed by ",": builds an array-item
+                                // expression directly and skips four tokens (name, "[", number, "]").
+                                if (tokens[ip].attr == Token.TokenAttr.ID && tokens[ip + 1].symbol.Equals("[") && tokens[ip + 2].attr == Token.TokenAttr.NUM && tokens[ip + 4].symbol.Equals(","))
                                 {
                                     var ex = new Expr(logger, 1, true);
                                     int subscript = int.Parse(tokens[ip + 2].symbol);
@@ -1095,6 +1095,7 @@ namespace nbasic
         {
             int state = 1;
             int startPos = ip;
+            int closedGroups = 0;   // brackets closed again before ip, e.g. the (..) of f in f(a) + g(
             while (!tokens[startPos].symbol.Equals(";"))
             {
                 switch (state)
@@ -1125,7 +1126,17 @@ namespace nbasic
                         break;
                     case 2:
                         {
-                            if (tokens[startPos].symbol.Equals("(") && tokens[startPos - 1].attr == Token.TokenAttr.ID)
+                            if (tokens[startPos].symbol.Equals(")"))
+                            {
+                                closedGroups++;
+                                startPos--;
+                            }
+                            else if (tokens[startPos].symbol.Equals("(") && closedGroups > 0)
+                            {
+                                closedGroups--;
+                                startPos--;
+                            }
+                            else if (tokens[startPos].symbol.Equals("(") && tokens[startPos - 1].attr == Token.TokenAttr.ID)
                             {
                                 return true;
                             }

@@ -10,6 +10,7 @@ namespace nbasic {
         public List<object> factors;
         public List<Operator> operators;
         public bool boolean;
+        public bool closed;     // the term ended on the closing bracket of the list it is in
         [NonSerialized]
         private LogClass logger;
         public int level;
@@ -63,6 +64,7 @@ namespace nbasic {
                     if (level > 0) {
                         if (tokens[ip].symbol.Equals("]") || tokens[ip].symbol.Equals(")") || tokens[ip].symbol.Equals("}")) {
                             ip++;
+                            closed = true;
                             return ret;
                         }
                     }
@@ -94,6 +96,7 @@ namespace nbasic {
                         // This state accepts "]" and ")" but not "}", unlike the HASFACTORS state.
                         if (tokens[ip].symbol == "]" || tokens[ip].symbol == ")") {
                             ip++;
+                            closed = true;
                             return ret;
                         }
                     }
