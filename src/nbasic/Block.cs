@@ -16,7 +16,6 @@ namespace nbasic
         public Statement.StmtType type;         // the owner's type: the parent of the statements
         public string parentName;               // the class or module the statements belong to
         public int level;                       // the owner's level
-        public Factor.ParamList plist;
         public string name;
         public object info;                     // "CATCH" or "FINALLY" on the blocks of Try
 
@@ -26,7 +25,6 @@ namespace nbasic
             // A constructor's statements are those of a method.
             this.type = type == Statement.StmtType.CONSTRUCTOR ? Statement.StmtType.METHOD_F : type;
             this.level = level;
-            this.plist = plist;
             this.name = name;
             // Members of a class or module are named after it; other bodies pass on their owner's.
             this.parentName = (type == Statement.StmtType.CLASS || type == Statement.StmtType.MODULE) ? name : (parentName ?? "");

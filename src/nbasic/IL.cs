@@ -537,7 +537,7 @@ namespace nbasic
                         string v = (string)var[0];
                         if (!(bool)var[2])
                         {
-                            Add(Instruction.Lds(new object[] { v }, stmt.lineNo));
+                            Add(Instruction.Ldl(new object[] { v }, stmt.lineNo));
                         }
                         else
                         {
@@ -2287,7 +2287,6 @@ namespace nbasic
                     return false;
                 }
             }
-            Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_END_TRY }, stmt.lineNo));
             Add(Instruction.Leave(stmt.lineNo));
             int exitpointstart = CurrentAddr;
 

@@ -348,8 +348,6 @@ namespace nbasic
 
         public const int SYSCALL_TRY = 15; // Try begins (operand: catch address)
 
-        public const int SYSCALL_END_TRY = 16; // Try body ends
-
         public const int CMP_EQ = 0; // Equal
 
         public const int CMP_NE = 1; // Not Equal
@@ -1201,6 +1199,10 @@ namespace nbasic
                                             local.RemoveAt(top);
                                         }
                                     }
+                                    // A Try whose scope is left (at its end, or by Return, Exit
+                                    // or Goto) catches no more.
+                                    while (tryHandlers.Count > 0 && tryHandlers.Peek()[1] > local.Count)
+                                        tryHandlers.Pop();
                                     break;
                                 }
                             case GSYM:
@@ -3980,7 +3982,11 @@ namespace nbasic
             SymbolDef def = new SymbolDef();
             if (operand[1] is SymbolDef)
             {
-                def = (SymbolDef)operand[1];
+                // Each run of the declaration (a call of its Sub) gets its own variable; an ARRAY
+                // definition holds its size, as in GSYM.
+                def = ((SymbolDef)operand[1]).Dup();
+                if (def.type == SymbolTable.ARRAY)
+                    def.value = new object[Int32.Parse(def.value.ToString())];
             }
             else if (operand.Length >= 2 && operand[1] is Int32 && (Int32)operand[1] != 0)
             {
@@ -4214,12 +4220,6 @@ namespace nbasic
                         tryHandlers.Push(new int[] { (int)operand[1], local.Count, called.Count, stack.Count });
                         break;
                     }
-                case SYSCALL_END_TRY:
-                    {
-                        if (tryHandlers.Count > 0)
-                            tryHandlers.Pop();
-                        break;
-                    }
                 default:
                     logger.error(p, StageName, "IP018", "");
                     FatalErrorMessage = string.Format("{0:0####}: IP018: {1}", p,
@@ -4232,14 +4232,14 @@ namespace nbasic
 
         /// <summary>
         /// Drops the scopes, calls and values made since the innermost running Try began and gives
-        /// its catch address. Entries of Try blocks left by Return or Exit are passed over.
+        /// its catch address.
         /// </summary>
         private bool unwindToHandler(ref int handler)
         {
             while (tryHandlers.Count > 0)
             {
                 int[] h = tryHandlers.Pop();
-                if (h[0] < 0 || h[1] > local.Count || h[2] > called.Count)
+                if (h[0] < 0)
                     continue;
                 local.RemoveRange(h[1], local.Count - h[1]);
                 while (called.Count > h[2])

@@ -287,6 +287,7 @@ namespace nbasic
 						{
 							Console.WriteLine("Fatal Error: " + e.Message);
 							log.error(0, "Fatal", "", e.Message);
+							exitcode = ERROR;
 						}
 						finally
 						{

@@ -223,7 +223,7 @@ namespace nbasic
                     setLevel((Expr)index);
             }
             Token op = tokens[ptr];
-            if (target.Count == 0 || op.attr != Token.TokenAttr.OPERATOR || op.symbol.Length > 2 || op.symbol[op.symbol.Length - 1] != '=')
+            if (target.Count == 0 || op.attr != Token.TokenAttr.OPERATOR || (op.symbol != "=" && op.symbol != "+=" && op.symbol != "-="))
             {
                 ptr = start;
                 if (target.Count == 0)
@@ -295,7 +295,9 @@ namespace nbasic
             if (lineNo > 0)
             {
                 name = tokens.ReadAfterEndString();
-                string[] lines = System.IO.File.Exists(tokens.SourceFile) ? System.IO.File.ReadAllLines(tokens.SourceFile) : new string[0];
+                // Line numbers are those of the source, before the preprocessor (file.bas~).
+                string source = tokens.SourceFile.TrimEnd('~');
+                string[] lines = System.IO.File.Exists(source) ? System.IO.File.ReadAllLines(source) : new string[0];
                 if (name.Trim().Length > 0 && lineNo == lines.Length - name.Split('\n').Length)
                 {
                     ptr = tokens.Count - 1;
@@ -887,7 +889,9 @@ namespace nbasic
 
         private Block newBlock()
         {
-            return new Block(logger, stmtType, parentName, level, plist, name);
+            // Select and Synchronized open no scope of their own: their bodies stay at their level.
+            int lev = (stmtType == StmtType.SELECT || stmtType == StmtType.SYNCHRONIZED) ? level - 1 : level;
+            return new Block(logger, stmtType, parentName, lev, plist, name);
         }
 
         /// <summary>

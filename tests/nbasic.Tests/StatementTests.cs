@@ -76,7 +76,8 @@ Select Case x
   Case 1
     Print ""one""
   Case 5
-    Print ""five""
+    y = ""five""
+    Print y
 End Select
 Select x
   Case 2
@@ -97,7 +98,7 @@ Return
         [Fact]
         public void ProceduresConstantsAndCollections()
         {
-            Assert.Equal("120\nHi Bob\nHello Ann\n101\nsub got q\n10\n15\n42\n6\n", Run(@"
+            Assert.Equal("120\nHi Bob\nHello Ann\n101\nsub got q\n10\n15\n42\n6\n14\n", Run(@"
 Function Fact(n)
   Dim r = 1
   If n > 1 Then
@@ -131,6 +132,14 @@ h[""k""] = 42
 Print h[""k""]
 Dim l = [4, 5, 6]
 Print l[2]
+Sub Locals()
+  Dim b[2]
+  b[1] = 5
+  k = [1, 2]
+  k[0] = 9
+  Print b[1] + k[0]
+End Sub
+Locals()
 "));
         }
 

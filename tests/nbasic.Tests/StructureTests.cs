@@ -132,7 +132,15 @@ End Try
 Sub Fail(x)
   Raise ""bad arg""
 End Sub
+Sub Early()
+  Try
+    Return
+  Catch
+    Print ""stale""
+  End Try
+End Sub
 Try
+  Early()
   Fail(""arg"")
 Catch
   Print ""caller caught "" + $e.Message
