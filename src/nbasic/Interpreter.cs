@@ -22,6 +22,7 @@ namespace nbasic
         /// <summary>
         /// Local exception class
         /// </summary>
+        [Serializable]
         public class LocalException
         {
             public int lineNo;
