@@ -354,11 +354,10 @@ namespace nbasic
         {
             stmtType = StmtType.EVENT;
             ptr++;
-            if (tokens[ptr].attr != Token.TokenAttr.ID)
+            if (!addName(tokens, ref ptr, "ST034"))
             {
-                return error("ST034", tokens[ptr]);
+                return false;
             }
-            name = tokens[ptr++].symbol;
             var args = new Factor.EList(logger);
             if (tokens[ptr].symbol != "(" || !args.apply(tokens, ref ptr) || args.Count != 1)
             {
@@ -394,11 +393,10 @@ namespace nbasic
         {
             stmtType = type;
             ptr++;
-            if (tokens[ptr].attr != Token.TokenAttr.ID)
+            if (!addName(tokens, ref ptr, "ST005"))
             {
-                return error("ST005", tokens[ptr]);
+                return false;
             }
-            name = tokens[ptr++].symbol;
             if (tokens[ptr].symbol == "[")
             {
                 var size = new Factor.EList(logger);
@@ -437,11 +435,10 @@ namespace nbasic
         {
             stmtType = StmtType.ENUM;
             ptr++;
-            if (tokens[ptr].attr != Token.TokenAttr.ID)
+            if (!addName(tokens, ref ptr, "ST005"))
             {
-                return error("ST005", tokens[ptr]);
+                return false;
             }
-            name = tokens[ptr++].symbol;
             if (!endOfStatement(tokens, ref ptr))
             {
                 return false;
@@ -753,11 +750,10 @@ namespace nbasic
             bool isClass = isWords(tokens, ptr, "Class");
             stmtType = isClass ? StmtType.CLASS : StmtType.MODULE;
             ptr++;
-            if (tokens[ptr].attr != Token.TokenAttr.ID)
+            if (!addName(tokens, ref ptr, "ST005"))
             {
-                return error("ST005", tokens[ptr]);
+                return false;
             }
-            name = tokens[ptr++].symbol;
             if (isClass && tokens[ptr].symbol == "(")
             {
                 if (tokens[ptr + 1].attr != Token.TokenAttr.ID || tokens[ptr + 2].symbol != ")")
@@ -885,6 +881,19 @@ namespace nbasic
             }
             return isWords(tokens, ptr, "End") == false && ptr + 1 < tokens.Count &&
                 tokens[ptr].symbol.Equals("End", StringComparison.OrdinalIgnoreCase) && tokens[ptr + 1].attr == Token.TokenAttr.KEYWORD;
+        }
+
+        /// <summary>
+        /// The name after the statement's keyword.
+        /// </summary>
+        private bool addName(Scanner tokens, ref int ptr, string code)
+        {
+            if (tokens[ptr].attr != Token.TokenAttr.ID)
+            {
+                return error(code, tokens[ptr]);
+            }
+            name = tokens[ptr++].symbol;
+            return true;
         }
 
         private Block newBlock()
