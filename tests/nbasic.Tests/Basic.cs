@@ -13,6 +13,8 @@ namespace nbasic.Tests
         public static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
             "../../../../../src/nbasic/bin/Debug/net48/nbasic.exe"));
 
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Exe), "../../../../../stubs"));
+
         public static string NewFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "nbasic-test-" + Guid.NewGuid().ToString("N"));
@@ -38,6 +40,11 @@ namespace nbasic.Tests
                 RedirectStandardInput = true,
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // Set for the program only: setting the test host's own environment while other tests
+            // start processes can crash Mono. INCLUDE_BASIC: <file> includes come from the
+            // program's lib/ folder; PATH: perl.exe and cscript.exe are the stand-ins in stubs/.
+            psi.EnvironmentVariables["INCLUDE_BASIC"] = "lib";
+            psi.EnvironmentVariables["PATH"] = Stubs + ":" + psi.EnvironmentVariables["PATH"];
             using (var p = Process.Start(psi))
             {
                 var err = p.StandardError.ReadToEndAsync();

@@ -182,7 +182,7 @@ Print ""done""
         {
             var (code, output) = Basic.Run(@"Print Len($Args)
 Print $Args[1]
-Print $Env[""PATH""]
+Print $Env[""MONO_IOMAP""]
 out = `sh -c ""exit 4""`
 Print $ExitCode
 Print $Stdlib
@@ -191,7 +191,7 @@ Abort(3)
 Print ""not here""
 ", args: "x y");
             Assert.Equal(3, code);
-            Assert.Matches(@"^2\ny\n" + System.Text.RegularExpressions.Regex.Escape(Environment.GetEnvironmentVariable("PATH")) + @"\n4\nTrue\n\d+(\.\d+)*\n$", output);
+            Assert.Matches(@"^2\ny\nall\n4\nTrue\n\d+(\.\d+)*\n$", output);
         }
 
         [Fact]

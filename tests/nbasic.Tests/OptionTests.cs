@@ -13,7 +13,6 @@ namespace nbasic.Tests
             Directory.CreateDirectory(Path.Combine(dir, "lib"));
             File.WriteAllText(Path.Combine(dir, "lib", "util.bas"), "Print \"util\"\n");
             File.WriteAllText(Path.Combine(dir, "inc.bas"), "Print \"inc\"\n");
-            Environment.SetEnvironmentVariable("INCLUDE_BASIC", "lib");   // relative to the program's folder
             string src = "#include \"inc.bas\"\n#include <util.bas>\n#define MAX 3\nPrint MAX\nMAXIMUM = 7\nPrint MAXIMUM\n" +
                 "#if DEBUG\nPrint \"debug\"\n#else\nPrint \"release\"\n#endif\n#define ON\n#undef ON\n#if ON\nPrint \"on\"\n#endif\nEnd\n";
             Assert.Equal((0, "inc\nutil\n3\n7\nrelease\n"), Basic.Run(src, dir: dir));

@@ -11,12 +11,6 @@ namespace nbasic.Tests
     /// </summary>
     public class WindowsStandInTests
     {
-        static WindowsStandInTests()
-        {
-            string stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Basic.Exe), "../../../../../stubs"));
-            Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
-        }
-
         [Fact]
         public void ArchivesAreMadeListedAndUnpackedIntoAnotherFolder()
         {
