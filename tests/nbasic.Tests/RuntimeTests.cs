@@ -21,7 +21,7 @@ namespace nbasic.Tests
             var (code, output) = Basic.Run("SendToClipboard(\"round trip\")\nPrint ReceiveFromClipboard()\nEnd\n");
             Assert.Equal(0, code);
             // Mono's Windows Forms may add "Could not set X locale modifiers" on stderr (no LANG).
-            Assert.StartsWith("round trip\n", output);
+            Assert.Equal("round trip\n", output.Replace("Could not set X locale modifiers\n", ""));
         }
 
         [Fact]
