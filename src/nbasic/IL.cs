@@ -1149,9 +1149,9 @@ namespace nbasic
                             fixedparamMode = true;
                             Factor f = (Factor)e.terms[0].factors[0];
                             Factor fdef = (Factor)e.terms[0].factors[1]; // default value
-                            // Checks whether the argument is absent. When one was passed, Bfa
-                            // skips loading the default and storing it.
-                            Add(Instruction.Empty(new object[] { stmt.plist.Count }, stmt.lineNo));
+                            // Checks whether this argument (the i+1th) is absent. When it was
+                            // passed, Bfa skips loading the default and storing it.
+                            Add(Instruction.Empty(new object[] { i + 1 }, stmt.lineNo));
                             Add(Instruction.Bfa(-1, stmt.lineNo)); // checks if function has arguments
                             int PointExistsNoArg = CurrentAddr;
                             Add(Instruction.Ldc(new object[] { fdef }, stmt.lineNo));
@@ -1290,11 +1290,14 @@ namespace nbasic
             for (int i = 0; i < stmt.exprs.Count; i++)
             {
                 Expr expr = stmt.exprs[i];
+                // A condition that is not a single comparison (And/Or, a lone factor or bracket)
+                // is computed as a value and then branched on.
+                bool value = expr.terms.Count > 1 || !expr.terms[0].boolean;
 
                 List<object> lr = expr.toRPN();
                 foreach (object obj in lr)
                 {
-                    Instruction inst = toILInst(obj);
+                    Instruction inst = toILInst(obj, "", value);
                     if (inst != null )
                     {
                         inst.lineNo = stmt.lineNo;
@@ -1307,10 +1310,10 @@ namespace nbasic
                         this.Add(inst);
                     }
                 }
-                // A lone factor produces no comparison branch of its own, so one is added. In
-                // every other case the last comparison from the RPN is the branch that ifAddress
+                // A value produces no comparison branch of its own, so one is added. For a single
+                // comparison the last instruction from the RPN is the branch that ifAddress
                 // patches.
-                if (expr.terms.Count == 1 && expr.terms[0].factors.Count == 1)
+                if (value)
                 {
                     if (expr.not)
                     {
@@ -1349,6 +1352,7 @@ namespace nbasic
                 }
                 else
                 {
+                    this.Add(Instruction.Leave(stmt.lineNo));
                     this.Add(Instruction.Br(0, stmt.lineNo));
                     leaveAddress.Add(CurrentAddr);
                 }
@@ -1416,7 +1420,8 @@ namespace nbasic
             {
                 foreach (object obj in lr)
                 {
-                    inst = toILInst(obj);
+                    // As in IfStmt, a condition that is not a single comparison is a value.
+                    inst = toILInst(obj, "", expr.terms.Count > 1 || !expr.terms[0].boolean);
                     if (inst != null)
                     {
                         inst.code = revCmp(inst.code);
@@ -1701,7 +1706,7 @@ namespace nbasic
                 List<object> lr = expr.toRPN();
                 foreach (object obj in lr)
                 {
-                    inst = toILInst(obj);
+                    inst = toILInst(obj, "", expr.terms.Count > 1 || !expr.terms[0].boolean);
                     if (inst != null)
                     {
                         inst.lineNo = stmt.lineNo;
@@ -1771,7 +1776,7 @@ namespace nbasic
                 List<object> lr = expr.toRPN();
                 foreach (object obj in lr)
                 {
-                    inst = toILInst(obj);
+                    inst = toILInst(obj, "", expr.terms.Count > 1 || !expr.terms[0].boolean);
                     if (inst != null)
                     {
                         inst.lineNo = stmt.lineNo;
@@ -2985,10 +2990,10 @@ namespace nbasic
                     Add(Instruction.Enter(f.lineNo));
                     anoF.EntryPoint = CurrentAddr;
 
-                    for (var i = 0; i < anoF.PList.Count; i++)
+                    for (var i = anoF.PList.Count - 1; i >= 0; i--)
                     {
                         var pn = anoF.PList.getItem(i);
-                        // Parameters are popped in list order.
+                        // Parameters are popped from last to first, as in a named Sub.
                         Add(Instruction.Stl(new object[] { pn }, f.lineNo));
                     }
 
