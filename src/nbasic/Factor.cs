@@ -37,7 +37,7 @@ namespace nbasic
                     if (tokens[ip].symbol.Equals(".") && tokens[ip+1].attr == Token.TokenAttr.ID)
                     {
                         ip++;
-                        tokens[ip].symbol = "@" + tokens[ip].symbol;
+                        tokens[ip].symbol = "@" + tokens[ip].symbol.TrimStart('@'); // a statement may read it twice
                     }
                 }
                 // The keyword "new" is accepted as a name part so constructor-style names like

@@ -49,6 +49,8 @@ namespace nbasic
         private int tmpnum = 1;
         private int loopLevel = 0;          // the level of the innermost loop being compiled
         private int routineLevel = -1;      // the level of the Sub or Function being compiled
+        private string objName = "";        // the local holding the receiving object of the method being compiled
+        private string className = "";      // the class or module of the routine being compiled
 
         public IL(LogClass log, SystemCore sc, bool include = true, string[] beginNames = null)
         {
@@ -120,6 +122,8 @@ namespace nbasic
 
         private bool applyStmt(Statement stmt, string ClassName = "", string objName = "")
         {
+            // Every statement of a method body, at any depth, reaches the receiving object.
+            objName = objName == "" ? this.objName : objName;
             // Records the address the labeled statement will start at, along with its nesting
             // level. setLabelLocations uses the level to adjust the preceding 0x7C of each Goto. A
             // repeated label is logged and the first one kept.
@@ -438,11 +442,7 @@ namespace nbasic
 
                 //modify parentname
 
-                if ((stmt.parent == Statement.StmtType.METHOD_F ||
-                    stmt.parent == Statement.StmtType.METHOD_S) && varName.IndexOf("@") != 0)
-                {
-                    varName = stmt.parentName + "." + varName;
-                }
+                varName = memberName(varName);
 
                 //make symbol list
 
@@ -590,17 +590,13 @@ namespace nbasic
                 var = stmt.getVariable();
                 main.global = (bool)var[2];
                 varName = (string)var[0];
-                if (stmt.parent == Statement.StmtType.METHOD_S ||
-                    stmt.parent == Statement.StmtType.METHOD_F)
+                if (varName[0] == '@') // reference object variable
                 {
-                    if (varName[0] == '@') // reference object variable
-                    {
-                        varName = objSymbol + "." + varName;
-                    }
-                    else
-                    {
-                        varName = stmt.parentName + "." + varName;
-                    }
+                    varName = objSymbol + "." + varName;
+                }
+                else
+                {
+                    varName = memberName(varName);
                 }
                 main.name.wrap(varName);
                 main.value = null;
@@ -699,7 +695,7 @@ namespace nbasic
         {
             object[] seq;
 
-            if (stmt.name.IndexOf('.') < 0)
+            if (stmt.name.IndexOf('.') < 0 && !(stmt.name.IndexOf('@') == 0 && objName != ""))
             {
                 // meaning it is function or subroutine
 
@@ -828,6 +824,12 @@ namespace nbasic
                     {
                         seq2[2] = null;
                         seq2[3] = outerNames;
+                    }
+                    // Self.Method() inside a method calls it on the receiving object.
+                    if (stmt.name.IndexOf('@') == 0)
+                    {
+                        seq2[0] = stmt.name.Substring(1);
+                        seq2[2] = objName;
                     }
                     seq2[4] = 0;
 
@@ -1210,6 +1212,8 @@ namespace nbasic
             block = stmt.blocks[0];
 
             int CodeStart = Count;
+            this.objName = objName;
+            className = stmt.parentName;
 
             foreach (Statement ST in block)
             {
@@ -1239,6 +1243,7 @@ namespace nbasic
                 }
             }
 
+            this.objName = className = "";
             if (stmt.stmtType == Statement.StmtType.CONSTRUCTOR)
             {
                 Add(Instruction.Ldl(new object[] { paramCountSym }, stmt.lineNo));
@@ -2611,6 +2616,7 @@ namespace nbasic
         {
             List<object> lr;
             Instruction inst = null;
+            objName = objName == "" ? this.objName : objName;
 
             if (x is Factor)
             {
@@ -2651,7 +2657,7 @@ namespace nbasic
                     {
                         inst = new Instruction(1, f.lineNo);
 
-                        string sym = f.name.ToString();
+                        string sym = memberName(f.name.ToString());
                         int rsym = RefSymbol.findName(symbolList, sym);
 
                         // Inside a method, a field name (@x, Self.x) is read from the receiving
@@ -2670,7 +2676,7 @@ namespace nbasic
                         else
                         {
                             inst.code = 0x11; // LDL
-                            inst.operand[0] = f.name.ToString();
+                            inst.operand[0] = sym;
                         }
                     }
                     else
@@ -3404,6 +3410,15 @@ namespace nbasic
                     this.Add(inst);
                 }
             }
+        }
+
+        /// <summary>
+        /// A plain name in a routine of a class or module names the member that it declares,
+        /// otherwise a local.
+        /// </summary>
+        private string memberName(string name)
+        {
+            return name.IndexOf('@') != 0 && RefSymbol.findName(symbolList, className + "." + name) >= 0 ? className + "." + name : name;
         }
 
         private object getExprValue(Expr e)

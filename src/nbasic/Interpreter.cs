@@ -4564,10 +4564,10 @@ namespace nbasic
             }
             else
             {
-                // Without an object on the stack, the object is taken from the innermost scope
+                // Without an object on the stack, the object is taken from the nearest scope
                 // variable named in operand[1] and the popped value is written to the member.
                 string var = (string)operand[1];
-                obj = (ClassClass)local[local.Count - 1][var].value;
+                obj = (ClassClass)getSymbolDef(var).value;
                 val = stack.Pop();
                 obj[mem].Value = val;
                 stack.Push(obj);

@@ -244,7 +244,7 @@ namespace nbasic
         private bool applyCall(Scanner tokens, ref int ptr)
         {
             stmtType = StmtType.CALL;
-            if (tokens[ptr].attr != Token.TokenAttr.ID)
+            if (tokens[ptr].attr != Token.TokenAttr.ID && !isWords(tokens, ptr, "Self"))
             {
                 return error("ST005", tokens[ptr]);
             }
