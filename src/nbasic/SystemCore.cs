@@ -288,7 +288,7 @@ namespace nbasic
             Add("FindPattern", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "nbasic.SystemCore", "FindPattern" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("x", typeof(double));
-            Add("Fix", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "System.Math", "Floor" }, paramList);
+            Add("Fix", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "System.Math", "Truncate" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("format", typeof(string));
             paramList.Add("xx", typeof(object));
