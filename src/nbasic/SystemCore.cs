@@ -1539,7 +1539,9 @@ namespace nbasic
             if (arr is List<object>)
             {
                 List<object> _arr = (List<object>)arr;
-                _arr.Sort();
+                // Ints and doubles, also mixed, are compared as doubles; other values as before.
+                _arr.Sort((x, y) => (x is int || x is double) && (y is int || y is double)
+                    ? Convert.ToDouble(x).CompareTo(Convert.ToDouble(y)) : Comparer<object>.Default.Compare(x, y));
             }
         }
 
@@ -1579,18 +1581,17 @@ namespace nbasic
                     // and 1, which gives the wrong sign.
                     return (int)y - (int)x;
                 }
-                if ((x is double) && (y is double))
+                if ((x is int || x is double) && (y is int || y is double))
                 {
-                    // The difference is cut to an int, so doubles less than 1 apart, such as 2.5
-                    // and 2.1, compare as equal and keep their current order.
-                    return (int)((double)y - (double)x);
+                    // Doubles, and ints mixed with doubles, are compared by value as doubles.
+                    return Convert.ToDouble(y).CompareTo(Convert.ToDouble(x));
                 }
                 if ((x is string) && (y is string))
                 {
                     return String.Compare((string)y, (string)x);
                 }
-                // Values of mixed types, or of types other than int, double and string, compare as
-                // equal.
+                // Values of other mixed types, or of types other than int, double and string,
+                // compare as equal.
                 return 0;
             }
         }

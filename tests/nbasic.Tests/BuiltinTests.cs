@@ -179,6 +179,22 @@ Print CLong(""9000000000"") + "" "" + CStr(12) + ""3 "" + Year(CDate(""2024-03-0
         }
 
         [Fact]
+        public void SortOfDecimalsAndMixedNumbers()
+        {
+            var (code, output) = Basic.Run(@"l = [0.5, 0.2, 0.9, 0.1]
+SortDownTo(l)
+Print Join(l, "","")
+l = [3, 1.5, 2]
+Sort(l)
+Print Join(l, "","")
+SortDownTo(l)
+Print Join(l, "","")
+");
+            Assert.Equal(0, code);
+            Assert.Equal("0.9,0.5,0.2,0.1\n1.5,2,3\n3,2,1.5\n", output);
+        }
+
+        [Fact]
         public void Dates()
         {
             var (code, output) = Basic.Run(@"d = GetDateTime(2024, 3, 5, 10, 20)
