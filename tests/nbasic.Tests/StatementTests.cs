@@ -96,6 +96,64 @@ Return
         }
 
         [Fact]
+        public void ConditionsArgumentsAndTheScopesOfBranches()
+        {
+            Assert.Equal("and\nbracket\n2\n3\n0\nHi Bob!\n103\n7\n3\n4\nA\nmine\n", Run(@"
+a = 2
+b = 3
+If a > 5 Or b < 2 Then
+  Print ""or""
+ElseIf (a > 1 And b < 6) Then
+  Print ""and""
+End If
+If (a < 5) Then
+  Print ""bracket""
+End If
+While a < 4 And b < 6
+  Print a
+  a += 1
+End While
+Do
+  b -= 1
+Loop Until b < 1 Or a > 9
+Print b
+Sub G(who, word = ""Hello"", mark = ""!"")
+  Print word + "" "" + who + mark
+End Sub
+G(""Bob"", ""Hi"")
+Function F(x, y = 10, z = 100)
+  Return x + y + z
+End Function
+Print F(1, 2)
+f = Function(p, q)
+  Return p - q
+End Function
+Print f(10, 3)
+OnPair = Sub(p, q)
+  Print p
+  Print q
+End Sub
+PostEvent(""OnPair"", ToArray([3, 4]))
+DoEvents()
+Function H(route, v)
+  s = """"
+  If route = ""a"" Then
+    s = ""A""
+  ElseIf route = ""b"" Then
+    s = ""B"" + v
+  End If
+  Return s
+End Function
+Sub Main()
+  v = ""mine""
+  Print H(""a"", ""theirs"")
+  Print v
+End Sub
+Main()
+"));
+        }
+
+        [Fact]
         public void ProceduresConstantsAndCollections()
         {
             Assert.Equal("120\nHi Bob\nHello Ann\n101\nsub got q\n10\n15\n42\n6\n14\n", Run(@"

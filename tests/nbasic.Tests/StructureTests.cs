@@ -75,6 +75,46 @@ Print c.Describe()
         }
 
         [Fact]
+        public void MethodBodiesReachSelfSharedNamesAndLocalsAtAnyDepth()
+        {
+            Assert.Equal("4\n8\n3\n2\n", Run(@"
+Class Counter
+  Dim x = 0
+  Shared total = 0
+  Sub New(v)
+    Self.x = v
+  End Sub
+  Sub Bump(n)
+    For i = 1 To n
+      Self.x += 1
+      total += 1
+    Next
+    If Self.x > 3 Then
+      Self.Show()
+    End If
+  End Sub
+  Sub Show()
+    Print Self.x
+  End Sub
+  Function Twice()
+    Dim b = 0
+    b = Self.x * 2
+    Return b
+  End Function
+  Function Next1(a)
+    c = a + 1
+    Return c
+  End Function
+End Class
+k = Counter.New(1)
+k.Bump(3)
+Print k.Twice()
+Print Counter.total
+Print k.Next1(1)
+"));
+        }
+
+        [Fact]
         public void ModulesEnumsImportsAndUsing()
         {
             Assert.Equal("15\nshow it\n6\nblue\n.txt\nhello file\n", Run(@"
