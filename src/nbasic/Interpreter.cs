@@ -624,6 +624,7 @@ namespace nbasic
             object o0, o1, o2; // Working objects
             Factor factor; // Working Factor
             int rc = 0; // return code of execute()
+            int depth = called.Count, level = local.Count; // call and scope depth at the start
 
             if (il.Count() == 0)
             {
@@ -691,8 +692,11 @@ namespace nbasic
 
                     // The break code is tested before the instruction runs, so the end-mark
                     // instruction itself is never executed; a nested run started by Invoke with
-                    // RET stops at the callee's RET and leaves the call stack untouched.
-                    if (breakCode != NoBreak && inst.code == breakCode)
+                    // RET stops at the callee's RET and leaves the call stack untouched. A RET or
+                    // LEAVE ends the run only at its own level, not in a built-in or inner body.
+                    if (breakCode != NoBreak && inst.code == breakCode
+                        && (breakCode != RET || called.Count == depth)
+                        && (breakCode != LEAVE || local.Count == level + 1))
                     {
                         lastAddr = IP;
                         return 0;
