@@ -1294,10 +1294,11 @@ namespace nbasic
                                         proc.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
                                         proc.StartInfo.FileName = (string)inst.operand[0];
                                         // Outside Windows nothing opens a .bat file (a block of
-                                        // commands): sh runs it.
-                                        if (Environment.OSVersion.Platform == PlatformID.Unix && proc.StartInfo.FileName.EndsWith(".bat"))
+                                        // commands) or a command line: sh runs it.
+                                        if (Environment.OSVersion.Platform == PlatformID.Unix)
                                         {
-                                            proc.StartInfo.Arguments = proc.StartInfo.FileName;
+                                            proc.StartInfo.Arguments = proc.StartInfo.FileName.EndsWith(".bat") ? proc.StartInfo.FileName
+                                                : "-c '" + proc.StartInfo.FileName.Replace("'", "'\\''") + "'";
                                             proc.StartInfo.FileName = "sh";
                                         }
                                         proc.Start();
