@@ -147,7 +147,7 @@ end:
 
     /// <summary>
     /// Argument parts get a leading space so that joining them rebuilds the command line. Variables
-    /// are loaded with Ldl, literals with Ldc.
+    /// are loaded with Ldl, literals and a variable's space with Ldc.
     /// </summary>
     public Instruction[]toILInst() {
       List<Instruction> tokens = new List<Instruction>();
@@ -157,7 +157,9 @@ end:
         if (token.bArgs) opt = " ";
 
         if (token.nbVar) {
-          tokens.Add(Instruction.Ldl(new object[]{opt + token.cmdToken}));
+          if (opt != "")
+            tokens.Add(Instruction.Ldc(new object[]{opt}));
+          tokens.Add(Instruction.Ldl(new object[]{token.cmdToken}));
         } else {
           tokens.Add(Instruction.Ldc(new object[]{opt + token.cmdToken}));
         }
