@@ -269,6 +269,33 @@ Print Trim(ReadFile(""two.txt""))
 "));
         }
 
+        [Fact]
+        public void NestedRunsEndAtTheirOwnLevelAndCommandsTakeVariables()
+        {
+            Assert.Equal("3\n5\nafter loop\npre abc post\nstarted\n", Run(@"
+Sub Show(s)
+  Print Len(s)
+End Sub
+Invoke(AddressOf(""Show""), True, [""abc""])
+f = Sub()
+  Print CStr(5)
+End Sub
+t = SetTimeout(f, 100000, 50)
+Sleep(500)
+Begin @a
+  For i = 1 To 2
+  Next
+  Print ""after loop""
+End
+Sleep(500)
+n = ""abc""
+Print Trim(`echo pre $n; post`)
+`echo started > one.txt`
+Sleep(500)
+Print Trim(ReadFile(""one.txt""))
+"));
+        }
+
         [Theory]
         [InlineData("Class P\n  Dim x = 1\n  Sub New()\n  End Sub\nEnd Class\np = P.New()\nPrint p.y\n", "IP015")]
         [InlineData("Class P\n  Dim x = 1\n", "Line=1 \"Parser\" ST023")]
