@@ -162,19 +162,19 @@ namespace nbasic
 				operators.Add(Operator.ADD);
 				ip++;
 				// A ";" after +, - or & is skipped so the expression continues past it.
-				if (tokens[ip].symbol.Equals(";")) {
+				if (tokens[ip].attr == Token.TokenAttr.DELIM && tokens[ip].symbol.Equals(";")) {
 					ip++;
 				}
 			} else if (token.attr == Token.TokenAttr.OPERATOR && s.Equals("-")) {
 				operators.Add( Operator.SUB);
 				ip++;
-				if (tokens[ip].symbol.Equals(";")) {
+				if (tokens[ip].attr == Token.TokenAttr.DELIM && tokens[ip].symbol.Equals(";")) {
 					ip++;
 				}
 			} else if (token.attr == Token.TokenAttr.OPERATOR && s.Equals("&")) {
 				operators.Add(Operator.CONCAT);
 				ip++;
-				if (tokens[ip].symbol.Equals(";")) {
+				if (tokens[ip].attr == Token.TokenAttr.DELIM && tokens[ip].symbol.Equals(";")) {
 					ip++;
 				}
 			} else if (token.attr == Token.TokenAttr.KEYWORD && s.Equals("and")) {

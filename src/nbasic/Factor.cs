@@ -1088,8 +1088,8 @@ namespace nbasic
         }
         /// <summary>
         /// Walks backwards from the "(" at ip and returns true when a second "(" preceded by a
-        /// symbol is found before "=", a keyword, the start of tokens or a ";", i.e. when this call
-        /// is an argument of another call.
+        /// name or New is found before "=", a keyword, the start of tokens or a ";", i.e. when
+        /// this call is an argument of another call.
         /// </summary>
         private bool IsFuncNest(Scanner tokens, int ip)
         {
@@ -1136,7 +1136,7 @@ namespace nbasic
                                 closedGroups--;
                                 startPos--;
                             }
-                            else if (tokens[startPos].symbol.Equals("(") && tokens[startPos - 1].attr == Token.TokenAttr.ID)
+                            else if (tokens[startPos].symbol.Equals("(") && (tokens[startPos - 1].attr == Token.TokenAttr.ID || tokens[startPos - 1].symbol.ToLower().Equals("new")))
                             {
                                 return true;
                             }

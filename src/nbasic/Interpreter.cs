@@ -3637,7 +3637,7 @@ namespace nbasic
                 }
                 else // .NET class
                 {
-                    val = invoker.GetType().InvokeMember(name, meth, Type.DefaultBinder, invoker, prm);
+                    val = invoker.GetType().InvokeMember(name, meth | BindingFlags.OptionalParamBinding, Type.DefaultBinder, invoker, prm);
                 }
             }
 
@@ -3659,7 +3659,7 @@ namespace nbasic
                 }
                 try
                 {
-                    val = ty.InvokeMember(name, meth, Type.DefaultBinder, null, prm);
+                    val = ty.InvokeMember(name, meth | BindingFlags.OptionalParamBinding, Type.DefaultBinder, null, prm);
                 }
                 catch (MissingMethodException)
                 {
@@ -4066,6 +4066,9 @@ namespace nbasic
                     }
                     else
                     {
+                        logger.error(p, StageName, "IP002", symbol);
+                        FatalErrorMessage = string.Format("{0:0####}: IP002: {1}", p,
+                            logger.getMessage("IP002"));
                         return ERROR;
                     }
                 }

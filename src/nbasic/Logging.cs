@@ -85,6 +85,7 @@ namespace nbasic
             messages.Add("E001", Properties.Resources.E001);
             messages.Add("E002", Properties.Resources.E002);
             messages.Add("E003", Properties.Resources.E003);
+            messages.Add("E004", Properties.Resources.E004);
             messages.Add("E008", Properties.Resources.E008);
             messages.Add("E009", Properties.Resources.E009);
             messages.Add("E010", Properties.Resources.E010);

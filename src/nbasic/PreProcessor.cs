@@ -237,8 +237,7 @@ namespace nbasic
             }
             catch (System.IO.IOException e)
             {
-                // E004 is not in the message table, so the fallback text is logged; error is not
-                // set, so apply still succeeds.
+                // error is not set, so apply still succeeds.
                 logger.error(lineNo, StageName, "E004", e.Message);
             }
         }

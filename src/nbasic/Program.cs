@@ -362,7 +362,7 @@ namespace nbasic
 					}
 					else if (args[i].IndexOf("save") == 1)
 						option |= OPTION_save;
-					else if (args[i].IndexOf("define") == 1)
+					else if (args[i].IndexOf("define=") == 1)
 					{
 						option |= OPTION_define;
 						DefineSymbols = getDefineSymbols(args[i]);
@@ -477,13 +477,13 @@ namespace nbasic
 
 		/// <summary>
 		/// システム変数・定数の値 (コンソールのストリーム、$Args、$Envなど) はILファイルに保存せず、
-		/// 実行時のSystemCoreから設定する。scがnullなら値を消す。
+		/// 実行時のSystemCoreから設定する。scがnullなら値を消す。プログラムの$Data (End以降のデータ行) はそのまま残す。
 		/// </summary>
 		private static void setSystemValues(IL il, SystemCore sc)
 		{
 			foreach (Instruction I in il)
 				if (I.code == Instruction.GSYM && I.operand[1] is SymbolDef && ((SymbolDef)I.operand[1]).system
-					&& ((SymbolDef)I.operand[1]).type == SymbolTable.SCALAR)
+					&& ((SymbolDef)I.operand[1]).type == SymbolTable.SCALAR && (string)I.operand[0] != "$Data")
 					((SymbolDef)I.operand[1]).value = (sc == null) ? null : sc.getItem((string)I.operand[0]);
 		}
 		/// <summary>

@@ -17,9 +17,10 @@ namespace nbasic {
     public const char TAB = '\t';
     /// <summary>
     /// Identifier, number, real-digit and hex tokens stop growing at this length, and further
-    /// characters are dropped.
+    /// characters are dropped. 40 holds the longest name defined for programs,
+    /// WMI.ComputerSystem_NumberOfLogicalProcessors.
     /// </summary>
-    public const int TOKEN_MAX = 32;
+    public const int TOKEN_MAX = 40;
 
     private LogClass logger = null;
     public string StageName = "Scanner";

@@ -41,7 +41,7 @@ namespace nbasic {
                 // A unary minus is recognised only right after an operator token and sets sign for
                 // every later factor of this term. This reads tokens[ip - 1], so ip must be at
                 // least 1 here.
-                if (tokens[ip].symbol.Equals("-") && tokens[ip -1].attr == Token.TokenAttr.OPERATOR) {
+                if (tokens[ip].attr == Token.TokenAttr.OPERATOR && tokens[ip].symbol.Equals("-") && tokens[ip -1].attr == Token.TokenAttr.OPERATOR) {
                     sign = true;
                     ip++;
                 }

@@ -17,14 +17,34 @@ namespace nbasic.Tests
                 "#if DEBUG\nPrint \"debug\"\n#else\nPrint \"release\"\n#endif\n#define ON\n#undef ON\n#if ON\nPrint \"on\"\n#endif\nEnd\n";
             Assert.Equal((0, "inc\nutil\n3\n7\nrelease\n"), Basic.Run(src, dir: dir));
             Assert.Equal((0, "inc\nutil\n3\n7\ndebug\n"), Basic.Run(src, "-define=DEBUG", dir: dir));
+            Assert.Equal((0, "inc\nutil\n3\n7\nrelease\n"), Basic.Run(src, "-define", dir: dir));
         }
 
         [Fact]
         public void PragmaStdlibTurnsTheLibraryOnAndOff()
         {
             Assert.Equal((0, "True\n2\n"), Basic.Run("#pragma stdlib yes\nPrint $Stdlib\nPrint Len(\"ab\")\nEnd\n"));
-            Assert.Equal(9, Basic.Run("#pragma stdlib no\nPrint Len(\"ab\")\nEnd\n").code);
+            string dir = Basic.NewFolder();
+            var off = Basic.Run("#pragma stdlib no\nPrint Len(\"ab\")\nEnd\n", dir: dir);
+            Assert.Equal(9, off.code);
+            Assert.Contains("IP002: The name called is not a Sub or Function.", off.output);
+            Assert.Contains("IP002 The name called is not a Sub or Function. Len", File.ReadAllText(Path.Combine(dir, "test.log")));
             Assert.Contains("Line=5 \"Parser\" ST001", Basic.Run("#pragma stdlib no\n#if X\nPrnt 2\n#endif\nPrnt 3\n").output);
+        }
+
+        [Fact]
+        public void MissingIncludeIsLoggedWithItsMessage()
+        {
+            string dir = Basic.NewFolder();
+            Assert.Equal((0, "1\n"), Basic.Run("#include \"nothere.bas\"\nPrint 1\nEnd\n", dir: dir));
+            Assert.Contains("E004 The included file could not be read: ", File.ReadAllText(Path.Combine(dir, "test.log")));
+        }
+
+        [Fact]
+        public void UsageAndVersionShowTheAssemblyVersion()
+        {
+            Assert.Contains(" 1.0.0\n", Basic.Start("", Basic.NewFolder()).output);
+            Assert.Equal((0, "1.0.0\n"), Basic.Run("Print VERSION\nEnd\n"));
         }
 
         [Fact]
@@ -38,9 +58,9 @@ namespace nbasic.Tests
         public void SavedIlRunsWithTheSameOutput()
         {
             string dir = Basic.NewFolder();
-            string src = "f = Function(a)\nReturn a + 1\nEnd Function\nPrint f(Eval(\"1+1\"))\nPrint $Args[0]\nEnd\n";
-            Assert.Equal((0, "3\nx\n"), Basic.Run(src, "-save", "x", dir));
-            Assert.Equal((0, "3\ny\n"), Basic.Start("test.bil y", dir));
+            string src = "f = Function(a)\nReturn a + 1\nEnd Function\nPrint f(Eval(\"1+1\"))\nPrint $Args[0]\nPrint $Data\nEnd\nd1\n";
+            Assert.Equal((0, "3\nx\nd1\n"), Basic.Run(src, "-save", "x", dir));
+            Assert.Equal((0, "3\ny\nd1\n"), Basic.Start("test.bil y", dir));
         }
 
         [Fact]

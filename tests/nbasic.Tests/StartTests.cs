@@ -1,3 +1,4 @@
+using System.IO;
 using Xunit;
 
 namespace nbasic.Tests
@@ -10,6 +11,34 @@ namespace nbasic.Tests
             var (code, output) = Basic.Run("x = 2\nx += 3\nLet y = x - 1\ny -= 1\ns = \"a\"\nPrint s + \"b\"\nPrint (x + 1) * y\nPrint 2.5\nEnd\n");
             Assert.Equal(0, code);
             Assert.Equal("ab\n18\n2.5\n", output);
+        }
+
+        [Fact]
+        public void QuotedOperatorsStayText()
+        {
+            Assert.Equal((0, "x-y\nx;y\n7\nx-y\n"), Basic.Run("a = \"x\"\nb = \"y\"\nPrint a + \"-\" + b\nPrint a + \";\" + b\nPrint 5 - -2\nPrint a + \"-\" +\n b\nEnd\n"));
+        }
+
+        [Fact]
+        public void NewTakesNestedCallsAndCallsLeaveOutDefaultsAndLongNamesScanWhole()
+        {
+            string dir = Basic.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "conn.txt"), "Data Source=a.db;");
+            Assert.Equal((0, "0\n0\nnbasic.CuiControl\n        |\n10\n"), Basic.Run(@"db = SQLite3.New(ReadFile(""conn.txt""), True)
+Print db.Execute(""CREATE TABLE t (x INT)"")
+db = SQLite3.New(""Data Source=b.db;"")
+Print db.Execute(""CREATE TABLE t (x INT)"")
+m = Mutex.New(""job"")
+m.Lock()
+m.Unlock()
+c = CuiControl.New(""c"", 1, 2, 3)
+Print TypeOf(c)
+w = CuiWindow.New(0, 0, 4, 2)
+w.Fill()
+Print ""|""
+Print WMI.ComputerSystem_NumberOfLogicalProcessors
+End
+", dir: dir));
         }
 
         [Fact]
