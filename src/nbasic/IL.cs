@@ -1295,9 +1295,7 @@ namespace nbasic
             for (int i = 0; i < stmt.exprs.Count; i++)
             {
                 Expr expr = stmt.exprs[i];
-                // A condition that is not a single comparison (And/Or, a lone factor or bracket)
-                // is computed as a value and then branched on.
-                bool value = expr.terms.Count > 1 || !expr.terms[0].boolean;
+                bool value = conditionIsValue(expr);
 
                 List<object> lr = expr.toRPN();
                 foreach (object obj in lr)
@@ -1425,8 +1423,7 @@ namespace nbasic
             {
                 foreach (object obj in lr)
                 {
-                    // As in IfStmt, a condition that is not a single comparison is a value.
-                    inst = toILInst(obj, "", expr.terms.Count > 1 || !expr.terms[0].boolean);
+                    inst = toILInst(obj, "", conditionIsValue(expr));
                     if (inst != null)
                     {
                         inst.code = revCmp(inst.code);
@@ -1711,7 +1708,7 @@ namespace nbasic
                 List<object> lr = expr.toRPN();
                 foreach (object obj in lr)
                 {
-                    inst = toILInst(obj, "", expr.terms.Count > 1 || !expr.terms[0].boolean);
+                    inst = toILInst(obj, "", conditionIsValue(expr));
                     if (inst != null)
                     {
                         inst.lineNo = stmt.lineNo;
@@ -1781,7 +1778,7 @@ namespace nbasic
                 List<object> lr = expr.toRPN();
                 foreach (object obj in lr)
                 {
-                    inst = toILInst(obj, "", expr.terms.Count > 1 || !expr.terms[0].boolean);
+                    inst = toILInst(obj, "", conditionIsValue(expr));
                     if (inst != null)
                     {
                         inst.lineNo = stmt.lineNo;
@@ -3410,6 +3407,15 @@ namespace nbasic
                     this.Add(inst);
                 }
             }
+        }
+
+        /// <summary>
+        /// A condition that is not a single comparison (And/Or, a lone factor or a bracket) is
+        /// computed as a value and then branched on.
+        /// </summary>
+        private static bool conditionIsValue(Expr expr)
+        {
+            return expr.terms.Count > 1 || !expr.terms[0].boolean;
         }
 
         /// <summary>
