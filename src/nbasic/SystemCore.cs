@@ -166,7 +166,7 @@ namespace nbasic
             Add("ChDir", SystemItem.SystemItemType.SUB, -1, new string[] { "System.IO.Directory", "SetCurrentDirectory" }, paramList);
             paramList = new Dictionary<string, object>();
             paramList.Add("x", typeof(object));
-            Add("Chr", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "System.Convert", "ToString" }, paramList, SystemItem.SystemItemConvert.TO_CHAR);
+            Add("Chr", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "", "" }, paramList, SystemItem.SystemItemConvert.TO_CHAR);
             paramList = new Dictionary<string, object>();
             paramList.Add("x", typeof(object));
             Add("CInt", SystemItem.SystemItemType.FUNCTION, -1, new string[] { "", "" }, paramList, SystemItem.SystemItemConvert.TO_INT);

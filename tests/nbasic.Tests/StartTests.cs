@@ -24,7 +24,7 @@ namespace nbasic.Tests
         {
             string dir = Basic.NewFolder();
             File.WriteAllText(Path.Combine(dir, "conn.txt"), "Data Source=a.db;");
-            Assert.Equal((0, "0\n0\nnbasic.CuiControl\n        |\n10\n"), Basic.Run(@"db = SQLite3.New(ReadFile(""conn.txt""), True)
+            Assert.Equal((0, "0\n0\nnbasic.CuiControl\n********|\n10\n"), Basic.Run(@"db = SQLite3.New(ReadFile(""conn.txt""), True)
 Print db.Execute(""CREATE TABLE t (x INT)"")
 db = SQLite3.New(""Data Source=b.db;"")
 Print db.Execute(""CREATE TABLE t (x INT)"")
@@ -34,7 +34,7 @@ m.Unlock()
 c = CuiControl.New(""c"", 1, 2, 3)
 Print TypeOf(c)
 w = CuiWindow.New(0, 0, 4, 2)
-w.Fill()
+w.Fill(Chr(42))
 Print ""|""
 Print WMI.ComputerSystem_NumberOfLogicalProcessors
 End
