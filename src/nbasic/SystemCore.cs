@@ -1533,16 +1533,21 @@ namespace nbasic
             if (arr is object[])
             {
                 object[] _arr = (object[])arr;
-                Array.Sort(_arr);
+                Array.Sort(_arr, CompareNumbersByValue);
                 return;
             }
             if (arr is List<object>)
             {
                 List<object> _arr = (List<object>)arr;
-                // Ints and doubles, also mixed, are compared as doubles; other values as before.
-                _arr.Sort((x, y) => (x is int || x is double) && (y is int || y is double)
-                    ? Convert.ToDouble(x).CompareTo(Convert.ToDouble(y)) : Comparer<object>.Default.Compare(x, y));
+                _arr.Sort(CompareNumbersByValue);
             }
+        }
+
+        // Ints and doubles, also mixed, are compared as doubles; other values as before.
+        private static int CompareNumbersByValue(object x, object y)
+        {
+            return (x is int || x is double) && (y is int || y is double)
+                ? Convert.ToDouble(x).CompareTo(Convert.ToDouble(y)) : Comparer<object>.Default.Compare(x, y);
         }
 
         public class DownToComparer : IComparer
@@ -1550,7 +1555,9 @@ namespace nbasic
             int IComparer.Compare(Object x, Object y)
             {
                 // Arguments are swapped so the sort runs from largest to smallest, and strings are
-                // compared without regard to case.
+                // compared without regard to case; ints and doubles, also mixed, by value.
+                if ((x is int || x is double) && (y is int || y is double))
+                    return Convert.ToDouble(y).CompareTo(Convert.ToDouble(x));
                 return new CaseInsensitiveComparer().Compare(y, x);
             }
         }

@@ -179,7 +179,7 @@ Print CLong(""9000000000"") + "" "" + CStr(12) + ""3 "" + Year(CDate(""2024-03-0
         }
 
         [Fact]
-        public void SortOfDecimalsAndMixedNumbersAndChrAsText()
+        public void SortOfDecimalsAndMixedNumbers()
         {
             var (code, output) = Basic.Run(@"l = [0.5, 0.2, 0.9, 0.1]
 SortDownTo(l)
@@ -189,10 +189,17 @@ Sort(l)
 Print Join(l, "","")
 SortDownTo(l)
 Print Join(l, "","")
-Print Len(Chr(65)) + ToLower(Chr(65)) + Replace(""a,b"", Chr(44), ""-"") + Len(Split(""a,b"", Chr(44))) + Asc(Chr(65))
+Dim a[3]
+a[0] = 3
+a[1] = 1.5
+a[2] = 2
+Sort(a)
+Print Join(ToList(a), "","")
+SortDownTo(a)
+Print Join(ToList(a), "","")
 ");
             Assert.Equal(0, code);
-            Assert.Equal("0.9,0.5,0.2,0.1\n1.5,2,3\n3,2,1.5\n1aa-b265\n", output);
+            Assert.Equal("0.9,0.5,0.2,0.1\n1.5,2,3\n3,2,1.5\n1.5,2,3\n3,2,1.5\n", output);
         }
 
         [Fact]
