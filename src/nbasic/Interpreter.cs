@@ -2846,9 +2846,16 @@ namespace nbasic
                 return OK;
             }
 
+            // Two strings are compared with EQ or NE, as the branch instructions compare them.
+            if (o1 is string && o0 is string && (comp == CMP_EQ || comp == CMP_NE))
+            {
+                stack.Push(((string)o0 == (string)o1) == (comp == CMP_EQ));
+                return OK;
+            }
+
             // Numbers are compared by subtracting them and checking the sign, so 3 CMP_LT 5 gives
-            // -2 < 0, which is true. Strings and mixed non-numeric pairs make arithOpr return
-            // null, which leads to IP020.
+            // -2 < 0, which is true. Ordered string comparisons and mixed non-numeric pairs make
+            // arithOpr return null, which leads to IP020.
             o1 = arithOpr(o0, o1, Interpreter.SUB, p);
             if (o1 is Int32)
             {

@@ -98,18 +98,20 @@ Return
         [Fact]
         public void ConditionsArgumentsAndTheScopesOfBranches()
         {
-            Assert.Equal("and\nbracket\n2\n3\n0\nHi Bob!\n103\n7\n3\n4\nA\nmine\n", Run(@"
+            Assert.Equal("and\nbracket\n2\n0\nHi Bob!\n103\n7\n3\n4\nA\nmine\n", Run(@"
 a = 2
 b = 3
+s = ""x""
 If a > 5 Or b < 2 Then
   Print ""or""
-ElseIf (a > 1 And b < 6) Then
+ElseIf (a > 1 And s = ""x"") Then
   Print ""and""
 End If
 If (a < 5) Then
   Print ""bracket""
 End If
-While a < 4 And b < 6
+While a < 4 And s <> ""xy""
+  s = s + ""y""
   Print a
   a += 1
 End While
