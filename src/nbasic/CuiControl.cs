@@ -83,18 +83,18 @@ namespace nbasic
 				case ALIGN_CENTER:
 					// posText is the column where the text starts, used later by SetCursor FIRST
 					// and LAST.
-					posText = (W - length) / 2;
+					posText = Math.Max(0, (W - length) / 2);
 					sb.Append(' ', posText);
 					sb.Append(str);
 					int n = posText;
-					if (str.Length %2 == 1) {
+					if ((W - length) %2 == 1) {
 						n++;
 					}
 					sb.Append(' ', n);
 					break;
 
 				case ALIGN_RIGHT:
-					posText = W - length;
+					posText = Math.Max(0, W - length);
 					sb.Append(' ', posText);
 					sb.Append(str);
 					break;
@@ -103,7 +103,7 @@ namespace nbasic
 				default:
 					posText = 0;
 					sb.Append(str);
-					sb.Append(' ', W - length);
+					sb.Append(' ', Math.Max(0, W - length));
 					break;
 			}
 			Console.Write(sb.ToString());

@@ -114,8 +114,8 @@ namespace nbasic
 		}
 		
 		/// <summary>
-		/// Pads str to W columns so the line overwrites any older text; W must be at least the
-		/// width of str or Append throws on a negative count.
+		/// Pads str to W columns so the line overwrites any older text; a str wider than W is
+		/// written whole, without padding.
 		/// </summary>
 		public virtual void DrawLine(int y, string str, int align)
 		{
@@ -126,20 +126,20 @@ namespace nbasic
 			int lineCount;
 			switch (align) {
 				case ALIGN_CENTER:
-					lineCount = (W - length) / 2;
+					lineCount = Math.Max(0, (W - length) / 2);
 					sb.Append(' ', lineCount);
 					sb.Append(str);
 					int n = lineCount;
-					// Parity of str.Length decides the extra pad; with W=10 and a 3-char ASCII
-					// string, 3 leading and 4 trailing spaces give 10.
-					if (str.Length %2 == 1) {
+					// Parity of W less the width of str decides the extra pad; with W=10 and a
+					// 3-column string, 3 leading and 4 trailing spaces give 10.
+					if ((W - length) %2 == 1) {
 						n++;
 					}
 					sb.Append(' ', n);
 					break;
 
 				case ALIGN_RIGHT:
-					lineCount = W - length;
+					lineCount = Math.Max(0, W - length);
 					sb.Append(' ', lineCount);
 					sb.Append(str);
 				break;
@@ -147,7 +147,7 @@ namespace nbasic
 				case ALIGN_LEFT:
 				default:
 					sb.Append(str);
-					sb.Append(' ', W - length);
+					sb.Append(' ', Math.Max(0, W - length));
 					lineCount = 0;
 					break;
 			}

@@ -24,7 +24,7 @@ namespace nbasic.Tests
         {
             string dir = Basic.NewFolder();
             File.WriteAllText(Path.Combine(dir, "conn.txt"), "Data Source=a.db;");
-            Assert.Equal((0, "0\n0\nnbasic.CuiControl\n********|\n10\n"), Basic.Run(@"db = SQLite3.New(ReadFile(""conn.txt""), True)
+            Assert.Equal((0, "0\n0\nnbasic.CuiControl\n********|\nab ab |\nabcdabcd|\n10\n"), Basic.Run(@"db = SQLite3.New(ReadFile(""conn.txt""), True)
 Print db.Execute(""CREATE TABLE t (x INT)"")
 db = SQLite3.New(""Data Source=b.db;"")
 Print db.Execute(""CREATE TABLE t (x INT)"")
@@ -35,6 +35,12 @@ c = CuiControl.New(""c"", 1, 2, 3)
 Print TypeOf(c)
 w = CuiWindow.New(0, 0, 4, 2)
 w.Fill(Chr(42))
+Print ""|""
+c.SetText(""ab"", 1, 7, 0)
+c.DrawLine(0, ""ab"", 1)
+Print ""|""
+c.SetText(""abcd"", 0, 7, 0)
+c.DrawLine(0, ""abcd"", 2)
 Print ""|""
 Print WMI.ComputerSystem_NumberOfLogicalProcessors
 End
