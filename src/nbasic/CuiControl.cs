@@ -40,6 +40,9 @@ namespace nbasic
 		/// </summary>
 		public override void Redraw()
 		{
+			SetCursor(BEGIN);
+			Console.ForegroundColor = fgColor;
+			Console.BackgroundColor = bgColor;
 			SetText(this.text, textAlign, fgColor, bgColor);
 		}
 
@@ -63,7 +66,7 @@ namespace nbasic
 		/// </summary>
 		public void SetText(string str, int align, int fg, int bg)
 		{
-			SetCursor(align);
+			SetCursor(BEGIN);
 			CuiColor.SetColorPair(fg, bg);
 			fgColor = CuiColor.ConvertConsoleColor(fg);
 			bgColor = CuiColor.ConvertConsoleColor(bg);

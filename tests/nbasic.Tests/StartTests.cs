@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -45,6 +46,17 @@ Print ""|""
 Print WMI.ComputerSystem_NumberOfLogicalProcessors
 End
 ", dir: dir));
+            // On a terminal, aligned text and a redraw start at the field origin in the field's colours.
+            File.WriteAllText(Path.Combine(dir, "w.bas"), "c = CuiControl.New(\"c\", 4, 2, 6)\nc.SetText(\"abc\", 0, 7, 0)\n" +
+                "c.SetText(\"ab\", 2, 12, 0)\nTextColor(7, 0)\nc.Redraw()\n");
+            var psi = new ProcessStartInfo("script", "-qec \"stty cols 80 rows 24; mono '" + Basic.Exe + "' w.bas\" /dev/null")
+                { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(30000));
+                Assert.Equal(3, output.Split(new[] { "\x1b[3;5H\x1b[31m\x1b[40m    ab" }, System.StringSplitOptions.None).Length);
+            }
         }
 
         [Fact]
