@@ -72,7 +72,7 @@ namespace nbasic
 			try {
 				var c = controls.Where(o => o.name==name);
 				CuiControl x = c.First();
-				Move(x.X, x.Y);
+				CuiCursor.Move(x.X, x.Y);
 			} catch (Exception) {
 				
 			}
