@@ -2330,7 +2330,9 @@ namespace nbasic
             }
             // Negative branch placeholders in the try body are re-emitted as copies after the
             // catch code, and the originals are pointed at the copies. The placeholder values
-            // survive for the enclosing loop to resolve.
+            // survive for the enclosing loop to resolve. A catch that completes normally skips them.
+            int skip = Count;
+            Add(Instruction.Br(0, stmt.lineNo));
             for (int i = enterpoint; i < exitpointstart; i++)
             {
                 if (base[i].code == (byte)0x2B && base[i].operand[0] is int && (int)base[i].operand[0] < 0 &&
@@ -2340,6 +2342,7 @@ namespace nbasic
                     base[i].operand[0] = CurrentAddr;
                 }
             }
+            base[skip].operand[0] = CurrentAddr + 1;
 
             Block finblock = null;
             if ((string)catchblock.info == "FINALLY")
@@ -2411,7 +2414,9 @@ namespace nbasic
                     }
                 }
 
-                // fix codes
+                // fix codes; the body's normal completion skips the copies to the Close.
+                int skip = Count;
+                Add(Instruction.Br(0, stmt.lineNo));
                 for (i = CurrentAddr, j = cntBlockCode; j < i; j++)
                 {
                     // Negative placeholder branches are rerouted through copies placed after the
@@ -2428,6 +2433,7 @@ namespace nbasic
                         this[j] = Instruction.Br(CurrentAddr, -1);
                     }
                 }
+                this[skip].operand[0] = CurrentAddr + 1;
 
                 // Invokes Close on the resource variable, using the outer names of the type from
                 // the using expression.
@@ -3766,9 +3772,14 @@ namespace nbasic
         public string FindImportName(string name)
         {
             // Returns the first imported namespace whose type exposes a member with this name.
+            // An import that names no type (a namespace) has no members to look at.
             foreach (string ns in this.importNames)
             {
                 var t = Type.GetType(ns);
+                if (t == null)
+                {
+                    continue;
+                }
                 var mi = t.GetMember(name);
                 if ( mi.Length > 0 )
                 {

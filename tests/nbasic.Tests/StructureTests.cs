@@ -117,7 +117,7 @@ Print k.Next1(1)
         [Fact]
         public void ModulesEnumsImportsAndUsing()
         {
-            Assert.Equal("15\nshow it\n6\nblue\n.txt\nhello file\n", Run(@"
+            Assert.Equal("15\nshow it\n6\nblue\n.txt\na\nhello file\n", Run(@"
 Module MathUtil
   Const FACTOR = 3
   Function Triple(x)
@@ -142,10 +142,14 @@ Select c
   Case Color.Blue
     Print ""blue""
 End Select
+Imports System.IO
 Imports System.IO.Path
 Print GetExtension(""a.txt"")
+p = GetFileNameWithoutExtension(""a.txt"")
+Print p
 Include ""other.bas""
 Using f = Open(""u.txt"", ""w"")
+  Raise ""not raised"" If c > 9
   WriteLine(f, ""hello file"")
 End Using
 Print Trim(ReadFile(""u.txt""))
@@ -155,7 +159,7 @@ Print Trim(ReadFile(""u.txt""))
         [Fact]
         public void ErrorsAreCaughtHereAndInCallers()
         {
-            Assert.Equal("caught 5\nfinally\noops\ncaller caught bad arg\ninner\nouter\nalways\n", Run(@"
+            Assert.Equal("caught 5\nfinally\noops\ncaller caught bad arg\ninner\nouter\nalways\nr\nafter 1\nr\nafter 2\n", Run(@"
 Try
   Raise 5
   Print ""not here""
@@ -200,6 +204,15 @@ Try
 Finally
   Print ""always""
 End Try
+For i = 1 To 2
+  Try
+    Exit For If i > 5
+    Raise ""r""
+  Catch
+    Print $e.Message
+  End Try
+  Print ""after "" + i
+Next
 "));
         }
 
