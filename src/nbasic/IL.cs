@@ -3791,12 +3791,12 @@ namespace nbasic
 
         /// <summary>
         /// Each line is an optional numeric label, a mnemonic, then operands, with # starting a
-        /// comment. The #! line and blank lines are skipped. A branch whose int operand equals a
-        /// label number is rewritten to that label's address.
+        /// comment. The #! line and blank lines are skipped. A branch whose operand is a label
+        /// number is rewritten to that label's address.
         /// </summary>
         private bool insertIL(string[] content)
         {
-            int basis = CurrentAddr;
+            int basis = Count;
             int codeAddr = basis;
 
             Regex resAddress = new Regex(@"^\d+");
@@ -3897,9 +3897,9 @@ namespace nbasic
                 {
                     foreach (var k in labelAddr.Keys)
                     {
-                        if (base[codeAddr].operand[0] is int && (int)base[codeAddr].operand[0] == k )
+                        if (base[codeAddr].operand[0] as string == k.ToString())
                         {
-                            base[codeAddr].operand[0] = labelAddr[k];
+                            base[codeAddr].operand = new object[] { labelAddr[k] };
                         }
                     }
                 }

@@ -263,7 +263,7 @@ Print ""done""
         [Fact]
         public void ShellCommandsAndILBlocks()
         {
-            Assert.Equal("hi\n0\n3\none\ntwo\n42\n", Run(@"
+            Assert.Equal("hi\n0\n3\none\ntwo\n42\n7\n", Run(@"
 x = `echo hi`
 Print Trim(x)
 Print $ExitCode
@@ -277,6 +277,11 @@ Print Trim(ReadFile(""two.txt""))
   LDC 40
   LDC 2
   ADD
+  CALL System.Console WriteLine
+  BR 10
+  LDC 99
+  CALL System.Console WriteLine
+10 LDC 7
   CALL System.Console WriteLine
 `
 "));
