@@ -3910,9 +3910,9 @@ namespace nbasic
         private void insertSQL(string[] content, string separator, bool global)
         {
             Regex sql_Query = new Regex(@"^SELECT\s|^select\s");
-            // Matches from $ to the last ; on the line. "$name;" binds variable "name", and the
-            // text is substituted through Replace.
-            Regex sql_Bind = new Regex(@"\$\w.*;");
+            // Matches each "$name;", which binds variable "name"; the text is substituted through
+            // Replace.
+            Regex sql_Bind = new Regex(@"\$\w+;");
             string S;
             var main = new List<String>();
             var sb = new StringBuilder(); 

@@ -51,9 +51,10 @@ db.Close()
             File.WriteAllText(Path.Combine(dir, "ConnString.ini"), "Data Source=a.sdf;\n");
             var r = Basic.Run(@"SQLCe.CreateDatabase(""a.sdf"")
 name = ""kiwi""
+id = 1
 `#!SQL
 CREATE TABLE fruit (id INTEGER, name TEXT)
-INSERT INTO fruit VALUES (1, '$name;')
+INSERT INTO fruit VALUES ($id;, '$name;')
 SELECT id, name FROM fruit
 `
 r = $NonQueryResults
