@@ -658,8 +658,6 @@ namespace nbasic
                     Add(Instruction.Ldl(new object[] { tf }, stmt.lineNo));
                 }
 
-                // Only += and -= emit an operation. For any other operator the right-hand value is
-                // stored unchanged.
                 switch (stmt.letOperator)
                 {
                     case "+=":
@@ -667,6 +665,12 @@ namespace nbasic
                         break;
                     case "-=":
                         Add(Instruction.Sub(stmt.lineNo));
+                        break;
+                    case "*=":
+                        Add(Instruction.Mul(stmt.lineNo));
+                        break;
+                    case "/=":
+                        Add(Instruction.Div(stmt.lineNo));
                         break;
                 }
 
