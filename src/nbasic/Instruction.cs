@@ -763,7 +763,7 @@ namespace nbasic
         /// <returns>instruction instance</returns>
         public static Instruction Leave(Object[] operand, int lineNo = -1)
         {
-            return new Instruction(LEAVE, null, lineNo);
+            return new Instruction(LEAVE, operand, lineNo);
         }
 
 
