@@ -223,7 +223,7 @@ namespace nbasic
                     setLevel((Expr)index);
             }
             Token op = tokens[ptr];
-            if (target.Count == 0 || op.attr != Token.TokenAttr.OPERATOR || (op.symbol != "=" && op.symbol != "+=" && op.symbol != "-="))
+            if (target.Count == 0 || op.attr != Token.TokenAttr.OPERATOR || (op.symbol != "=" && op.symbol != "+=" && op.symbol != "-=" && op.symbol != "*=" && op.symbol != "/="))
             {
                 ptr = start;
                 if (target.Count == 0)

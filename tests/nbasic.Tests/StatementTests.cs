@@ -14,7 +14,7 @@ namespace nbasic.Tests
         [Fact]
         public void Loops()
         {
-            Assert.Equal("30\n10\n7\n1\n2\n3\na\n10\n20\n3\n0\n6\n1\n3\n4\n", Run(@"
+            Assert.Equal("30\n10\n7\n1\n2\n3\na\n10\n20\n3\n0\n6\n9\n1\n3\n4\n", Run(@"
 sum = 0
 For i = 1 To 3
   For j = 1 To 4
@@ -48,6 +48,9 @@ Print n
 Do
   n += 2
 Loop Until n >= 6
+Print n
+n *= 3
+n /= 2
 Print n
 For i = 1 To 10
   If i = 2 Then
