@@ -1687,7 +1687,7 @@ namespace nbasic
             Regex get_section = new Regex("^\\[.+\\]");
             // A key line has to start with a word character, so lines that start with ";", "#" or
             // a space are skipped as comments.
-            Regex get_value = new Regex("^\\w.+=.*");
+            Regex get_value = new Regex("^\\w.*=.*");
             Dictionary<object, object> value = new Dictionary<object, object>();
             string section = "";
             string[] lines = File.ReadAllLines(path, Encoding.Default);
@@ -1699,9 +1699,9 @@ namespace nbasic
                 }
                 else if (get_value.IsMatch(line))
                 {
-                    // Only the text between the first and second "=" is kept as the value, so
-                    // anything after a second "=" is lost.
-                    string[] val = line.Split('=');
+                    // The key ends at the first "="; the value is all the text after it, so a
+                    // value such as a connection string keeps its own "=" signs.
+                    string[] val = line.Split(new char[] { '=' }, 2);
                     if (section != "")
                     {
                         // Keys are stored as "section.key", for example "db.host"; keys that
@@ -1981,13 +1981,14 @@ namespace nbasic
                     // dictionary; the default is written only when the interpreter has no value
                     // for that name.
                     var value = exec.GetValue(str);
-                    if (vars[str] is string)
+                    if ((value ?? vars[str]) is string)
                     {
+                        // Strings are written between double quotes, a quote inside doubled, so
+                        // LoadData reads a value holding a quote, comma, colon or brace back whole.
+                        strVal = strVal.Replace("\"", "\"\"");
+                        value = value?.ToString().Replace("\"", "\"\"");
                         if (value == null)
                         {
-                            // Strings are written between double quotes without escaping, so a
-                            // value holding a quote, comma, colon or brace produces text that
-                            // LoadData cannot split back correctly.
                             strBuf.Append($"\"{str}\":\"{strVal}\",");
                         }
                         else
@@ -2007,8 +2008,7 @@ namespace nbasic
                         }
                     }
                 }
-                // The trailing comma after the last pair is left in place; LoadData depends on it,
-                // because splitting on commas then ends in an empty entry that stops its loop.
+                // The trailing comma after the last pair is left in place.
                 strBuf.Append("}\n");
                 File.WriteAllText(path, strBuf.ToString());
             }
@@ -2035,27 +2035,25 @@ namespace nbasic
             try
             {
                 string json = File.ReadAllText(path);
-                // Splitting on both braces puts the body between the first "{" and the next "}" in
-                // parts[1]; any brace inside a stored value cuts the body short.
-                string[] parts = json.Split('{', '}');
-                string[] vars = parts[1].Split(',');
+                // The body lies between the first "{" and the last "}"; it is split at the commas
+                // outside quoted strings, so a brace or comma inside a stored value stays in it.
+                string body = json.Substring(json.IndexOf('{') + 1, json.LastIndexOf('}') - json.IndexOf('{') - 1);
+                string[] vars = Regex.Matches(body, "(\"[^\"]*\"|[^,\"])+").Cast<Match>().Select(m => m.Value).ToArray();
                 string[] pair;
                 string key;
                 string val;
                 foreach (string var in vars)
                 {
-                    // An empty entry ends the loop rather than being skipped, which is what the
-                    // trailing comma from SaveData produces; an empty entry earlier in the list
-                    // would drop every later pair.
+                    // An empty entry ends the loop rather than being skipped.
                     if (var == "")
                     {
                         break;
                     }
-                    // Only the first two pieces of the split on ":" are used, so a value that
-                    // contains a colon, such as a time or a path, is cut at that colon.
-                    pair = var.Split(':');
+                    // The key ends at the first ":", so a value that contains a colon, such as a
+                    // time or a path, stays whole; a doubled quote in a string is one quote.
+                    pair = var.Split(new char[] { ':' }, 2);
                     key = StripQuote(pair[0]);
-                    val = StripQuote(pair[1]);
+                    val = StripQuote(pair[1]).Replace("\"\"", "\"");
 
                     // The int check comes before the float check, so "42" loads as int and "4.2"
                     // as double; anything else, including a number that overflows Int32, is stored

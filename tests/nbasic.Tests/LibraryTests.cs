@@ -136,26 +136,30 @@ S()
         {
             string dir = Basic.NewFolder();
             File.WriteAllText(Path.Combine(dir, "ConnString.ini"), "Data Source=a.db;\nVersion=3;\n");
-            File.WriteAllText(Path.Combine(dir, "app.ini"), "; comment\ntop=1\n[db]\nhost = localhost\n");
+            File.WriteAllText(Path.Combine(dir, "app.ini"), "; comment\ntop=1\nx=2\n[db]\nhost = localhost\nconn = a=b;c=d\n");
             var (code, output) = Basic.Run(@"a = 5
-Print SaveData(""s.dat"", {""a"": 1, ""b"": ""q"", ""c"": 2.5})
+d = ""1:2, """"x"""" {y}""
+Print SaveData(""s.dat"", {""a"": 1, ""b"": ""q"", ""c"": 2.5, ""d"": 0})
 Print ReadFile(""s.dat"")
 a = 0
 b = """"
 c = 0
+d = 0
 Print LoadData(""s.dat"")
 Print a
 Print b
 Print c
+Print d
 Print LoadData(""missing.dat"")
 ini = ReadIniFile(""app.ini"")
-Print ini[""top""]
+Print ini[""top""] + ini[""x""]
 Print ini[""db.host""]
+Print ini[""db.conn""]
 Print ReadConnString(""ConnString.ini"")
 Print $ConnectionString
 ", dir: dir);
             Assert.Equal(0, code);
-            Assert.Equal("True\n{\"a\":5,\"b\":\"q\",\"c\":2.5,}\n\nTrue\n5\nq\n2.5\nFalse\n1\nlocalhost\n"
+            Assert.Equal("True\n{\"a\":5,\"b\":\"q\",\"c\":2.5,\"d\":\"1:2, \"\"x\"\" {y}\",}\n\nTrue\n5\nq\n2.5\n1:2, \"x\" {y}\nFalse\n12\nlocalhost\na=b;c=d\n"
                 + "Data Source=a.db;Version=3;\nData Source=a.db;Version=3;\n", output);
         }
 
