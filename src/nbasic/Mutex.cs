@@ -14,15 +14,17 @@ namespace nbasic
 
         public void Lock(int milisec=100)
         {
-            // The WaitOne result is dropped, so after the timeout (100 ms by default) the caller
-            // goes on without owning the mutex.
-            mutex.WaitOne(milisec);        
+            // When the mutex is not gained within the timeout (100 ms by default), Lock throws,
+            // so the caller does not go on without owning it.
+            if (!mutex.WaitOne(milisec))
+            {
+                throw new System.TimeoutException();
+            }
         }
 
         public void Unlock()
         {
-            // ReleaseMutex throws if the calling thread does not own the mutex, e.g. after a
-            // timed-out Lock.
+            // ReleaseMutex throws if the calling thread does not own the mutex.
             mutex.ReleaseMutex();
         }
     }

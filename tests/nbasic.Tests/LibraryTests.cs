@@ -236,6 +236,7 @@ Print p.Twice()
         [InlineData("l = []\nRemoveAt(l, 0)\n", "Index was out of range")]
         [InlineData("l = [1]\nRemoveRange(l, 0, 3)\n", "Offset and length were out of bounds")]
         [InlineData("h = ReadIniFile(\"missing.ini\")\n", "Could not find file")]
+        [InlineData("Begin @h\n  k = Mutex.New(\"nbt8\")\n  k.Lock()\n  Sleep(1000)\nEnd\nSleep(300)\nm = Mutex.New(\"nbt8\")\nm.Lock(100)\n", "timed out")]
         [InlineData("Print Diagnosis.DumpLocalStorage(3)\n", "Index was out of range")]
         [InlineData("Print CType(\"x\", \"System.Int32\")\n", "Input string was not in a correct format")]
         public void FailingBuiltinStopsTheProgramWith9(string source, string message)
