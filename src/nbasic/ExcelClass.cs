@@ -105,8 +105,7 @@ namespace nbasic
 		}
 		
 		/// <summary>
-		/// Reads zero-based, but the setter passes value straight to Worksheets, so Sheet = 1
-		/// selects the first sheet and then reads back as 0.
+		/// Zero-based: Sheet = 0 selects the first sheet, shifted to Worksheets' one-based index.
 		/// </summary>
 		public int Sheet {
 			get {
@@ -114,7 +113,7 @@ namespace nbasic
 			}
 			set {
                 // シートを取得
-                sheet = excel.Workbooks[1].Worksheets[value];
+                sheet = excel.Workbooks[1].Worksheets[value + 1];
 			}
 		}
 
