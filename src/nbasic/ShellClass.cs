@@ -53,8 +53,8 @@ namespace nbasic {
     }
 
     /// <summary>
-    /// This splits the command into literal and $var; parts. Words after the first space are marked
-    /// as arguments.
+    /// This splits the command into literal and $var; parts. A part that follows a space is marked
+    /// as an argument; one directly after another part is not.
     /// </summary>
     private void newSymbols() {
 
@@ -66,7 +66,8 @@ namespace nbasic {
       while (true) {
         char c = cmd[i];
 
-        // The first space ends the command name; every later part is an argument.
+        // The first space ends the command name, as a space ends any part that directly follows
+        // another; the part after the space is an argument.
         if (!args && c == ' ') {
             if (buf.Length > 0) {
               Symbols.Add(new CommandToken(
@@ -108,6 +109,7 @@ namespace nbasic {
               Symbols.Add(new CommandToken(
                 buf.ToString().Trim(), false, args
               ));
+              args = buf.ToString().EndsWith(" ");
               buf = new StringBuilder();
             }
             state = 2;
@@ -120,6 +122,7 @@ namespace nbasic {
             Symbols.Add(new CommandToken(
               buf.ToString(), true, args
             ));
+            args = false;
             buf = new StringBuilder();
             if (++i >= cmd.Length)
               goto end;
@@ -146,8 +149,8 @@ end:
     }
 
     /// <summary>
-    /// Argument parts get a leading space so that joining them rebuilds the command line. Variables
-    /// are loaded with Ldl, literals and a variable's space with Ldc.
+    /// Argument parts get their leading space back so that joining them rebuilds the command line.
+    /// Variables are loaded with Ldl, literals and a variable's space with Ldc.
     /// </summary>
     public Instruction[]toILInst() {
       List<Instruction> tokens = new List<Instruction>();

@@ -290,7 +290,7 @@ Print Trim(ReadFile(""two.txt""))
         [Fact]
         public void NestedRunsEndAtTheirOwnLevelAndCommandsTakeVariables()
         {
-            Assert.Equal("3\n5\nafter loop\npre abc post\nstarted\n", Run(@"
+            Assert.Equal("3\n5\nafter loop\npre abc post\nabcabc-x\nstarted\n", Run(@"
 Sub Show(s)
   Print Len(s)
 End Sub
@@ -308,6 +308,7 @@ End
 Sleep(500)
 n = ""abc""
 Print Trim(`echo pre $n; post`)
+Print Trim(`echo $n;$n;-x`)
 `echo started > one.txt`
 Sleep(500)
 Print Trim(ReadFile(""one.txt""))
