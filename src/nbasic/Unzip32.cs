@@ -24,7 +24,7 @@ namespace nbasic {
             int ret = NO_ERROR;
             foreach (var filename in files) {
                 cmd =
-                    "a " + zipFile.ToString() +
+                    zipFile.ToString() +
                     " " + filename.ToString();
                 ret = Unzip32.Zip(0, cmd, msg, SIZE);
                 if (ret != NO_ERROR) { break; }
@@ -36,7 +36,6 @@ namespace nbasic {
             byte[] msg = new byte[SIZE];
             string cmd;
             int ret = NO_ERROR;
-            // Unlike the file-list overload, no "a" command is prefixed here.
             cmd = zipFile.ToString() + 
                 " " + wildcard;
             ret = Unzip32.Zip(0, cmd, msg, SIZE);
