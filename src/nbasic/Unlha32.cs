@@ -31,8 +31,8 @@ namespace nbasic {
             int ret = NO_ERROR;
             foreach (var filename in files) {
                 cmd =
-                    "a " + lzhFile.ToString() +
-                    " " + filename.ToString();
+                    "a \"" + lzhFile.ToString() +
+                    "\" \"" + filename.ToString() + "\"";
                 ret = Unlha32.Unlha(0, cmd, msg, SIZE);
                 if (ret != NO_ERROR) { break; }
             }
@@ -47,8 +47,8 @@ namespace nbasic {
             string cmd;
             int ret = NO_ERROR;
             cmd =
-                "a " + lzhFile.ToString() +
-                " " + wildcard;
+                "a \"" + lzhFile.ToString() +
+                "\" " + wildcard;
             ret = Unlha32.Unlha(0, cmd, msg, SIZE);
 
             return ret;
@@ -63,8 +63,8 @@ namespace nbasic {
             // Substring throw.
             if (dir.Substring(dir.Length - 1, 1) != "\\") { dir += "\\"; }
             cmd =
-                "e " + lzhFile.ToString() +
-                " " + dir;
+                "e \"" + lzhFile.ToString() +
+                "\" \"" + dir + "\"";
             ret = Unlha32.Unlha(0, cmd, msg, SIZE);
 
             return ret;
@@ -78,7 +78,7 @@ namespace nbasic {
             string cmd;
             int ret = NO_ERROR;
 
-            cmd = "l " + lzhFile.ToString();
+            cmd = "l \"" + lzhFile.ToString() + "\"";
             ret = Unlha32.Unlha(0, cmd, msg, size);
 
             if (ret != NO_ERROR) { return ""; }

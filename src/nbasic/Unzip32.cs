@@ -24,8 +24,8 @@ namespace nbasic {
             int ret = NO_ERROR;
             foreach (var filename in files) {
                 cmd =
-                    zipFile.ToString() +
-                    " " + filename.ToString();
+                    "\"" + zipFile.ToString() +
+                    "\" \"" + filename.ToString() + "\"";
                 ret = Unzip32.Zip(0, cmd, msg, SIZE);
                 if (ret != NO_ERROR) { break; }
             }
@@ -36,8 +36,8 @@ namespace nbasic {
             byte[] msg = new byte[SIZE];
             string cmd;
             int ret = NO_ERROR;
-            cmd = zipFile.ToString() + 
-                " " + wildcard;
+            cmd = "\"" + zipFile.ToString() + 
+                "\" " + wildcard;
             ret = Unzip32.Zip(0, cmd, msg, SIZE);
 
             return ret;
@@ -49,7 +49,7 @@ namespace nbasic {
             byte[] msg = new byte[SIZE];
             int ret = NO_ERROR;
 
-            string cmd = "-o " + zipFile.ToString();
+            string cmd = "-o \"" + zipFile.ToString() + "\"";
             string currentDir = System.IO.Directory.GetCurrentDirectory();
             // Extraction goes into the process current directory, so it is switched for the call.
             // If UnZip throws, the directory is not restored, and other threads see the change
@@ -67,7 +67,7 @@ namespace nbasic {
 
             // Output is cut at the first NUL after decoding with the ANSI code page; a failed
             // listing returns "".
-            cmd = "-l " + zipFile.ToString();
+            cmd = "-l \"" + zipFile.ToString() + "\"";
             ret = Unzip32.UnZip(0, cmd, msg, size);
 
             if (ret != NO_ERROR) { return ""; }

@@ -17,6 +17,7 @@ namespace nbasic.Tests
             string dir = Basic.NewFolder();
             File.WriteAllText(Path.Combine(dir, "f1.txt"), "one\n");
             File.WriteAllText(Path.Combine(dir, "f2.txt"), "two\n");
+            File.WriteAllText(Path.Combine(dir, "s 3.txt"), "three\n");
             var (code, output) = Basic.Run(@"lst = [""f1.txt"", ""f2.txt""]
 files = ToArray(lst)
 Print Unzip32.Deflate(files, ""a.zip"")
@@ -28,15 +29,21 @@ Print Unlha32.List(""a.lzh"", 0)
 Print Unlha32.Inflate(""unlha"", ""a.lzh"")
 Print Unzip32.Deflate(""missing.txt"", ""b.zip"")
 Print ""["" + Unlha32.List(""missing.lzh"", 0) + ""]""
+Print Unzip32.Deflate(ToArray([""s 3.txt""]), ""s p.zip"")
+Print Unzip32.Inflate(""../s p.zip"", ""unzipped"")
+Print Unlha32.Deflate(ToArray([""s 3.txt""]), ""s p.lzh"")
+Print Unlha32.Inflate(""un lha"", ""s p.lzh"")
 ", dir: dir);
             Assert.Equal(0, code);
             Assert.Matches(@"f1\.txt\n.*f2\.txt\n[-\s]+\d+\s+2 files", output);
             Assert.Matches(@"f1\.txt\n.*f2\.txt\n[-\s]+Total\s+2 files", output);
-            Assert.EndsWith("\n0\n12\n[]\n", output);
+            Assert.EndsWith("\n0\n12\n[]\n0\n0\n0\n0\n", output);
             Assert.Equal("one\n", File.ReadAllText(Path.Combine(dir, "unzipped/f1.txt")));
             Assert.Equal("two\n", File.ReadAllText(Path.Combine(dir, "unzipped/f2.txt")));
             Assert.Equal("one\n", File.ReadAllText(Path.Combine(dir, "unlha/f1.txt")));
             Assert.Equal("two\n", File.ReadAllText(Path.Combine(dir, "unlha/f2.txt")));
+            Assert.Equal("three\n", File.ReadAllText(Path.Combine(dir, "unzipped/s 3.txt")));
+            Assert.Equal("three\n", File.ReadAllText(Path.Combine(dir, "un lha/s 3.txt")));
         }
 
         [Fact]
