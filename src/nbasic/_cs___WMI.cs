@@ -478,9 +478,8 @@ namespace nbasic
         /// </summary>
         public static string toStr(object x)
         {
-            // Array-valued properties, such as IPAddress, go through ToString here. They yield the
-            // array type name, not the addresses.
-            return (x == null) ? "(null)" :  x.ToString();
+            // Array-valued properties, such as IPAddress, give their items joined by commas.
+            return (x == null) ? "(null)" : (x is Array) ? string.Join(",", ((Array)x).Cast<object>()) : x.ToString();
         }
 
         /// <summary>

@@ -57,6 +57,7 @@ os = WMI.QueryOS()
 Print os[WMI.OS_Caption]
 d = WMI.QueryLogicalDisk()
 Print Join(ToList(d), LF)
+Print Join(ToList(WMI.QueryNetworkConfiguration()), LF)
 Print Len(WMI.QueryPrinter())
 ");
             Assert.Equal(0, code);
@@ -65,6 +66,7 @@ Print Len(WMI.QueryPrinter())
             string osName = File.ReadAllLines("/etc/os-release").First(l => l.StartsWith("PRETTY_NAME=")).Substring(12).Trim('"');
             Assert.Contains(osName, lines);
             Assert.Contains(lines, l => l.StartsWith("/\t") && l.Split('\t')[7] == new DriveInfo("/").TotalSize.ToString());
+            Assert.Contains(lines, l => l.Split('\t').Length == 11 && l.Split('\t')[7].Split(',').Contains("127.0.0.1"));
             Assert.EndsWith("\n0\n", output);
         }
 
