@@ -372,7 +372,7 @@ namespace nbasic
             // the last seven days are returned. For example, run on 2024/03/10, it gives
             // '2024/03/03'.
             var fmt = "{0:yyyy/MM/dd}";
-            var dateStr = string.Format(fmt, DateTime.Now.AddDays(-7));
+            var dateStr = string.Format(System.Globalization.CultureInfo.InvariantCulture, fmt, DateTime.Now.AddDays(-7));
             // eventType is an int, so concatenating it cannot inject text into the query. Use the
             // NTLogEvent_ERROR through NTLogEvent_SecurityAuditFailure values.
             var s = new ManagementObjectSearcher("SELECT * FROM Win32_NTLogEvent WHERE EventType = " + eventType + " AND TimeGenerated >= '" + dateStr+ "'");
@@ -384,9 +384,8 @@ namespace nbasic
                 sb.Append(toStr(x["TimeGenerated"]) + "\t");
                 sb.Append(toStr(x["Type"]) + "\t");
                 sb.Append(toStr(x["User"]) + "\t");
-                // Message text may itself contain tabs or newlines. getItem splits on every tab,
-                // so for such rows the indexes after Message can shift.
-                sb.Append(toStr(x["Message"]) + "\t");
+                // getItem splits on every tab, so tabs in the message text become spaces.
+                sb.Append(toStr(x["Message"]).Replace("\t", " ") + "\t");
                 sb.Append(toStr(x["EventType"]) + "\t");
                 sb.Append(toStr(x["EventCode"]));
                 a.Add(sb.ToString());
