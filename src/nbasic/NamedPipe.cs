@@ -11,6 +11,7 @@ namespace nbasic
     {
         private NamedPipeServerStream pipeServer=null;
         private NamedPipeClientStream pipeClient=null;
+        private int timeout=System.Threading.Timeout.Infinite;
         
         /// <summary>
         /// Both branches block: the client until a server exists, the server until a client
@@ -88,7 +89,11 @@ namespace nbasic
         {
             //読み込みに使用するbyte配列作成
             byte[] buffer = new byte[bytes];
-            int read = pipeClient.Read(buffer, 0, buffer.Length);
+            // Pipe streams take no ReadTimeout, so the read is waited for here up to SetTimeout's time.
+            var reading = pipeClient.ReadAsync(buffer, 0, buffer.Length);
+            if (System.Threading.Tasks.Task.WaitAny(new System.Threading.Tasks.Task[] { reading }, timeout) < 0)
+                throw new System.TimeoutException();
+            int read = reading.GetAwaiter().GetResult();
             //byte配列から文字列へ変換
             string msg = Encoding.UTF8.GetString(buffer,0,read);
             return msg;
@@ -109,9 +114,8 @@ namespace nbasic
 
         public void SetTimeout(int milisec)
         {
-            // Applies to the client stream only; calling it on a server instance throws on the
-            // null client.
-            pipeClient.ReadTimeout = milisec;
+            // Applies to ReceiveFromServer only.
+            timeout = milisec;
         }
     }
 }

@@ -44,7 +44,7 @@ End
             var server = Task.Run(() => Basic.Run(InOut + "p = NamedPipe.New(\"" + name + "\", inout, False)\n" +
                 "Print \"server got \" + p.ReceiveFromClient(1024)\np.SendToClient(\"pong\")\np.Close()\nEnd\n"));
             var client = Basic.Run(InOut + "m = Mutex.New(\"" + name + "\")\nm.Lock(100)\n" +
-                "p = NamedPipe.New(\"" + name + "\", inout, True)\np.SendToServer(\"ping\")\n" +
+                "p = NamedPipe.New(\"" + name + "\", inout, True)\np.SetTimeout(5000)\np.SendToServer(\"ping\")\n" +
                 "Print \"client got \" + p.ReceiveFromServer(1024)\np.Close()\nm.Unlock()\nEnd\n");
             Assert.Equal((0, "client got pong\n"), client);
             Assert.Equal((0, "server got ping\n"), await server);
