@@ -83,12 +83,11 @@ namespace nbasic {
 
             if (ret != NO_ERROR) { return ""; }
 
-            // Decodes with the system ANSI code page; text after the first NUL is dropped, but a
-            // NUL at index 0 returns the whole buffer.
+            // Decodes with the system ANSI code page; text from the first NUL on is dropped.
             var str = Encoding.Default.GetString(msg);
             int idx = str.IndexOf('\0');
             System.Console.WriteLine(idx);
-            if (idx >= 1) {
+            if (idx >= 0) {
                 return str.Substring(0, idx);
             } else {
                 return str;

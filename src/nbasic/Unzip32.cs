@@ -75,7 +75,7 @@ namespace nbasic {
             var str = Encoding.Default.GetString(msg);
             int idx = str.IndexOf('\0');
             System.Console.WriteLine(idx);
-            if (idx >= 1) {
+            if (idx >= 0) {
                 return str.Substring(0, idx);
             } else {
                 return str;
