@@ -121,7 +121,7 @@ namespace nbasic {
 			if(regKey == null)  {
 				return new string[]{};
 			}
-			return regKey.GetSubKeyNames();
+			using(regKey) return regKey.GetSubKeyNames();
 		}
 
 		/// <summary>
@@ -156,7 +156,7 @@ namespace nbasic {
 			if(regKey == null)  {
 				return new string[]{};
 			}
-			return regKey.GetValueNames();
+			using(regKey) return regKey.GetValueNames();
 		}
 		#endregion
 	}
