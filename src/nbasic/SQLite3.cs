@@ -35,7 +35,7 @@ namespace nbasic {
       var command = new SQLiteCommand(conn);
       command.CommandText = sql;
 
-      return command.ExecuteNonQuery();
+      using (command) return command.ExecuteNonQuery();
     }
 
     // for SELECT...
