@@ -7,7 +7,7 @@
  *   User32.dll  MessageBox               (Win32API.cs) -> question and answer on the terminal
  *   Kernel32.dll GetSystemDirectory      (Win32API.cs) -> folder of the C library
  * nbasic.exe.config maps those DLL names here (Mono dllmap). Built by nbasic.csproj with gcc.
- * The archive entries take the command strings as the callers write them ("a archive file",
+ * The archive entries take the command strings as the callers write them ("archive file",
  * "archive wildcard", "-o archive", "-l archive", "e archive dir\", "l archive"), run the
  * program, copy its output into szOutput and return 0 on success.
  */
@@ -85,13 +85,12 @@ static int run(char **argv, char *out, int size)
     return WIFEXITED(st) ? WEXITSTATUS(st) : -1;
 }
 
-/* ZIP32J: "a archive file" or "archive wildcard", zip options ("-r") passed on. */
+/* ZIP32J: "archive file" or "archive wildcard", zip options ("-r") passed on. */
 int Zip(int hwnd, const char *szCmdLine, char *szOutput, int dwSize)
 {
     char buf[4096], *tok[MAXARGS], *argv[MAXARGS] = { "zip" };
     glob_t g = { 0 };
     int n = split(szCmdLine, buf, tok), i = 0, argc = 1;
-    if (n >= 3 && strcmp(tok[0], "a") == 0) i = 1;
     while (i < n && tok[i][0] == '-') argv[argc++] = tok[i++];
     if (i >= n - 1) return -1;
     argv[argc++] = tok[i++];
