@@ -66,7 +66,8 @@ namespace nbasic
 				}
 				token = tokens[ip];
 			}
-			// A leading sign or "not" is consumed once and applies to every term.
+			// A leading sign or "not" is consumed once: the sign negates the first term, "not" the
+			// whole expression.
 			if (token.symbol.Equals("-") && token.attr==Token.TokenAttr.OPERATOR) {
 				sign = true;
 				ip++;
@@ -132,7 +133,7 @@ namespace nbasic
 		{
 			Term term = new Term(logger, level);
 			if (term.apply(tokens, ref ip)) {
-				if (sign) {
+				if (sign && terms.Count == 0) {
 					term.invert();
 				}
 				boolean = term.boolean;

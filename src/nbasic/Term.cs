@@ -39,8 +39,8 @@ namespace nbasic {
                     return true; 
                 }
                 // A unary minus is recognised only right after an operator token and sets sign for
-                // every later factor of this term. This reads tokens[ip - 1], so ip must be at
-                // least 1 here.
+                // the factor that follows. This reads tokens[ip - 1], so ip must be at least 1 here.
+                sign = false;
                 if (tokens[ip].attr == Token.TokenAttr.OPERATOR && tokens[ip].symbol.Equals("-") && tokens[ip -1].attr == Token.TokenAttr.OPERATOR) {
                     sign = true;
                     ip++;
@@ -231,13 +231,13 @@ namespace nbasic {
             return lst;
         }
         /// <summary>
-        /// Sets sign and negates every factor already parsed.
+        /// Sets sign and negates one factor already parsed: the first number, else the first
+        /// bracketed expression (a variable's value is not known here).
         /// </summary>
         public void invert() {
             sign = true;
-            foreach (Factor factor in factors) {
-                factor.invert();
-            }
+            var first = factors.Find(f => ((Factor)f).value is Int32 || ((Factor)f).value is double || ((Factor)f).value is decimal) ?? factors.Find(f => ((Factor)f).value is Expr);
+            if (first != null) ((Factor)first).invert();
         }
 
         /// <summary>
