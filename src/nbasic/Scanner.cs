@@ -233,7 +233,7 @@ namespace nbasic {
             buf.Append(c); state = 5; // by .数字 (以降REAL)
           } else if (c == 'e' || c == 'E') { 
             buf.Append(c); state = 7; 
-          } else if (isBlank(c) || isDelim(c) || isOperator(c)) {
+          } else if (isBlank(c) || isDelim(c) || isOperator(c) || c == '>' || c == '<') {
             state = 1;
             t = new Token(buf.ToString(), Token.TokenAttr.NUM, scanning_RLL ? 0 : lineNumber);
             Add(t);
@@ -352,6 +352,13 @@ namespace nbasic {
             Add(t);
             buf = new StringBuilder();
             state = 1;
+          } else if (buf.Length > 1) {
+            // ".5" ends at any other character and is a real number.
+            t = new Token(buf.ToString(), Token.TokenAttr.REAL, scanning_RLL ? 0 : lineNumber);
+            Add(t);
+            buf = new StringBuilder();
+            state = 1;
+            retry = true;
           } else {
             logger.error(lineNumber, StageName, "E010", "");
             error = true;
@@ -501,13 +508,13 @@ namespace nbasic {
           break;
         
         case 19: 
-          // "?" is shorthand for the print keyword. Because retry is not set, the character after
-          // "?" is skipped.
+          // "?" is shorthand for the print keyword; the character after "?" is scanned again.
           buf.Append("print");
           t = new Token(buf.ToString(), Token.TokenAttr.KEYWORD, scanning_RLL ? 0 : lineNumber);
           Add(t);
           state = 1;
           buf = new StringBuilder();
+          retry = true;
           break;
 
         // INLINE コメントブロックコメント
@@ -550,6 +557,12 @@ namespace nbasic {
         case 24: // c.f. state 12:
           if (c == '"') {
             state = 25;
+          } else if (charInt < 0) {
+            // The source ended before the closing quote.
+            logger.error(atStringLine, StageName, "E014", "");
+            error = true;
+            buf = new StringBuilder();
+            state = 1;
           } else {
             buf.Append(c);
             // Line feeds inside @"..." stay in the string. They move the line count only while
@@ -628,6 +641,12 @@ namespace nbasic {
         case 29: // `
           if (c == '`') {
             state = 30;
+          } else if (charInt < 0) {
+            // The source ended before the closing backtick.
+            logger.error(lineNumber, StageName, "E011", "");
+            error = true;
+            buf = new StringBuilder();
+            state = 1;
           } else {
             buf.Append(c);
           }

@@ -217,6 +217,8 @@ Locals()
         [InlineData("For i = 1 To 3\n  Print i\n", "Line=1 \"Parser\" ST010")]
         [InlineData("x = 1\nIf x = 1 Then\n  Print x\n", "Line=2 \"Parser\" ST007")]
         [InlineData("x = 1\nCase 1\n", "Line=2 \"Parser\" ST015")]
+        [InlineData("Print 1\ns = @\"abc\n", "Line=2 \"Scanner\" E014")]
+        [InlineData("Print 1\ns = `echo hi\n", "Line=2 \"Scanner\" E011")]
         public void UnclosedOrMisplacedBlocksAreReported(string source, string message)
         {
             var (code, output) = Basic.Run(source);
