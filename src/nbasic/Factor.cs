@@ -165,7 +165,7 @@ namespace nbasic
                             {
                                 // Shortcut for name[number] items followed by ",": builds an array-item
                                 // expression directly and skips four tokens (name, "[", number, "]").
-                                if (tokens[ip].attr == Token.TokenAttr.ID && tokens[ip + 1].symbol.Equals("[") && tokens[ip + 2].attr == Token.TokenAttr.NUM && tokens[ip + 4].symbol.Equals(","))
+                                if (tokens[ip].attr == Token.TokenAttr.ID && tokens[ip + 1].symbol.Equals("[") && tokens[ip + 2].attr == Token.TokenAttr.NUM && tokens[ip + 3].symbol.Equals("]") && tokens[ip + 4].symbol.Equals(","))
                                 {
                                     var ex = new Expr(logger, 1, true);
                                     int subscript = int.Parse(tokens[ip + 2].symbol);
@@ -313,7 +313,10 @@ namespace nbasic
                                 this.Add(key, kvp[key]);
                             }
                         }
-                        // Skips one more token whether or not the key/value parse succeeded.
+                        else
+                        {
+                            return false;
+                        }
                         ip++; // skip ')'
                     }
                     else
@@ -393,7 +396,7 @@ namespace nbasic
             }
             /// <summary>
             /// Parses name:expr pairs separated by commas until a token that is not a symbol, then
-            /// requires a closing ")". A duplicate key throws from Dictionary.Add.
+            /// requires a closing ")" and leaves ip on it. A duplicate key throws from Dictionary.Add.
             /// </summary>
             public bool apply(Scanner tokens, ref int ip)
             {
@@ -436,7 +439,11 @@ namespace nbasic
                                 // Steps past one token after each value expression.
                                 ip++;
                             }
-                            else result = false;
+                            else
+                            {
+                                result = false;
+                                state = -1;
+                            }
                             break;
                         case 4:
                             if (tokens[ip].symbol.Equals(","))
@@ -452,8 +459,7 @@ namespace nbasic
                             break;
                     }
                 }
-                if (tokens[ip].symbol.Equals(")")) ip++;
-                else result = false;
+                if (!tokens[ip].symbol.Equals(")")) result = false;
                 return result;
             }
         }
@@ -631,7 +637,7 @@ namespace nbasic
 			else if (tokens[ip].attr == Token.TokenAttr.NUM)
 			{
                 // Range consumes tokens even when it fails, so ip is saved here and restored for
-                // the plain integer case.
+                // the hash and plain integer cases.
                 var ipTemp = ip;
                 var r = new Range(logger);
                 if (r.apply(tokens, ref ip))
@@ -639,8 +645,9 @@ namespace nbasic
                     this.ftype = FactorType.RANGE;
                     this.value = r;
                 }
-                else if (tokens[ip+1].symbol.Equals(":"))
+                else if (tokens[ipTemp + 1].symbol.Equals(":"))
                 {
+                    ip = ipTemp;
                     if (applyHash(tokens, ref ip))
                     {
                         this.ftype = FactorType.HASH;
@@ -781,11 +788,15 @@ namespace nbasic
                     // An optional ";" between the parameter list and the body is skipped.
                     if ( tokens[ip].symbol.Equals(";") ) ip++;
                     var b = new Block(logger, stmttype, null, 0, p, fname);
-                    // The last argument differs between sub (false) and function (true); if the
-                    // body fails to parse, block stays null but ftype is not set to ERROR.
+                    // The last argument differs between sub (false) and function (true); a body
+                    // that fails to parse makes the factor an ERROR.
                     if (b.apply(tokens, ref ip, false))
                     {
                         ((FunctionClass)value).block = b;
+                    }
+                    else
+                    {
+                        ftype = FactorType.ERROR;
                     }
                 }
                 else
@@ -816,6 +827,10 @@ namespace nbasic
                     {
                         ((FunctionClass)value).block = b;
                     }
+                    else
+                    {
+                        ftype = FactorType.ERROR;
+                    }
                 }
                 else
                 {
@@ -834,6 +849,10 @@ namespace nbasic
                     {
                         ftype = FactorType.RANGE;
                         value = r;
+                    }
+                    else
+                    {
+                        ftype = FactorType.ERROR;
                     }
                 }
                 else

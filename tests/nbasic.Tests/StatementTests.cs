@@ -161,7 +161,7 @@ Main()
         [Fact]
         public void ProceduresConstantsAndCollections()
         {
-            Assert.Equal("120\nHi Bob\nHello Ann\n101\nsub got q\n10\n15\n42\n6\n14\n", Run(@"
+            Assert.Equal("120\nHi Bob\nHello Ann\n101\nsub got q\n10\n15\n42\nb\n6\n14\n", Run(@"
 Function Fact(n)
   Dim r = 1
   If n > 1 Then
@@ -193,6 +193,8 @@ Print a[0] + a[1]
 h = {""k"": 1}
 h[""k""] = 42
 Print h[""k""]
+nh = {1: ""a"", 2: ""b""}
+Print nh[""2""]
 Dim l = [4, 5, 6]
 Print l[2]
 Sub Locals()
@@ -219,6 +221,8 @@ Locals()
         [InlineData("x = 1\nCase 1\n", "Line=2 \"Parser\" ST015")]
         [InlineData("Print 1\ns = @\"abc\n", "Line=2 \"Scanner\" E014")]
         [InlineData("Print 1\ns = `echo hi\n", "Line=2 \"Scanner\" E011")]
+        [InlineData("Sub S(a)\n  Print a\nEnd Sub\nS(a: *)\n", "Line=4 \"Parser\" EX001")]
+        [InlineData("h = {x: 5}\nh2 = 3\nPrint 1\n", "Line=1 \"Parser\" EX001")]
         public void UnclosedOrMisplacedBlocksAreReported(string source, string message)
         {
             var (code, output) = Basic.Run(source);
