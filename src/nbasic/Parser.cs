@@ -69,7 +69,7 @@ namespace nbasic
                     Add(stmt);
                     ptr++;
                 }
-                else if ((tokens[ptr - 1].symbol.Equals(";")) && (tokens[ptr - 2].attr == Token.TokenAttr.KEYWORD) && (tokens[ptr - 2].symbol.ToUpper().Equals("END")))
+                else if (ptr >= 2 && (tokens[ptr - 1].symbol.Equals(";")) && (tokens[ptr - 2].attr == Token.TokenAttr.KEYWORD) && (tokens[ptr - 2].symbol.ToUpper().Equals("END")))
                 {
                     // Continue to process a list because some data are a annotation data
                     logger.info(token.lineNo, StageName, "Some data exists after End statements.");
