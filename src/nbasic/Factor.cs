@@ -926,11 +926,25 @@ namespace nbasic
             return FactorType.ERROR != ftype;
 		}
 		/// <summary>
-		/// Negates numeric constants or the wrapped expression; other value types such as strings
-		/// are left unchanged.
+		/// Negates numeric constants or the wrapped expression; a variable, item or call becomes
+		/// the expression 0 - it. Other value types such as strings are left unchanged.
 		/// </summary>
 		public void invert()
 		{
+            if (ftype == FactorType.SCALAR || ftype == FactorType.ARRAY || ftype == FactorType.FUNC)
+            {
+                var e = new Expr(logger);
+                e.wrap(0, global, lineNo);
+                var t = new Term(logger);
+                t.factors.Add(MemberwiseClone());
+                e.terms.Add(t);
+                e.operators.Add(Expr.Operator.SUB);
+                ftype = FactorType.EXPR;
+                value = e;
+                name = null;
+                plist = null;
+                return;
+            }
 			if ( value == null ) return;
             if (value is Int32)
             {

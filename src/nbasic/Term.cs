@@ -231,13 +231,11 @@ namespace nbasic {
             return lst;
         }
         /// <summary>
-        /// Sets sign and negates one factor already parsed: the first number, else the first
-        /// bracketed expression (a variable's value is not known here).
+        /// Sets sign and negates the first factor already parsed, which negates the product.
         /// </summary>
         public void invert() {
             sign = true;
-            var first = factors.Find(f => ((Factor)f).value is Int32 || ((Factor)f).value is double || ((Factor)f).value is decimal) ?? factors.Find(f => ((Factor)f).value is Expr);
-            if (first != null) ((Factor)first).invert();
+            if (factors.Count > 0) ((Factor)factors[0]).invert();
         }
 
         /// <summary>

@@ -9,9 +9,9 @@ namespace nbasic.Tests
         [Fact]
         public void LetAndPrintRunThroughThePipeline()
         {
-            var (code, output) = Basic.Run("x = 2\nx += 3\nLet y = x - 1\ny -= 1\ns = \"a\"\nPrint s + \"b\"\nPrint (x + 1) * y\nPrint 2.5\nPrint -1 + 2 + 3\nPrint 2 * -3 * 4\nPrint -2 * 3\n?x\nIf 1<x Then Print .5 + 1\nEnd\n");
+            var (code, output) = Basic.Run("x = 2\nx += 3\nLet y = x - 1\ny -= 1\ns = \"a\"\nPrint s + \"b\"\nPrint (x + 1) * y\nPrint 2.5\nPrint -1 + 2 + 3\nPrint 2 * -3 * 4\nPrint -2 * 3\nPrint -x + 1\n?x\nIf 1<x Then Print .5 + 1\nEnd\n");
             Assert.Equal(0, code);
-            Assert.Equal("ab\n18\n2.5\n4\n-24\n-6\n5\n1.5\n", output);
+            Assert.Equal("ab\n18\n2.5\n4\n-24\n-6\n-4\n5\n1.5\n", output);
         }
 
         [Fact]
