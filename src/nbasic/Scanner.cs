@@ -565,9 +565,9 @@ namespace nbasic {
             state = 1;
           } else {
             buf.Append(c);
-            // Line feeds inside @"..." stay in the string. They move the line count only while
+            // Line feeds inside @"..." stay in the string. They move the line count unless
             // scanning_RLL is on.
-            if (c == LF && scanning_RLL) {
+            if (c == LF && !scanning_RLL) {
                 ++lineNumber;
               }
           }

@@ -65,6 +65,7 @@ End
             var (code, output) = Basic.Run("Print 1\nPrnt 2\n");
             Assert.Equal(9, code);
             Assert.Contains("Line=2 \"Parser\" ST001 \"A statement cannot start with this word.\" \"Prnt\"", output);
+            Assert.Contains("Line=4 \"Parser\" ST001", Basic.Run("x = @\"a\nb\"\nPrint x\nPrnt 2\n").output);
         }
 
         [Fact]
