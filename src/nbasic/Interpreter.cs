@@ -642,8 +642,8 @@ namespace nbasic
             Instruction inst = null;
             object forLock = null;
             // Every nested run with a break code takes one of seven monitors from forSyncStock and
-            // pushes it on forSync, so at most seven nested runs can be active; the eighth fails
-            // with IP025.
+            // pushes it on forSync until it ends, so at most seven nested runs can be active at
+            // once; the eighth fails with IP025.
             if (breakCode != NoBreak)
             {
                 if (forSyncStock.Count > 0)
@@ -1326,7 +1326,11 @@ namespace nbasic
                                 }
                             case SYSCALL:
                                 {
-                                    cSysCall(inst.operand, ref IP, ref branch);
+                                    if (cSysCall(inst.operand, ref IP, ref branch) != 0)
+                                    {
+                                        lastAddr = IP;
+                                        return ERROR;
+                                    }
                                     break;
                                 }
                             case CONVERT:
@@ -1416,6 +1420,11 @@ namespace nbasic
                 FatalErrorMessage = ex.Message;
                 logger.error(IP, StageName, "", ex.StackTrace);
                 StackTrace = ex.StackTrace;
+            }
+            finally
+            {
+                if (forLock != null)
+                    forSyncStock.Push(forSync.Pop());
             }
 
             lastAddr = IP;
@@ -4168,17 +4177,20 @@ namespace nbasic
                         bool taken = false;
                         try
                         {
-                            // Locked blocks take a monitor from a pool of eight per interpreter,
-                            // and it is not put back here, so at most eight LOCK blocks can run on
-                            // one instance. When the pool is empty, the lock object is null and
-                            // Monitor.Enter throws.
+                            // Locked blocks take a monitor from a pool of eight per interpreter
+                            // and put it back at their end, so at most eight LOCK blocks can be
+                            // nested on one instance. When the pool is empty, the lock object is
+                            // null and Monitor.Enter throws.
                             Monitor.Enter(forLock = getLockObject(), ref taken);
-                            execute((int)operand[1], SYSCALL, out rc);
+                            if (execute((int)operand[1], SYSCALL, out rc) == ERROR)
+                                return ERROR;
                         }
                         finally
                         {
                             if (taken)
                                 Monitor.Exit(forLock);
+                            if (forLock != null)
+                                releaseLockObject(forLock);
                         }
                         // p goes to the closing SYSCALL where the body stopped, so the main
                         // loop goes on after it.

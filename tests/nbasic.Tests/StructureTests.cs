@@ -219,7 +219,7 @@ Next
         [Fact]
         public void EventsAndBeginBlocks()
         {
-            Assert.Equal("posted\ntick 5\n1\nevent got 7\n", Run(@"
+            Assert.Equal("posted\ntick 5\n1\nevent got 7\n9\n", Run(@"
 OnTick = Sub(x)
   Print ""tick "" + x
 End Sub
@@ -231,6 +231,13 @@ h = Sub(v)
   Print ""event got "" + v
 End Sub
 Event h(7)
+n = 0
+For i = 1 To 9
+  Synchronized
+    n += 1
+  End Synchronized
+Next
+Print n
 "));
             string blocks = @"
 Begin @first
@@ -318,6 +325,7 @@ Print Trim(ReadFile(""one.txt""))
         [Theory]
         [InlineData("Class P\n  Dim x = 1\n  Sub New()\n  End Sub\nEnd Class\np = P.New()\nPrint p.y\n", "IP015")]
         [InlineData("Class P\n  Dim x = 1\n", "Line=1 \"Parser\" ST023")]
+        [InlineData("Class P\n  Sub New()\n  End Sub\nEnd Class\np = P.New()\nSynchronized\n  p.Z()\nEnd Synchronized\n", "IP015")]
         public void MisspeltMembersAndUnclosedClassesFail(string source, string message)
         {
             var (code, output) = Basic.Run(source);
