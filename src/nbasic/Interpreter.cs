@@ -3186,10 +3186,8 @@ namespace nbasic
             }
             else
             {
-                // The scalar store runs setSymbolDef first, with force and a global search. It
-                // updates or creates the symbol before the read-only check that follows, so the
-                // check cannot stop that first write.
-                this.setSymbolDef(name, o, true, true);
+                // A scalar is stored where it is found, a local or a global, unless it is
+                // read-only (IP008); a new one is created in the innermost scope.
                 int found = this.containsSymbolDef(name, false);
                 if (found >= 0)
                 {
@@ -3208,6 +3206,13 @@ namespace nbasic
                 }
                 else if (global.ContainsKey(name))
                 {
+                    if (global[name].readOnly)
+                    {
+                        logger.error(p, StageName, "IP008", name);
+                        FatalErrorMessage = string.Format("{0:0####}: IP008: {1}", p,
+                            logger.getMessage("IP008"));
+                        return ERROR;
+                    }
                     global[name].value = o;
                 }
                 else

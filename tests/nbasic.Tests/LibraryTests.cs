@@ -239,6 +239,7 @@ Print p.Twice()
         [InlineData("Begin @h\n  k = Mutex.New(\"nbt8\")\n  k.Lock()\n  Sleep(1000)\nEnd\nSleep(300)\nm = Mutex.New(\"nbt8\")\nm.Lock(100)\n", "timed out")]
         [InlineData("Print Diagnosis.DumpLocalStorage(3)\n", "Index was out of range")]
         [InlineData("Print CType(\"x\", \"System.Int32\")\n", "Input string was not in a correct format")]
+        [InlineData("x = 1\nSetReadOnly(\"x\", True)\nIf x = 1 Then\n  x = 2\nEnd If\n", "IP008")]
         public void FailingBuiltinStopsTheProgramWith9(string source, string message)
         {
             var (code, output) = Basic.Run(source + "Print \"after\"\n");
