@@ -1582,10 +1582,6 @@ namespace nbasic
                                     {
                                         branchAddr = (int)inst.operand[0];
                                     }
-                                    else if ((string)o2 == "")
-                                    {
-                                        branchAddr = (int)inst.operand[0];
-                                    }
                                 }
                                 else if (o1 is DateTime && o2 is DateTime)
                                 {

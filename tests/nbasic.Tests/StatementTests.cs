@@ -65,7 +65,7 @@ Next
         [Fact]
         public void Branches()
         {
-            Assert.Equal("mid\nge\nfive\nelse\nin gosub\nback\nafter goto\n", Run(@"
+            Assert.Equal("mid\nge\nfive\nelse\nempty\nin gosub\nback\nafter goto\n", Run(@"
 x = 5
 If x > 7 Then
   Print ""big""
@@ -88,6 +88,8 @@ Select x
   Case Else
     Print ""else""
 End Select
+e = """"
+If e = """" Then Print ""empty""
 Gosub 100
 Print ""back""
 Goto 200
