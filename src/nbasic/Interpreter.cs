@@ -1120,7 +1120,7 @@ namespace nbasic
                                     // that compares against ERROR therefore does not treat an
                                     // int-coded throw as a failure.
                                     int code = -1;
-                                    if (inst.operand == null)
+                                    if (inst.operand == null || inst.operand.Length == 0)
                                     {
                                         exception = new LocalException(-1, inst.lineNo);
                                     }
@@ -1151,7 +1151,7 @@ namespace nbasic
                                     // the handler and IP is set, but branch stays false. The main
                                     // loop then increments IP, so execution resumes at operand[1]
                                     // + 1.
-                                    if (inst.operand.Length > 1)
+                                    if (inst.operand != null && inst.operand.Length > 1)
                                     {
                                         if (inst.operand[1] != null && inst.operand[1] is Int32)
                                         {
@@ -1253,11 +1253,10 @@ namespace nbasic
                                         if (proc.StartInfo.FileName == "")
                                         {
                                             string param = "";
-                                            object o = stack.Peek();
-                                            // o is read once, before the loop, so only the type of
-                                            // the first value is checked. Every following value is
-                                            // popped whatever its type until the stack is empty.
-                                            while (stack.Count > 0 && (o is string || o is int || o is double))
+                                            object o;
+                                            // Each value's type is checked before it is popped, so
+                                            // the joining stops at the first other value beneath.
+                                            while (stack.Count > 0 && ((o = stack.Peek()) is string || o is int || o is double))
                                                 param = stack.Pop().ToString() + param;
                                             string[] cmd = param.Split(new char[] { ' ' }, 2);
                                             if (cmd.Length > 1)
@@ -3266,7 +3265,7 @@ namespace nbasic
             else
             {
                 factor1 = new Factor(logger, 0);
-                factor1.wrap((string)inst.operand[0], o.GetType(), true, inst.lineNo);
+                factor1.wrap((string)inst.operand[0], (o == null) ? null : o.GetType(), true, inst.lineNo);
             }
 
             SymbolDef def;
@@ -4673,7 +4672,7 @@ namespace nbasic
                 }
 
                 stack.Clear();
-                for (int i = 0; i < faccsav.Length; i++)
+                for (int i = faccsav.Length - 1; i >= 0; i--)
                 {
                     stack.Push(faccsav[i]);
                 }

@@ -270,7 +270,7 @@ Print ""done""
         [Fact]
         public void ShellCommandsAndILBlocks()
         {
-            Assert.Equal("hi\n0\n3\none\ntwo\n42\n7\n", Run(@"
+            Assert.Equal("hi\n0\n3\none\ntwo\n42\n7\nTrue\n", Run(@"
 x = `echo hi`
 Print Trim(x)
 Print $ExitCode
@@ -280,6 +280,7 @@ Print $ExitCode
 echo two >> two.txt`
 Sleep(1000)
 Print Trim(ReadFile(""two.txt""))
+z = Nothing
 `#!IL
   LDC 40
   LDC 2
@@ -290,14 +291,21 @@ Print Trim(ReadFile(""two.txt""))
   CALL System.Console WriteLine
 10 LDC 7
   CALL System.Console WriteLine
+  LDS z
+  STS w
 `
+Print IsNull(""w"")
+`#!IL
+  THROW
+`
+Print ""not here""
 "));
         }
 
         [Fact]
         public void NestedRunsEndAtTheirOwnLevelAndCommandsTakeVariables()
         {
-            Assert.Equal("3\n5\nafter loop\npre abc post\nabcabc-x\nstarted\n", Run(@"
+            Assert.Equal("3\n5\n91\nafter loop\npre abc post\nabcabc-x\nabc\nstarted\n", Run(@"
 Sub Show(s)
   Print Len(s)
 End Sub
@@ -305,8 +313,12 @@ Invoke(AddressOf(""Show""), True, [""abc""])
 f = Sub()
   Print CStr(5)
 End Sub
+Function W()
+  Sleep(500)
+  Return 1
+End Function
 t = SetTimeout(f, 100000, 50)
-Sleep(500)
+Print 100 - (10 - W())
 Begin @a
   For i = 1 To 2
   Next
@@ -316,6 +328,9 @@ Sleep(500)
 n = ""abc""
 Print Trim(`echo pre $n; post`)
 Print Trim(`echo $n;$n;-x`)
+l = [1]
+AddItem(l, `echo $n;`)
+Print Trim(l[1])
 `echo started > one.txt`
 Sleep(500)
 Print Trim(ReadFile(""one.txt""))
