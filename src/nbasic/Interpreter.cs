@@ -73,13 +73,20 @@ namespace nbasic
 
         public class IntRange : IEnumerable
         {
+            int start;
             int end;
             int i;
 
             public IntRange(int start, int end)
             {
+                this.start = start;
                 this.end = end;
                 this.i = start;
+            }
+
+            public void Reset()
+            {
+                i = start;
             }
 
             public IEnumerator GetEnumerator()
@@ -3726,9 +3733,13 @@ namespace nbasic
                     }
                 case ENUM_RESET:
                     {
-                        IEnumerable eables = (IEnumerable)stack.Pop();
-                        IEnumerator eator = eables.GetEnumerator();
-                        eator.Reset();
+                        // What ENUM_NEXT steps, a range or an IEnumerator, goes back to its
+                        // start; any other collection gives a new enumerator, which starts there.
+                        object eo = stack.Pop();
+                        if (eo is IntRange)
+                            ((IntRange)eo).Reset();
+                        else
+                            ((eo as IEnumerator) ?? ((IEnumerable)eo).GetEnumerator()).Reset();
                         break;
                     }
                 case ENUM_RANGE:
@@ -4127,7 +4138,7 @@ namespace nbasic
                     }
                 case SYSCALL_ISNULL: // See whether the symbol is null
                     {
-                        int rlevel = containsSymbolDef((string)operand[1], false);
+                        int rlevel = containsSymbolDef((string)operand[1], true);
                         if (rlevel == Interpreter.FOUND_GLOBAL) // Found
                         {
                             stack.Push(global[(string)operand[1]].value == null);
