@@ -3514,22 +3514,16 @@ namespace nbasic
             {
                 refName = operand[2] as string;
                 
-                // The receiver is looked up in globals first. The local search runs down to scope
-                // 0 without stopping, so the outermost matching scope wins, which is the opposite
-                // of normal lookup.
-                if (global.ContainsKey(refName))
+                // The receiver is looked up as other names are: the innermost scope that holds
+                // it wins, and a global only when no scope does.
+                found = containsSymbolDef(refName, true);
+                if (found == FOUND_GLOBAL)
                 {
                     invoker = global[refName].value;
                 }
-                else
+                else if (found >= 0)
                 {
-                    for (found = local.Count - 1; found >= 0; found--)
-                    {
-                        if (local[found].ContainsKey(refName))
-                        {
-                            invoker = local[found][refName].value;
-                        }
-                    }
+                    invoker = local[found][refName].value;
                 }
             }
 

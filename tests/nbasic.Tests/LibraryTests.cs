@@ -227,9 +227,15 @@ Class Pt
 End Class
 p = Pt.New(4)
 Print p.Twice()
+Sub Own()
+  Dim sb = 0
+  sb = System.Text.StringBuilder.New(""own"")
+  Print sb.ToString()
+End Sub
+Own()
 ", args: "\"" + asm + "\"");
             Assert.Equal(0, code);
-            Assert.Equal("abcd\n4\n7\n2147483647\nSystem.Text.StringBuilder\nTrue\nFalse\n43\nSystem.UriBuilder\nnbasic.Mutex\n8\n", output);
+            Assert.Equal("abcd\n4\n7\n2147483647\nSystem.Text.StringBuilder\nTrue\nFalse\n43\nSystem.UriBuilder\nnbasic.Mutex\n8\nown\n", output);
         }
 
         [Theory]
