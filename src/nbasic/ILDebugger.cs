@@ -307,6 +307,7 @@ q Quit (abort) program.
 
 		private void ShowSourceList(){
 			int line = 1;
+			if ( srclist == null ) { Console.WriteLine("No source informations."); return; }
 			foreach ( var l in srclist ) {
 				Console.WriteLine("{0:0####}: {1}", line, l);
 				line++;
@@ -334,13 +335,13 @@ q Quit (abort) program.
 				lineNo = ilist[ic].lineNo > 0 ? ilist[ic].lineNo : lineNo;
 				if ( ic == current ) {
 					Console.WriteLine("> {0:#####} {1}", ic, ilist[ic]);
-					if ( lineNoOld >= 0 && lineNoOld != lineNo ) {
+					if ( lineNoOld >= 0 && lineNoOld != lineNo && srclist != null ) {
 						// srclist is null when no source file was loaded; line numbers start at 1.
 						Console.WriteLine(">  {0:#####} {1}", lineNo, srclist[lineNo - 1]);
 					}
 				} else {
 					Console.WriteLine("  {0:#####} {1}", ic, ilist[ic]);
-					if ( lineNoOld >= 0 && lineNoOld != lineNo ) {
+					if ( lineNoOld >= 0 && lineNoOld != lineNo && srclist != null ) {
 						SystemCore.TextColor((int)ConsoleColor.Green, (int)ConsoleColor.Black);
 						Console.WriteLine("  {0:#####} {1}", lineNo, srclist[lineNo - 1]);
 						SystemCore.TextColor((int)ConsoleColor.Gray, (int)ConsoleColor.Black);
@@ -508,8 +509,8 @@ other key:  To be canceled.
 		/// </summary>
 		/// <param name="p"></param>
 		public void setBP(int p) {
-			// Only the upper bound is checked; a duplicate location is added to BPs again.
-			if ( ilist.Count > p ) {
+			// A duplicate location is added to BPs again.
+			if ( p >= 0 && ilist.Count > p ) {
 				BPs.Add(p);
 				ilist[p].breakPoint = true;
 			}
@@ -518,9 +519,9 @@ other key:  To be canceled.
 		/// Reset (clear) one break point.
 		/// </summary>
 		public void resetBP(int p) {
-			// Removes only the first matching entry, and indexes ilist without a bounds check.
+			// Removes only the first matching entry.
 			BPs.Remove(p);
-			ilist[p].breakPoint = false;
+			if ( p >= 0 && ilist.Count > p ) ilist[p].breakPoint = false;
 		}
 		/// <summary>
 		/// Clear all of break points.
@@ -609,9 +610,10 @@ other key:  To be canceled.
 			// A negative argument means the current instruction pointer.
 			int ip = ( p < 0 ) ? current : p;
 			int lineNo = ilist[ip].lineNo;
-			// A negative line number means the instruction carries no source position.
-			if ( lineNo < 0 ) return "No source informations.";
-			return srclist[lineNo];
+			// A line number of 0 or less means the instruction carries no source position; line
+			// numbers start at 1.
+			if ( lineNo <= 0 || srclist == null ) return "No source informations.";
+			return srclist[lineNo - 1];
 		}
 
 	}

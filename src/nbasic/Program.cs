@@ -253,8 +253,9 @@ namespace nbasic
 							SystemCore.exec = new Interpreter(il, StackSize, log);
 							SystemCore.initStock (il, StackSize, log);
 
+							// ILファイルにはソース行がないので、デバッガにはソースファイルを渡さない
 							if ((option & OPTION_debug) != 0)
-								SystemCore.exec.enableDebug(srcfile);
+								SystemCore.exec.enableDebug(Path.GetExtension(srcfile).Equals(".bil") ? "" : srcfile);
 
 							int retval;
 							int error = SystemCore.exec.execute(0x00, Interpreter.NoBreak, out retval);

@@ -61,6 +61,22 @@ namespace nbasic.Tests
             string src = "f = Function(a)\nReturn a + 1\nEnd Function\nPrint f(Eval(\"1+1\"))\nPrint $Args[0]\nPrint $Data\nEnd\nd1\n";
             Assert.Equal((0, "3\nx\nd1\n"), Basic.Run(src, "-save", "x", dir));
             Assert.Equal((0, "3\ny\nd1\n"), Basic.Start("test.bil y", dir));
+            // The debugger reads keys from a terminal, which script gives it. A .bil file has no
+            // source lines; break points outside the IL are not set.
+            var psi = new System.Diagnostics.ProcessStartInfo("script", "-qfec \"mono '" + Basic.Exe + "' -debug test.bil y\" /dev/null")
+                { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["TERM"] = "xterm";
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                var output = p.StandardOutput.ReadToEndAsync();
+                p.StandardInput.Write("/-Lb-1\rr99999\rc");
+                p.StandardInput.Close();
+                bool ended = p.WaitForExit(30000);
+                if (!ended) p.Kill();
+                Assert.True(ended && p.ExitCode == 0, output.Result);
+                Assert.Contains("\nNo source informations.\r\n", output.Result);
+                Assert.Contains("\n3\r\ny\r\nd1\r\n", output.Result);
+            }
         }
 
         [Fact]
