@@ -15,7 +15,7 @@ namespace nbasic
         /// <summary>
         /// Log level including source
         /// </summary>
-        private SourceLevels levels = SourceLevels.Error;
+        private SourceLevels levels = SourceLevels.Warning;
 
         TraceSource logger;
 
@@ -70,7 +70,7 @@ namespace nbasic
             init("nbasic", filename);
             ErrorCount = 0;
             messages = new Dictionary<string, string>();
-            // The TraceSource is built with SourceLevels.Error, so this Information event is
+            // The TraceSource is built with SourceLevels.Warning, so this Information event is
             // filtered out and never reaches the file.
             logger.TraceInformation("** nbasic started on " + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString() + " **");
             messageList = new List<string>();

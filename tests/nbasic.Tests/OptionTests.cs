@@ -36,8 +36,9 @@ namespace nbasic.Tests
         public void MissingIncludeIsLoggedWithItsMessage()
         {
             string dir = Basic.NewFolder();
-            Assert.Equal((0, "1\n"), Basic.Run("#include \"nothere.bas\"\nPrint 1\nEnd\n", dir: dir));
+            Assert.Equal((0, "1\n"), Basic.Run("#include \"nothere.bas\"\n#pragma stdlib maybe\nPrint 1\nEnd\n", dir: dir));
             Assert.Contains("E004 The included file could not be read: ", File.ReadAllText(Path.Combine(dir, "test.log")));
+            Assert.Contains("Warning: 2 : PreProcessor : #pragma stdlib expects yes or no", File.ReadAllText(Path.Combine(dir, "test.log")));
         }
 
         [Fact]
