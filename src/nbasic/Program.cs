@@ -334,7 +334,8 @@ namespace nbasic
 			bool srcfileSeted = false;
 			for (int i = 0; i < args.Length; i++)
 			{
-				if (args[i].IndexOf('-') == 0)
+				// ソースファイルの後の引数はプログラムの引数 ($Args) なので、オプションとして扱わない
+				if (args[i].IndexOf('-') == 0 && !srcfileSeted)
 				{
 					if (args[i].IndexOf("token") == 1)
 						option |= OPTION_token;

@@ -53,6 +53,7 @@ namespace nbasic.Tests
         {
             Assert.Equal((100, ""), Basic.Run("Print 1\nEnd\n", "-check"));
             Assert.Equal(9, Basic.Run("Prnt 1\n", "-check").code);
+            Assert.Equal((0, "-check\n"), Basic.Run("Print $Args[0]\nEnd\n", "", "-check"));
             string listed = Basic.Run("Print 1\nEnd\n", "-token -syntax -check").output;
             Assert.Contains("(Print, KEYWORD, 1)\n", listed);
             Assert.Contains("Statement: PRINT; line=1; level=0\n", listed);
