@@ -927,7 +927,7 @@ namespace nbasic
 		}
 		/// <summary>
 		/// Negates numeric constants or the wrapped expression; a variable, item or call becomes
-		/// the expression 0 - it. Other value types such as strings are left unchanged.
+		/// the expression 0 - it. Other constants, such as strings, are left unchanged.
 		/// </summary>
 		public void invert()
 		{

@@ -51,6 +51,7 @@ End
                 "c.SetText(\"ab\", 2, 12, 0)\nTextColor(7, 0)\nc.Redraw()\n");
             var psi = new ProcessStartInfo("script", "-qec \"stty cols 80 rows 24; mono '" + Basic.Exe + "' w.bas\" /dev/null")
                 { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["TERM"] = "xterm";
             using (var p = Process.Start(psi))
             {
                 string output = p.StandardOutput.ReadToEnd();
