@@ -1,5 +1,5 @@
 // Stand-in for System.Management (WMI), which Mono leaves unimplemented (NotImplementedException).
-// It has only what _cs___WMI.cs calls: new ManagementObjectSearcher(query).Get(), enumerating the
+// It has only what WMI.cs calls: new ManagementObjectSearcher(query).Get(), enumerating the
 // ManagementObject rows and reading their properties by name. Each "SELECT * FROM Win32_..." query is
 // answered from what Linux tells through .NET and /proc; a property with no Linux counterpart is null,
 // and a class with none (Win32_Printer, Win32_NTLogEvent, Win32_Service, ...) gives no rows.
