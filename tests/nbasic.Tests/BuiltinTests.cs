@@ -6,7 +6,7 @@ using Xunit;
 namespace nbasic.Tests
 {
     /// <summary>
-    /// The built-ins of SystemCore (issue 6, first half), one short program per group.
+    /// The built-ins of SystemCore, one short program per group.
     /// </summary>
     public class BuiltinTests
     {
