@@ -878,7 +878,7 @@ namespace nbasic
             int result = exec.execute(0, Interpreter.NoBreak, out pc);
             // A result code of 9 from execute is treated as a failed run, so Eval returns null in
             // that case, the same as for a scan, parse or IL failure.
-            if (result == 9)
+            if (result == Interpreter.ERROR)
             {
                 return null;
             }
