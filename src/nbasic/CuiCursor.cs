@@ -30,15 +30,15 @@ namespace nbasic
 		/// </summary>
 		public static int GetStringWidth(string str)
 		{
-			byte[] b = System.Text.Encoding.Unicode.GetBytes(str);
-			int l = 0;
+			byte[] bytes = System.Text.Encoding.Unicode.GetBytes(str);
+			int width = 0;
 
-			foreach(byte bb in b){
-				if (bb != 0) {
-					l++;
+			foreach(byte b in bytes){
+				if (b != 0) {
+					width++;
 				}
 			}
-			return l;
+			return width;
 		}
 	}
 }
