@@ -123,13 +123,13 @@ namespace nbasic
 			int length = CuiCursor.GetStringWidth(str);
 			
 			Move(0, y);
-			int lineCount;
+			int leftPad;
 			switch (align) {
 				case ALIGN_CENTER:
-					lineCount = Math.Max(0, (W - length) / 2);
-					sb.Append(' ', lineCount);
+					leftPad = Math.Max(0, (W - length) / 2);
+					sb.Append(' ', leftPad);
 					sb.Append(str);
-					int n = lineCount;
+					int n = leftPad;
 					// Parity of W less the width of str decides the extra pad; with W=10 and a
 					// 3-column string, 3 leading and 4 trailing spaces give 10.
 					if ((W - length) %2 == 1) {
@@ -139,8 +139,8 @@ namespace nbasic
 					break;
 
 				case ALIGN_RIGHT:
-					lineCount = Math.Max(0, W - length);
-					sb.Append(' ', lineCount);
+					leftPad = Math.Max(0, W - length);
+					sb.Append(' ', leftPad);
 					sb.Append(str);
 				break;
 
@@ -148,7 +148,7 @@ namespace nbasic
 				default:
 					sb.Append(str);
 					sb.Append(' ', Math.Max(0, W - length));
-					lineCount = 0;
+					leftPad = 0;
 					break;
 			}
 			Console.Write(sb.ToString());
