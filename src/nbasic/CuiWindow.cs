@@ -84,7 +84,7 @@ namespace nbasic
 		public void Fill(char c=' ')
 		{
 			StringBuilder sb = new StringBuilder();
-			sb.Append(c, W/1);
+			sb.Append(c, W);
 
 			for (int y=0; y<H; y++) {
 				Move(0, y);
@@ -95,7 +95,7 @@ namespace nbasic
 		public virtual void Fill(int x, int y, int w, int h, char c=' ')
 		{
 			StringBuilder sb = new StringBuilder();
-			sb.Append(c, w/1);
+			sb.Append(c, w);
 
 			for (int i=y; i<y+h; i++) {
 				Move(x, i);
