@@ -20,7 +20,7 @@ namespace nbasic
 
 		public int X, Y, W, H;
 		private bool bFrame;
-		private char filled;
+		private char fillChar;
 
 		public static KeyInput KeyInputCallback;
 		
@@ -53,8 +53,8 @@ namespace nbasic
 				DrawBorder();
 			}
 
-			if (filled > 0) {
-				Fill(filled);
+			if (fillChar > 0) {
+				Fill(fillChar);
 			}
 
 			// ControlをRedrawする
