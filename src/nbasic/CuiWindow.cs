@@ -70,9 +70,8 @@ namespace nbasic
 		public void Focus(string name)
 		{
 			try {
-				var c = controls.Where(o => o.name==name);
-				CuiControl x = c.First();
-				CuiCursor.Move(x.X, x.Y);
+				CuiControl control = controls.Where(o => o.name==name).First();
+				CuiCursor.Move(control.X, control.Y);
 			} catch (Exception) {
 				
 			}
