@@ -52,7 +52,7 @@ namespace nbasic
 		/// </summary>
 		public void SetText(string str)
 		{
-			SetCursor(0);
+			SetCursor(BEGIN);
 			fgColor = Console.ForegroundColor;
 			bgColor = Console.BackgroundColor;
 			this.text = str;
