@@ -253,8 +253,8 @@ q Quit (abort) program.
 			var finds = watchList.Where((w) => w == watch);
 			if ( finds.Count() > 0 ) {
 				Console.Write("The variable \"{0}\" already exists. (Delete=d, Cancel=others): ", watch);
-				string xxx = Console.ReadLine();
-				if ( xxx == "d" ) {
+				string answer = Console.ReadLine();
+				if ( answer == "d" ) {
 					watchList.Remove(watch);
 					Console.WriteLine("\n\"{0}\" has been deleted. ", watch);
 				} else {
