@@ -1921,7 +1921,7 @@ namespace nbasic
             int n1 = 0, n2 = 0;
             bool b1 = false, b2 = false;
 
-            bool bString = false;
+            bool bools = false;
 
             // Ints give bitwise results (6 AND 3 is 2) and bools give logical results. A mixed
             // pair, such as an int with a bool, logs IP014 and yields null.
@@ -1934,7 +1934,7 @@ namespace nbasic
             {
                 b1 = (bool)x;
                 b2 = (bool)y;
-                bString = true;
+                bools = true;
             }
             else
             {
@@ -1945,7 +1945,7 @@ namespace nbasic
             }
 
             object n = null;
-            if (bString)
+            if (bools)
             {
                 switch (op)
                 {
