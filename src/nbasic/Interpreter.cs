@@ -3554,15 +3554,15 @@ namespace nbasic
                 }
             }
 
-            int laste = (prmList == null) ? 0 : prmList.Count;
-            object[] prm = new object[laste];
-            if (laste > 0)
+            int argCount = (prmList == null) ? 0 : prmList.Count;
+            object[] prm = new object[argCount];
+            if (argCount > 0)
             {
                 // prmList.Count values are popped; the deepest one becomes prm[0], so arguments
                 // keep source order.
-                for (int i = 0; i < laste; i++)
+                for (int i = 0; i < argCount; i++)
                 {
-                    prm[laste - i - 1] = stack.Pop();
+                    prm[argCount - i - 1] = stack.Pop();
                 }
             }
 
