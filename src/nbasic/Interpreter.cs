@@ -3699,22 +3699,22 @@ namespace nbasic
             {
                 case ENUM_NEXT:
                     {
-                        IEnumerator eator;
+                        IEnumerator enumerator;
                         // An IntRange in the stack is consumed, and a new enumerator is made from
                         // it each time. It keeps the position only because IntRange keeps its
                         // counter in a field.
                         if (this.stack.Peek() is IntRange)
                         {
                             var irange = (IntRange)this.stack.Pop();
-                            eator = irange.GetEnumerator();
+                            enumerator = irange.GetEnumerator();
                         }
                         else
                         {
-                            eator = (IEnumerator)stack.Pop();
+                            enumerator = (IEnumerator)stack.Pop();
                         }
-                        if (eator.MoveNext())
+                        if (enumerator.MoveNext())
                         {
-                            stack.Push(eator.Current);
+                            stack.Push(enumerator.Current);
                         }
                         else
                         {
