@@ -4626,7 +4626,7 @@ namespace nbasic
         public void Interrupt(int EntryPoint, object[] Params = null, byte EndMark = RET)
         {
             int lastAddr;
-            object[] faccsav;
+            object[] savedStack;
             SymbolDef def;
             string name;
             int r;
@@ -4643,8 +4643,8 @@ namespace nbasic
                 // stack holding only its parameters. The stack is then restored in its original
                 // order, because CopyTo gives top-first order and the values are pushed back from
                 // the last one.
-                faccsav = new object[stack.Count];
-                stack.CopyTo(faccsav, 0);
+                savedStack = new object[stack.Count];
+                stack.CopyTo(savedStack, 0);
                 stack.Clear();
                 if (Params != null)
                 {
@@ -4677,9 +4677,9 @@ namespace nbasic
                 }
 
                 stack.Clear();
-                for (int i = faccsav.Length - 1; i >= 0; i--)
+                for (int i = savedStack.Length - 1; i >= 0; i--)
                 {
-                    stack.Push(faccsav[i]);
+                    stack.Push(savedStack[i]);
                 }
 
             }
