@@ -491,7 +491,7 @@ namespace nbasic
         HttpListenerClass httpServer = null;
         HttpClientClass httpClient = null;
         int httpEntry = -1;
-        int httpEntry2 = -1;
+        int httpClientEntry = -1;
 
         /// <summary>
         /// Constructor
@@ -584,7 +584,7 @@ namespace nbasic
 
         public int InitializeHttpClient(int address)
         {
-            httpEntry2 = address;
+            httpClientEntry = address;
             this.httpClient = new HttpClientClass();
             return 1;
         }
@@ -593,7 +593,7 @@ namespace nbasic
         {
             List<object> prm = new List<object>();
             prm.Add(text);
-            Invoke(httpEntry2, true, prm); // invoke subroutine
+            Invoke(httpClientEntry, true, prm); // invoke subroutine
         }
 
         public int GetHttpClient(string url)
