@@ -4178,7 +4178,7 @@ namespace nbasic
                 case SYSCALL_LOCK:
                     {
                         object forLock = null;
-                        int rc;
+                        int lastAddr;
                         bool taken = false;
                         try
                         {
@@ -4187,7 +4187,7 @@ namespace nbasic
                             // nested on one instance. When the pool is empty, the lock object is
                             // null and Monitor.Enter throws.
                             Monitor.Enter(forLock = getLockObject(), ref taken);
-                            if (execute((int)operand[1], SYSCALL, out rc) == ERROR)
+                            if (execute((int)operand[1], SYSCALL, out lastAddr) == ERROR)
                                 return ERROR;
                         }
                         finally
@@ -4199,7 +4199,7 @@ namespace nbasic
                         }
                         // p goes to the closing SYSCALL where the body stopped, so the main
                         // loop goes on after it.
-                        p = rc;
+                        p = lastAddr;
                         break;
                     }
                 case SYSCALL_QUERY:
@@ -5216,12 +5216,12 @@ namespace nbasic
                 if(global[item.name].value is FunctionClass)
                 {
                     FunctionClass fc = (FunctionClass)global[item.name].value;
-                    int rc;
+                    int lastAddr;
                     for (int i = 0; i < item.prm.Length; i++)
                     {
                         stack.Push(item.prm[i]);
                     }
-                    if (execute(fc.EntryPoint, RET, out rc) == ERROR)
+                    if (execute(fc.EntryPoint, RET, out lastAddr) == ERROR)
                     {
                         return -1;
                     }
@@ -5231,12 +5231,12 @@ namespace nbasic
                     List<FunctionClass> fcList = (List<FunctionClass>)global[item.name].value;
                     foreach(FunctionClass fc in fcList)
                     {
-                        int rc;
+                        int lastAddr;
                         for (int i = 0; i < item.prm.Length; i++)
                         {
                             stack.Push(item.prm[i]);
                         }
-                        if (execute(fc.EntryPoint, RET, out rc) == ERROR)
+                        if (execute(fc.EntryPoint, RET, out lastAddr) == ERROR)
                         {
                             return -1;
                         }
