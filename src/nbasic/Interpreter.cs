@@ -3479,8 +3479,7 @@ namespace nbasic
                     }
                 }
 
-                string name1 = (string)inst.operand[0];
-                def = global[name1];
+                def = global[name];
                 // A global function's info holds the target as [class, method] and its parameter
                 // map; doMethod pops the arguments using the size of that map.
                 List<object> a = (List<object>)def.info;
