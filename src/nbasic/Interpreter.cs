@@ -3482,10 +3482,10 @@ namespace nbasic
                 def = global[name];
                 // A global function's info holds the target as [class, method] and its parameter
                 // map; doMethod pops the arguments using the size of that map.
-                List<object> a = (List<object>)def.info;
-                object[] a0 = (object[])a[0];
-                Dictionary<string, object> a1 = (Dictionary<string, object>)a[1];
-                doMethod(a0, a1);
+                List<object> info = (List<object>)def.info;
+                object[] target = (object[])info[0];
+                Dictionary<string, object> parameters = (Dictionary<string, object>)info[1];
+                doMethod(target, parameters);
             }
             else
             {
