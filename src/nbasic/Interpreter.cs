@@ -2593,7 +2593,7 @@ namespace nbasic
                         {
                             // A List is copied to an array before it is indexed; an index out of
                             // range throws and is caught by execute.
-                            object[] obj2 = ((List<object>)factor.value).ToArray();
+                            object[] obj2 = obj.ToArray();
                             stack.Push(obj2[(int)index]);
                         }
                     }
@@ -2773,9 +2773,9 @@ namespace nbasic
                         {
                             SymbolDef def = global[name].Dup();
                             if (def.info != null && def.info is ClassClass)
-                                def.value = (ClassClass)def.info;
+                                def.value = def.info;
                             else
-                                def.value = (ClassClass)(new ClassClass(null,""));
+                                def.value = new ClassClass(null,"");
 
                             stack.Push(def);
                         }
@@ -2805,9 +2805,9 @@ namespace nbasic
                     {
                         def = global[name].Dup();
                         if (def.info != null && def.info is ClassClass)
-                            def.value = (ClassClass)def.info;
+                            def.value = def.info;
                         else
-                            def.value = (ClassClass)(new ClassClass(null, ""));
+                            def.value = new ClassClass(null, "");
                         // LDS class, 1 (a constructor) makes a new object of the class.
                         if (operand.Length > 1)
                             def.value = ((ClassClass)def.value).NewObject(c => global.ContainsKey(c) ? global[c].info as ClassClass : null);
