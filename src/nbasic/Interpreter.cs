@@ -2795,11 +2795,11 @@ namespace nbasic
                 if (global.ContainsKey(name))
                 {
                     SymbolDef def = global[name];
-                    // Types 2 and 3 are pushed like scalars; other types push a ClassClass taken
+                    // Arrays and hashes are pushed like scalars; other types push a ClassClass taken
                     // from info, or a new empty one.
                     if (def.type == SymbolTable.SCALAR)
                         stack.Push(def.value);
-                    else if (def.type == 2 || def.type == 3)
+                    else if (def.type == SymbolTable.ARRAY || def.type == SymbolTable.HASH)
                         stack.Push(def.value);
                     else  // object)
                     {
