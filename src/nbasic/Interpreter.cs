@@ -618,9 +618,9 @@ namespace nbasic
         public void enableDebug(string srcfile = "")
         {
             this.debug = new ILDebugger(this, il, logger, srcfile);
-            SystemCore.TextColor(10, 0);
+            SystemCore.TextColor((int)ConsoleColor.Green, (int)ConsoleColor.Black);
             System.Console.WriteLine("nbasic Version {0},  Debug mode enabled.", Score.getItem("VERSION"));
-            SystemCore.TextColor(7, 0);
+            SystemCore.TextColor((int)ConsoleColor.Gray, (int)ConsoleColor.Black);
         }
 
         public int execute(int entryPoint, byte breakCode, out int lastAddr)
