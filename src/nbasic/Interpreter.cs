@@ -5254,11 +5254,11 @@ namespace nbasic
             return 1;
         }
 
-        public string ToString(int obj)
+        public string ToString(int part)
         {
             StringBuilder sb = new StringBuilder();
 
-            switch (obj)
+            switch (part)
             {
                 case 0:
                     {
