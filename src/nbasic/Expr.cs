@@ -242,7 +242,7 @@ namespace nbasic
 		public List<object> toRPN()
 		{
 			List<object> rpnList = new List<object>();
-			bool sol = true;
+			bool first = true;
 
 			int k = 0;
 			int n = 0;
@@ -251,12 +251,12 @@ namespace nbasic
 				List<object> rpns = t.toRPN();
 				rpnList.AddRange(rpns);
 				// Runs once only, for expressions of two or more terms.
-				if (sol && terms.Count >= 2) {									// Expr:<Term>*2<Operator>
+				if (first && terms.Count >= 2) {									// Expr:<Term>*2<Operator>
 					k++;
 					t = terms[k];
 					rpns = t.toRPN();
 					rpnList.AddRange(rpns);
-					sol = false;
+					first = false;
 				}
 
 				if (n < operators.Count) {

@@ -198,7 +198,7 @@ namespace nbasic {
         /// </summary>
         public List<object> toRPN() {
             List<object> lst = new List<object>();
-            bool negative = true;
+            bool first = true;
 
             for (int i = 0, j = 0; i < factors.Count; i++) {
                 object f = factors[i];
@@ -210,7 +210,7 @@ namespace nbasic {
                     lst.Add(f);
                 }
 
-                if (negative && factors.Count >= 2) {
+                if (first && factors.Count >= 2) {
                     i++;
                     f = factors[i];
                     if (f is Expr) {
@@ -220,7 +220,7 @@ namespace nbasic {
                     } else {
                         lst.Add(f);
                     }
-                    negative = false;
+                    first = false;
                 }
                 if (j < operators.Count) {
                     Operator op = operators[j];
