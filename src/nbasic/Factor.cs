@@ -607,8 +607,8 @@ namespace nbasic
 					{
                         // Decides nested mode for the argument list by scanning backwards, so f(a,
                         // g(b), c) keeps commas after an inner call's ")" for the right level.
-                        var f = IsFuncNest(tokens, ip);
-                        var p = new ParamList(logger, f);
+                        var nest = IsFuncNest(tokens, ip);
+                        var p = new ParamList(logger, nest);
 						if (p.apply(tokens, ref ip) )
 						{
 						  	ftype = FactorType.FUNC;
