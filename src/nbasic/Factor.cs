@@ -770,8 +770,7 @@ namespace nbasic
             {
                 // Anonymous bodies get a fresh GUID as their name so they never collide with each
                 // other or with named routines.
-                var guid = Guid.NewGuid();
-                var fname = guid.ToString();
+                var fname = Guid.NewGuid().ToString();
                 var stmttype = Statement.StmtType.SUB;
                 ftype = FactorType.ANONYMOUS_S;
                 global = false;
