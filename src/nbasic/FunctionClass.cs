@@ -30,11 +30,11 @@ namespace nbasic
         /// Hands the call to the given interpreter through Interrupt; a null interpreter makes this
         /// a no-op. The interpreter stored by EnableCallack is not used here.
         /// </summary>
-        public void Callback(Interpreter ip, object[] _params)
+        public void Callback(Interpreter exec, object[] _params)
         {
-            if (ip != null)
+            if (exec != null)
             {
-                ip.Interrupt(this, _params);
+                exec.Interrupt(this, _params);
             }
         }
         public void EnableCallack(Interpreter exec)
