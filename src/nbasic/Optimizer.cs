@@ -45,8 +45,7 @@ namespace nbasic
             {
                 return true;
             }
-            bool result = true;
-            return result;
+            return true;
         }
 
 

@@ -11,8 +11,7 @@ namespace nbasic {
 
     // Instruction[] を審査する
     public bool apply(List<Instruction> il) {
-      bool error = true;
-      return error;
+      return true;
     }
 
     public override string ToString() {
