@@ -607,7 +607,7 @@ namespace nbasic
             {
                 return error("ST005", tokens[ptr]);
             }
-            string var = tokens[ptr].symbol;
+            string loopVariable = tokens[ptr].symbol;
             if (!addExpr(tokens, ref ptr) || !expect(tokens, ref ptr, "In", "ST011") || !addExpr(tokens, ref ptr))
             {
                 return false;
@@ -622,7 +622,7 @@ namespace nbasic
             {
                 return false;
             }
-            if (tokens[ptr].symbol == var)
+            if (tokens[ptr].symbol == loopVariable)
             {
                 ptr++;
             }
