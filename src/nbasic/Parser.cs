@@ -27,7 +27,7 @@ namespace nbasic
         /// <summary>
         /// Apply Parser
         /// </summary>
-        /// <param name="tlist"></param>
+        /// <param name="tokens"></param>
         /// <returns></returns>
         public bool apply(Scanner tokens)
         {
