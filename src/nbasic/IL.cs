@@ -191,7 +191,7 @@ namespace nbasic
                             data.info = "DATA";
                             // $Data is placed only when the reserved slot still holds code 0, so
                             // only the first END with data fills it.
-                            if (this[sysIncludeAddr].code == 0)
+                            if (this[sysIncludeAddr].code == Instruction.NOP)
                             {
                                 this[sysIncludeAddr] = Instruction.Gsym(new object[] { "$Data", data, 3 }, -1);
                             }
@@ -1070,20 +1070,20 @@ namespace nbasic
             if (!te.boolean)
             {
                 // A non-boolean value is compared with 0 to make the branch.
-                this.Add(new Instruction((byte)0x16, new object[] { (int)0 }, stmt.lineNo));
-                this.Add(new Instruction((byte)0x33, new object[1], stmt.lineNo));
+                this.Add(new Instruction(Instruction.LDC, new object[] { 0 }, stmt.lineNo));
+                this.Add(new Instruction(Instruction.BNE, new object[1], stmt.lineNo));
             }
             // jmppoint is the test branch. It is not reversed, so a true assertion skips the
             // message and the 0x7A.
             jmppoint = CurrentAddr;
 
             object[] seq2 = new object[] { "Asserted on " + stmt.lineNo.ToString() };
-            this.Add(new Instruction((byte)0x16, seq2, stmt.lineNo));
+            this.Add(new Instruction(Instruction.LDC, seq2, stmt.lineNo));
 
             seq2 = new object[] { "System.Console", "WriteLine" };
-            this.Add(new Instruction((byte)0x28, seq2, stmt.lineNo));
+            this.Add(new Instruction(Instruction.CALL, seq2, stmt.lineNo));
 
-            this.Add(new Instruction((byte)0x7A, new object[] { (int)0 }, stmt.lineNo));
+            this.Add(new Instruction(Instruction.THROW, new object[] { 0 }, stmt.lineNo));
             this[jmppoint].operand[0] = CurrentAddr + 1;
 
             return true;
@@ -1279,7 +1279,7 @@ namespace nbasic
             for (i = CodeStart; i < CodeEnd; i++)
             {
                 Instruction I = this[i];
-                if (I.code == (byte)0x2B && I.operand[0] is int && (int)I.operand[0] == -10)
+                if (I.code == Instruction.BR && I.operand[0] is int && (int)I.operand[0] == -10)
                 {
                     I.operand[0] = CodeEnd;
                 }
@@ -1365,7 +1365,7 @@ namespace nbasic
                 }
                 elifAddress = CurrentAddr;
                 // Code 0 means no branch was placed at ifAddress, so there is nothing to patch.
-                if (this[ifAddress].code != (byte)0)
+                if (this[ifAddress].code != Instruction.NOP)
                 {
                     // The false branch lands just past this block's closing Br or Nop, which is
                     // where the next ElseIf test or the Else begins.
@@ -1440,16 +1440,16 @@ namespace nbasic
                 // The six codes are the comparison branches toILInst emits for EQ, NE, GT, GE, LT
                 // and LE. If the condition already ended in one, that instruction is the loop's
                 // exit test. Otherwise an explicit branch on the value is appended.
-                if (inst.code != 0x2E && inst.code != 0x33 && inst.code != 0x3D &&
-                    inst.code != 0x2F && inst.code != 0x3F && inst.code != 0x36)
+                if (inst.code != Instruction.BEQ && inst.code != Instruction.BNE && inst.code != Instruction.BGT &&
+                    inst.code != Instruction.BGE && inst.code != Instruction.BLT && inst.code != Instruction.BLE)
                 {
                     if (expr.not)
                     {
-                        this.Add(new Instruction((byte)0x2E, new object[] { -1 }, -1));
+                        this.Add(new Instruction(Instruction.BEQ, new object[] { -1 }, -1));
                     }
                     else
                     {
-                        this.Add(new Instruction((byte)0x33, new object[] { -1 }, -1));
+                        this.Add(new Instruction(Instruction.BNE, new object[] { -1 }, -1));
                     }
                 }
             }
@@ -1606,11 +1606,11 @@ namespace nbasic
                 Factor.Range range = (Factor.Range)fv_array.value;
                 // A range literal pushes its start and end, and 0xFA 3 turns them into the
                 // enumerator.
-                this.Add(new Instruction((byte)0x16, new object[] { range.start }, stmt.lineNo));
-                this.Add(new Instruction((byte)0x16, new object[] { range.end }, stmt.lineNo));
-                this.Add(new Instruction((byte)0xFA, new object[] { (int)3 }, stmt.lineNo));
+                this.Add(new Instruction(Instruction.LDC, new object[] { range.start }, stmt.lineNo));
+                this.Add(new Instruction(Instruction.LDC, new object[] { range.end }, stmt.lineNo));
+                this.Add(new Instruction(Instruction.ENUM, new object[] { 3 }, stmt.lineNo));
                 enumerator = Guid.NewGuid().ToString();
-                this.Add(new Instruction((byte)0x13, new object[] { enumerator }, stmt.lineNo));
+                this.Add(new Instruction(Instruction.STL, new object[] { enumerator }, stmt.lineNo));
             }
             else
             {
@@ -1638,19 +1638,18 @@ namespace nbasic
 
             // Each pass loads the enumerator, steps it with 0xFA 1, and stores the result in the
             // loop variable. The loop ends when that value equals null.
-            this.Add(new Instruction((byte)0x11, new object[] { enumerator }, stmt.lineNo));
+            this.Add(new Instruction(Instruction.LDL, new object[] { enumerator }, stmt.lineNo));
 
             int jmpstart = this.CurrentAddr;
 
-            this.Add(new Instruction((byte)0xFA, new object[] { (int)1 }, stmt.lineNo));
+            this.Add(new Instruction(Instruction.ENUM, new object[] { 1 }, stmt.lineNo));
 
-            this.Add(new Instruction((byte)0x13, new object[] { variable }, stmt.lineNo));
-            this.Add(new Instruction((byte)0x11, new object[] { variable }, stmt.lineNo));
+            this.Add(new Instruction(Instruction.STL, new object[] { variable }, stmt.lineNo));
+            this.Add(new Instruction(Instruction.LDL, new object[] { variable }, stmt.lineNo));
 
-            byte conv = (byte)0x16;
-            this.Add(new Instruction((byte)conv, new object[] { null }, stmt.lineNo));
+            this.Add(new Instruction(Instruction.LDC, new object[] { null }, stmt.lineNo));
 
-            this.Add(new Instruction((byte)0x2E, new object[] { (int)-1 }, stmt.lineNo));
+            this.Add(new Instruction(Instruction.BEQ, new object[] { -1 }, stmt.lineNo));
 
             int jmppoint = CurrentAddr;
 
@@ -1722,8 +1721,8 @@ namespace nbasic
 
                 inst = base[CurrentAddr];
 
-                if (inst.code != 0x2E && inst.code != 0x33 && inst.code != 0x3D &&
-                    inst.code != 0x2F && inst.code != 0x3F && inst.code != 0x36)
+                if (inst.code != Instruction.BEQ && inst.code != Instruction.BNE && inst.code != Instruction.BGT &&
+                    inst.code != Instruction.BGE && inst.code != Instruction.BLT && inst.code != Instruction.BLE)
                 {
                     if (expr.not)
                     {
@@ -1792,8 +1791,8 @@ namespace nbasic
                 }
 
                 inst = base[CurrentAddr];
-                if (inst.code != 0x2E && inst.code != 0x33 && inst.code != 0x3D &&
-                    inst.code != 0x2F && inst.code != 0x3F && inst.code != 0x36)
+                if (inst.code != Instruction.BEQ && inst.code != Instruction.BNE && inst.code != Instruction.BGT &&
+                    inst.code != Instruction.BGE && inst.code != Instruction.BLT && inst.code != Instruction.BLE)
                 {
                     if (expr.not)
                     {
@@ -1852,9 +1851,9 @@ namespace nbasic
                     }
                 }
 
-                // 51 is 0x33. When the case value and the selector differ, this branch skips the
+                // When the case value and the selector differ, this branch skips the
                 // case body and the Br after it.
-                Add(new Instruction((byte)51, new object[] { (int)-1 }, stmt.lineNo));
+                Add(new Instruction(Instruction.BNE, new object[] { -1 }, stmt.lineNo));
                 tmpAddr = CurrentAddr;
                 Block block = stmt.blocks[i - 1];
                 foreach (Statement s in block)
@@ -1866,7 +1865,7 @@ namespace nbasic
                 }
                 // Each case ends with a jump whose target is patched to the final Nop, so cases
                 // never fall through.
-                Add(new Instruction((byte)0x2B, new object[] { (int)-1 }, stmt.lineNo));
+                Add(new Instruction(Instruction.BR, new object[] { -1 }, stmt.lineNo));
                 endAddress[i - 1] = CurrentAddr;
                 this[tmpAddr].operand[0] = CurrentAddr + 1;
             }
@@ -1911,7 +1910,7 @@ namespace nbasic
             int enterpoint = CurrentAddr;
             // Carries this statement's level. setLabelLocations turns it into the number of levels
             // to leave.
-            Add(new Instruction((byte)0x7C, new object[] { stmt.level }, stmt.lineNo));
+            Add(new Instruction(Instruction.LEAVE, new object[] { stmt.level }, stmt.lineNo));
             int n = (int)getExprValue(stmt.exprs[0]);
             // 0 is a placeholder. Every jump to label n is listed in jmpAddr and patched once all
             // labels are known.
@@ -2085,7 +2084,7 @@ namespace nbasic
                     // in a LocalException that carries the line number.
                     seq[0] = new Interpreter.LocalException(res, stmt.lineNo);
                 }
-                Add(new Instruction((byte)0x7A, seq, stmt.lineNo));
+                Add(new Instruction(Instruction.THROW, seq, stmt.lineNo));
             }
 
             if (stmt.exprs.Count > 1)
@@ -2312,7 +2311,7 @@ namespace nbasic
                 Add(Instruction.Enter(stmt.lineNo));
                 int catchcodestart = CurrentAddr;
                 // The caught exception is stored into $e on entry to the catch block.
-                Add(new Instruction((byte)0x13, new object[] { "$e" }, stmt.lineNo));
+                Add(new Instruction(Instruction.STL, new object[] { "$e" }, stmt.lineNo));
                 foreach (Statement s in catchblock)
                 {
                     if (!this.applyStmt(s))
@@ -2326,7 +2325,7 @@ namespace nbasic
                 // catch start as its handler.
                 for (int i = enterpoint; i <= exitpointstart; i++)
                 {
-                    if (base[i].code == 0x7A && base[i].operand.Length > 1 && (int)base[i].operand[1] < 0)
+                    if (base[i].code == Instruction.THROW && base[i].operand.Length > 1 && (int)base[i].operand[1] < 0)
                     {
                         base[i].operand[1] = catchcodestart;
                     }
@@ -2339,7 +2338,7 @@ namespace nbasic
             Add(Instruction.Br(0, stmt.lineNo));
             for (int i = enterpoint; i < exitpointstart; i++)
             {
-                if (base[i].code == (byte)0x2B && base[i].operand[0] is int && (int)base[i].operand[0] < 0 &&
+                if (base[i].code == Instruction.BR && base[i].operand[0] is int && (int)base[i].operand[0] < 0 &&
                     i != exitpointend)
                 {
                     this.Add(Instruction.Br((int)base[i].operand[0], -1));
@@ -2404,7 +2403,7 @@ namespace nbasic
             {
                 object[] xvar = (object[])stmt.variable;
                 string name = xvar[0].ToString();
-                Add(new Instruction((byte)0x13, new object[] { name }, stmt.lineNo));
+                Add(new Instruction(Instruction.STL, new object[] { name }, stmt.lineNo));
 
                 Block block = stmt.blocks[0];
 
@@ -2425,13 +2424,13 @@ namespace nbasic
                 {
                     // Negative placeholder branches are rerouted through copies placed after the
                     // body, as in TryStmt.
-                    if (this[j].code == (byte)0x2B && this[j].operand[0] is int && (int)this[j].operand[0] < 0)
+                    if (this[j].code == Instruction.BR && this[j].operand[0] is int && (int)this[j].operand[0] < 0)
                     {
                         this.Add(Instruction.Br((int)this[j].operand[0], -1));
                         this[j].operand[0] = CurrentAddr;
                     }
                     else
-                    if (this[j].code == (byte)0x7A)
+                    if (this[j].code == Instruction.THROW)
                     {
                         this.Add(this[j]);
                         this[j] = Instruction.Br(CurrentAddr, -1);
@@ -2447,8 +2446,8 @@ namespace nbasic
                 A[2] = name;
                 A[3] = f.name.outerNames;
                 A[4] = 0;
-                this.Add(new Instruction((byte)0xF9, A, stmt.lineNo));
-                this.Add(new Instruction((byte)0x40, new Object[] { 1 }, stmt.lineNo));
+                this.Add(new Instruction(Instruction.INVOKE, A, stmt.lineNo));
+                this.Add(new Instruction(Instruction.CLS, new Object[] { 1 }, stmt.lineNo));
                 this.Add(Instruction.Leave(stmt.lineNo));
 
                 return true;
@@ -2460,7 +2459,7 @@ namespace nbasic
             string prefix = stmt.name + ".";
             foreach (string M in stmt.plist.Keys)
             {
-                byte bc = (stmt.level > 0) ? (byte)0xF1 : (byte)0xF0;
+                byte bc = (stmt.level > 0) ? (byte)Instruction.LSYM : (byte)Instruction.GSYM;
                 string name = prefix + M;
                 var def = new SymbolDef();
                 def.value = stmt.plist[M];
@@ -2562,7 +2561,7 @@ namespace nbasic
                 // Count + 2 is the address of the block's Enter: the syscall lands at Count and
                 // the skipping Br at Count + 1. The block is registered for 124 events and then
                 // jumped over.
-                Add(Instruction.Syscall(new object[] { 5, (byte)124, Count + 2 }, stmt.lineNo)); // onCallEvent
+                Add(Instruction.Syscall(new object[] { 5, (byte)Instruction.LEAVE, Count + 2 }, stmt.lineNo)); // onCallEvent
                 Add(Instruction.Br(-1, stmt.lineNo));
                 jmpAddr2 = CurrentAddr;
             }
@@ -2647,7 +2646,7 @@ namespace nbasic
                 if ((int)f.ftype == 0) // Scalar
                 {
                     inst = new Instruction(1, f.lineNo);
-                    inst.code = 0x16;
+                    inst.code = Instruction.LDC;
                     if (f.value is bool)
                     {
                         inst.operand[0] = (((bool)f.value) == true);
@@ -2677,12 +2676,12 @@ namespace nbasic
                         }
                         else if (f.global)
                         {
-                            inst.code = 0x7E; // LDG
+                            inst.code = Instruction.LDS;
                             inst.operand[0] = f.name.ToString();
                         }
                         else
                         {
-                            inst.code = 0x11; // LDL
+                            inst.code = Instruction.LDL;
                             inst.operand[0] = sym;
                         }
                     }
@@ -2695,7 +2694,7 @@ namespace nbasic
                         if (n < 0)
                         {
                             inst = new Instruction(5, f.lineNo);
-                            inst.code = 0xF9; // SYSCALL 9
+                            inst.code = Instruction.INVOKE;
                             inst.operand[0] = f.name.name;
                             inst.operand[1] = f.plist;
                             inst.operand[2] = f.name.outerNames;
@@ -2707,13 +2706,13 @@ namespace nbasic
                             if (objName == "")
                             {
                                 inst = new Instruction(1, f.lineNo);
-                                inst.code = 0x7E; // LDG
+                                inst.code = Instruction.LDS;
                                 inst.operand[0] = f.name.ToString();
                             }
                             else
                             {
                                 inst = new Instruction(1, f.lineNo);
-                                inst.code = 0x7E; // LDG
+                                inst.code = Instruction.LDS;
                                 inst.operand[0] = f.name.ToString();
                             }
                         }
@@ -2725,12 +2724,12 @@ namespace nbasic
                     inst = new Instruction(1, f.lineNo);
                     if (f.global)
                     {
-                        inst.code = 0x7E; // LDG
+                        inst.code = Instruction.LDS;
                         inst.operand[0] = f.name.ToString();
                     }
                     else
                     {
-                        inst.code = 0x11; // LDL
+                        inst.code = Instruction.LDL;
                         if (f.value != null)
                         {
                             inst.operand[0] = f.value.ToString();
@@ -2748,11 +2747,11 @@ namespace nbasic
 
                     if (f.global)
                     {
-                        inst.code = 0x7E; // LDG
+                        inst.code = Instruction.LDS;
                     }
                     else
                     {
-                        inst.code = 0x11; // LDL
+                        inst.code = Instruction.LDL;
                     }
 
                     if (f.plist["0"] is Expr)
@@ -2793,7 +2792,7 @@ namespace nbasic
                 {
                     inst = new Instruction(1, f.lineNo);
                     object[] A = new object[3];
-                    inst.code = 0xF7;
+                    inst.code = Instruction.COLL;
                     A[0] = 1;
                     A[1] = 20;
                     inst.operand = A;
@@ -2813,7 +2812,7 @@ namespace nbasic
                 {
                     inst = new Instruction(1, f.lineNo);
                     object[] A = new object[3];
-                    inst.code = 0xF7;
+                    inst.code = Instruction.COLL;
                     A[0] = 2;
 
                     if (f.plist == null && f.value == null)
@@ -2837,7 +2836,7 @@ namespace nbasic
                     {
                         Expr te = (Expr)f.plist["0"];
                         Factor tf = (Factor)te.terms[0].factors[0];
-                        Add(new Instruction((byte)0x11, new object[] { tf }, f.lineNo));
+                        Add(new Instruction(Instruction.LDL, new object[] { tf }, f.lineNo));
                         A[1] = 0;
                     }
                     inst.operand = A;
@@ -2964,7 +2963,7 @@ namespace nbasic
                                     seq[4] = 0;
                                     break;
                             }
-                            Add(new Instruction((byte)0xF9, seq, f.lineNo));
+                            Add(new Instruction(Instruction.INVOKE, seq, f.lineNo));
                         }
                         else
                         {
@@ -2985,7 +2984,7 @@ namespace nbasic
                                 A[1] = CurrentAddr + 2; // save return address
                             }
                             A[2] = f;
-                            Add(new Instruction((byte)0x29, A, f.lineNo));
+                            Add(new Instruction(Instruction.BRS, A, f.lineNo));
                             brsAddr.Add(CurrentAddr, f.name.ToString());
                         }
                     }
@@ -3124,19 +3123,19 @@ namespace nbasic
                 switch (system_operator)
                 {
                     case Expr.Operator.ADD:
-                        inst.code = 0x58;
+                        inst.code = Instruction.ADD;
                         inst.operand = null;
                         break;
                     case Expr.Operator.SUB:
-                        inst.code = 0x59;
+                        inst.code = Instruction.SUB;
                         inst.operand = null;
                         break;
                     case Expr.Operator.AND:
-                        inst.code = 0x5F;
+                        inst.code = Instruction.AND;
                         inst.operand = null;
                         break;
                     case Expr.Operator.OR:
-                        inst.code = 0x60;
+                        inst.code = Instruction.OR;
                         inst.operand = null;
                         break;
                 }
@@ -3150,86 +3149,86 @@ namespace nbasic
                 switch (system_operator)
                 {
                     case Term.Operator.MUL:
-                        inst.code = 0x5A;
+                        inst.code = Instruction.MUL;
                         inst.operand = null;
                         break;
                     case Term.Operator.DIV:
-                        inst.code = 0x5B;
+                        inst.code = Instruction.DIV;
                         inst.operand = null;
                         break;
                     case Term.Operator.REM:
-                        inst.code = 0x5D;
+                        inst.code = Instruction.REM;
                         inst.operand = null;
                         break;
                     case Term.Operator.EQ:
                         if (LetStmt)
                         {
-                            inst.code = 0x62; // COMPARE statement
+                            inst.code = Instruction.CMP; // COMPARE statement
                             inst.operand = new object[] { 0 };
                         }
                         else
                         {
-                            inst.code = 0x2E;
+                            inst.code = Instruction.BEQ;
                             inst.operand = new object[1];
                         }
                         break;
                     case Term.Operator.NE:
                         if (LetStmt)
                         {
-                            inst.code = 0x62; // COMPARE statement
+                            inst.code = Instruction.CMP; // COMPARE statement
                             inst.operand = new object[] { 1 };
                         }
                         else
                         {
-                            inst.code = 0x33;
+                            inst.code = Instruction.BNE;
                             inst.operand = new object[1];
                         }
                         break;
                     case Term.Operator.GT:
                         if (LetStmt)
                         {
-                            inst.code = 0x62; // COMPARE statement
+                            inst.code = Instruction.CMP; // COMPARE statement
                             inst.operand = new object[] { 4 };
                         }
                         else
                         {
-                            inst.code = 0x3D;
+                            inst.code = Instruction.BGT;
                             inst.operand = new object[1];
                         }
                         break;
                     case Term.Operator.GE:
                         if (LetStmt)
                         {
-                            inst.code = 0x62; // COMPARE statement
+                            inst.code = Instruction.CMP; // COMPARE statement
                             inst.operand = new object[] { 5 };
                         }
                         else
                         {
-                            inst.code = 0x2F;
+                            inst.code = Instruction.BGE;
                             inst.operand = new object[1];
                         }
                         break;
                     case Term.Operator.LT:
                         if (LetStmt)
                         {
-                            inst.code = 0x62; // COMPARE statement
+                            inst.code = Instruction.CMP; // COMPARE statement
                             inst.operand = new object[] { 2 };
                         }
                         else
                         {
-                            inst.code = 0x3F;
+                            inst.code = Instruction.BLT;
                             inst.operand = new object[1];
                         }
                         break;
                     case Term.Operator.LE:
                         if (LetStmt)
                         {
-                            inst.code = 0x62; // COMPARE statement
+                            inst.code = Instruction.CMP; // COMPARE statement
                             inst.operand = new object[] { 3 }; 
                         }
                         else
                         {
-                            inst.code = 0x36;
+                            inst.code = Instruction.BLE;
                             inst.operand = new object[1];
                         }
                         break;
@@ -3249,23 +3248,23 @@ namespace nbasic
 
             switch (op)
             {
-                case 0x2E:
-                    inst = (byte)0x33;
+                case Instruction.BEQ:
+                    inst = Instruction.BNE;
                     break;
-                case 0x2F:
-                    inst = (byte)0x3F;
+                case Instruction.BGE:
+                    inst = Instruction.BLT;
                     break;
-                case 0x33:
-                    inst = (byte)0x2E;
+                case Instruction.BNE:
+                    inst = Instruction.BEQ;
                     break;
-                case 0x36:
-                    inst = (byte)0x3D;
+                case Instruction.BLE:
+                    inst = Instruction.BGT;
                     break;
-                case 0x3D:
-                    inst = (byte)0x36;
+                case Instruction.BGT:
+                    inst = Instruction.BLE;
                     break;
-                case 0x3F:
-                    inst = (byte)0x2F;
+                case Instruction.BLT:
+                    inst = Instruction.BGE;
                     break;
             }
             return inst;
@@ -3296,7 +3295,7 @@ namespace nbasic
                             // A Goto is preceded by 0x7C carrying the Goto's nesting level.
                             // Subtracting the label's level leaves the number of levels to unwind.
                             // For example, a jump from level 3 to a label at level 1 stores 2.
-                            if (this[n - 1].code==124 && this[n-1].operand != null)
+                            if (this[n - 1].code==Instruction.LEAVE && this[n-1].operand != null)
                             {
                                 this[n - 1].operand[0] = (int)(this[n - 1].operand[0]) - labelAddr[KEY2][1];
                             }
@@ -3330,7 +3329,7 @@ namespace nbasic
 
             foreach (Instruction cur in this)
             {
-                if (cur.code == 0xF0)
+                if (cur.code == Instruction.GSYM)
                 {
                     SymbolDef sdef = (SymbolDef)cur.operand[1];
                     if (sdef.type == SymbolTable.FUNCTION ||
@@ -3341,7 +3340,7 @@ namespace nbasic
                             for (var i = 0; i < this.Count; i++)
                             {
                                 Instruction x = this[i];
-                                if (x.code == 0x28)
+                                if (x.code == Instruction.CALL)
                                 {
                                     sdef.addr = i;
                                 }
@@ -3392,11 +3391,11 @@ namespace nbasic
             // closing branch.
             for (int i = p0, j = CurrentAddr; i < j; i++)
             {
-                if (this[i].code == (byte)0x2B && (int)this[i].operand[0] == -2)
+                if (this[i].code == Instruction.BR && (int)this[i].operand[0] == -2)
                 {
                     this[i].operand[0] = p1;
                 }
-                else if (this[i].code == (byte)0x2B && (int)this[i].operand[0] == -1)
+                else if (this[i].code == Instruction.BR && (int)this[i].operand[0] == -1)
                 {
                     this[i].operand[0] = p2 < 0 ? p0 : p2;
                 }
@@ -3463,7 +3462,7 @@ namespace nbasic
                 sdef.value = si.value;
                 sdef.info = new List<object>() { si.operand, si.plist, si.convertParam };
 
-                Add(new Instruction((byte)0xF0, new object[] { si.name, sdef }, -1));
+                Add(new Instruction(Instruction.GSYM, new object[] { si.name, sdef }, -1));
             }
             // The stubs are only entered through their recorded addresses, so this jump skips them
             // during normal execution. Its target is set to the Nop after them.
@@ -3475,7 +3474,7 @@ namespace nbasic
                 List<Instruction> ilist = new List<Instruction>();
                 foreach (Instruction I in this)
                 {
-                    if (I.code == 0xF0)
+                    if (I.code == Instruction.GSYM)
                     {
                         SymbolDef sdef = (SymbolDef)I.operand[1];
                         if (sdef.type == SymbolTable.FUNCTION || sdef.type == SymbolTable.SUB)
@@ -3501,10 +3500,10 @@ namespace nbasic
                             SystemItem.SystemItemConvert convert = (SystemItem.SystemItemConvert)seq[2];
                             if (convert != SystemItem.SystemItemConvert.NONE)
                             {
-                                ilist.Add(new Instruction((byte)0x77, new object[] { convert },-1));
+                                ilist.Add(new Instruction(Instruction.CONVERT, new object[] { convert },-1));
                             }
-                            ilist.Add(new Instruction((byte)0x28, options,0));
-                            ilist.Add(new Instruction((byte)0x2A, null,0)); // Return(0)
+                            ilist.Add(new Instruction(Instruction.CALL, options,0));
+                            ilist.Add(new Instruction(Instruction.RET, null,0)); // Return(0)
                             // This is the address the 0x28 will have once ilist is appended. For
                             // example, with Count 10 and no conversion, ilist holds 2 entries and
                             // start is 10. With a conversion it holds 3 and start is 11, past the
@@ -3526,7 +3525,7 @@ namespace nbasic
                 for (var i = 0; i < this.Count; i++)
                 {
                     Instruction X = this[i];
-                    if (X.code == 0xF0)
+                    if (X.code == Instruction.GSYM)
                     {
                         SymbolDef sdef = (SymbolDef)X.operand[1];
                         if (sdef.type == SymbolTable.FUNCTION || sdef.type == SymbolTable.SUB)
@@ -3537,12 +3536,12 @@ namespace nbasic
                                 {
                                     Instruction X2 = this[j];
                                     Instruction X3 = this[j - 1];
-                                    if (X2.code == 0x28)
+                                    if (X2.code == Instruction.CALL)
                                     {
                                         // When a conversion precedes the call, the definition
                                         // points at the 0x77 so the conversion runs first. The
                                         // RefSymbol above points at the 0x28 itself.
-                                        if (X3.code == 0x77)
+                                        if (X3.code == Instruction.CONVERT)
                                         {
                                             ((SymbolDef)this[i].operand[1]).addr = j - 1;
                                         }
@@ -3861,7 +3860,7 @@ namespace nbasic
                     byte code = Instruction.getCode(nmemonics);
                     // LDC operands are parsed as int, then as double, and otherwise kept as
                     // strings. All other operands stay strings.
-                    if (code == 0x16 )
+                    if (code == Instruction.LDC )
                     {
                          int n1;
                          double n2;
@@ -3894,10 +3893,10 @@ namespace nbasic
             codeAddr = basis;
             for (; codeAddr < last; codeAddr++)
             {
-                if (base[codeAddr].code == 0x2B || base[codeAddr].code == 0x2E ||
-                    base[codeAddr].code == 0x33 || base[codeAddr].code == 0x3F ||
-                    base[codeAddr].code == 0x36 || base[codeAddr].code == 0x3D ||
-                    base[codeAddr].code == 0x2F)
+                if (base[codeAddr].code == Instruction.BR || base[codeAddr].code == Instruction.BEQ ||
+                    base[codeAddr].code == Instruction.BNE || base[codeAddr].code == Instruction.BLT ||
+                    base[codeAddr].code == Instruction.BLE || base[codeAddr].code == Instruction.BGT ||
+                    base[codeAddr].code == Instruction.BGE)
                 {
                     foreach (var k in labelAddr.Keys)
                     {
