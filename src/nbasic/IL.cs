@@ -199,7 +199,7 @@ namespace nbasic
 
                         // Calls the OnTerminate handler when one is present. Bfa otherwise jumps
                         // straight to the Throw that ends the program.
-                        this.Add(Instruction.Syscall(new object[] { 1, "OnTerminate" }, stmt.lineNo));
+                        this.Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_EXISTS_GLOBAL, "OnTerminate" }, stmt.lineNo));
                         this.Add(Instruction.Bfa(-1, stmt.lineNo));
                         int addr2 = CurrentAddr;
                         this.Add(Instruction.Lds(new object[] { "OnTerminate" }, stmt.lineNo));
@@ -713,7 +713,7 @@ namespace nbasic
                         addExprCode(stmt.exprs[i]);
                     }
                     Add(Instruction.Ldl(new object[] { stmt.name }, stmt.lineNo));
-                    Add(Instruction.Syscall(new object[] { 4 }, stmt.lineNo));
+                    Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_CALL_ANONYMOUS }, stmt.lineNo));
                 }
                 else
                 if (sym != null && sym.symType == RefSymbolType.ANONYMOUS_S)
@@ -724,7 +724,7 @@ namespace nbasic
                         this.addExprCode(te);
                     }
                     Add(Instruction.Lds(new object[] { stmt.name }, stmt.lineNo));
-                    Add(Instruction.Syscall(new object[] { 4 }, stmt.lineNo));
+                    Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_CALL_ANONYMOUS }, stmt.lineNo));
                 }
                 else
                 {
@@ -867,7 +867,7 @@ namespace nbasic
                         this.addExprCode(te);
                     }
                     Add(Instruction.Lds(new object[] { stmt.name }, stmt.lineNo));
-                    Add(Instruction.Syscall(new object[] { 4 }, stmt.lineNo));
+                    Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_CALL_ANONYMOUS }, stmt.lineNo));
                 }
                 else
             if (stype == RefSymbolType.METHOD_S ||
@@ -992,7 +992,7 @@ namespace nbasic
                 // expects.
                 Add(Instruction.Xchg(stmt.lineNo));
 
-                Add(Instruction.Syscall(new object[] { 4 }, stmt.lineNo));
+                Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_CALL_ANONYMOUS }, stmt.lineNo));
 
                 if (stmt.level == 0)
                 {
@@ -1021,7 +1021,7 @@ namespace nbasic
                 {
                     Add(Instruction.Ldl(new object[] { stmt.name }, stmt.lineNo));
                 }
-                 Add(Instruction.Syscall(new object[] { 4 }, stmt.lineNo));
+                 Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_CALL_ANONYMOUS }, stmt.lineNo));
             }
             else
             {
@@ -2561,7 +2561,7 @@ namespace nbasic
                 // Count + 2 is the address of the block's Enter: the syscall lands at Count and
                 // the skipping Br at Count + 1. The block is registered for 124 events and then
                 // jumped over.
-                Add(Instruction.Syscall(new object[] { 5, (byte)Instruction.LEAVE, Count + 2 }, stmt.lineNo)); // onCallEvent
+                Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_PARALLEL, (byte)Instruction.LEAVE, Count + 2 }, stmt.lineNo));
                 Add(Instruction.Br(-1, stmt.lineNo));
                 jmpAddr2 = CurrentAddr;
             }
@@ -2597,7 +2597,7 @@ namespace nbasic
 
             // CurrentAddr + 2 is the first body instruction, one past this syscall. The closing
             // syscall 7 likewise passes the address just after itself.
-            Add(Instruction.Syscall(new object[] { 6, CurrentAddr + 2 }, stmt.lineNo));
+            Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_LOCK, CurrentAddr + 2 }, stmt.lineNo));
 
             Block block = stmt.blocks[0];
             foreach (Statement s in block)
@@ -2608,7 +2608,7 @@ namespace nbasic
                 }
             }
 
-            Add(Instruction.Syscall(new object[] { 7, CurrentAddr + 2 }, stmt.lineNo));
+            Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_UNLOCK, CurrentAddr + 2 }, stmt.lineNo));
 
             return ret;
         }
@@ -2900,7 +2900,7 @@ namespace nbasic
                             }
                         }
                         Add(Instruction.Ldl(new object[] { f.name.ToString() }, f.lineNo));
-                        Add(Instruction.Syscall(new object[] { 4 }, f.lineNo));
+                        Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_CALL_ANONYMOUS }, f.lineNo));
                     }
                     else
                     {
@@ -4006,11 +4006,11 @@ namespace nbasic
                 // through syscall 9. Mixed case is not matched.
                 if (sql_Query.IsMatch(S))
                 {
-                    this.Add(Instruction.Syscall(new object[] { 8 }, 0));
+                    this.Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_QUERY }, 0));
                }
                 else
                 {
-                    this.Add(Instruction.Syscall(new object[] { 9 }, 0));
+                    this.Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_EXEC_NONQUERY }, 0));
                 }
             }
         }
@@ -4063,7 +4063,7 @@ namespace nbasic
             {
                 this.Add(Instruction.Ldl(new object[] { gid }, -1));
             }
-            this.Add(Instruction.Syscall(new object[] { 10 }, 0));
+            this.Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_EXEC_VBS }, 0));
             this.Add(Instruction.Sts(new object[] { "$ExitCode" }, -1));
         }
 
@@ -4114,7 +4114,7 @@ namespace nbasic
             {
                 this.Add(Instruction.Ldl(new object[] { gid }, -1));
             }
-            this.Add(Instruction.Syscall(new object[] { 11 }, 0));
+            this.Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_EXEC_PERL }, 0));
             this.Add(Instruction.Sts(new object[] { "$ExitCode" }, -1));
 
         }
