@@ -513,7 +513,7 @@ namespace nbasic
                 {
                     var value = new Factor.ParamList(logger);
                     value.Add("0", tex);
-                    Add(Instruction.Invoke(new object[] { main.name.name, value, main.name.outerNames, null, 2 }, stmt.lineNo));
+                    Add(Instruction.Invoke(new object[] { main.name.name, value, main.name.outerNames, null, Interpreter.INVOKE_SET_PROP }, stmt.lineNo));
                     Add(Instruction.Cls(1, stmt.lineNo));
                     return true;
                 }
@@ -546,7 +546,7 @@ namespace nbasic
 
                         if (var[1] is int)
                         {
-                            Add(Instruction.Coll(new object[] { 1, 2 }, stmt.lineNo));
+                            Add(Instruction.Coll(new object[] { Interpreter.COLL_LIST, Interpreter.COLL_SET }, stmt.lineNo));
                         }
                         else if (var[1] is Expr)
                         {
@@ -554,16 +554,16 @@ namespace nbasic
                             Factor vfct = (Factor)vexp.terms[0].factors[0];
                             if (vfct.type == null || vfct.type == typeof(int))
                             {
-                                Add(Instruction.Coll(new object[] { 1, 2 }, stmt.lineNo));
+                                Add(Instruction.Coll(new object[] { Interpreter.COLL_LIST, Interpreter.COLL_SET }, stmt.lineNo));
                             }
                             else
                             {
-                                Add(Instruction.Coll(new object[] { 2, 2 }, stmt.lineNo));
+                                Add(Instruction.Coll(new object[] { Interpreter.COLL_HASH, Interpreter.COLL_SET }, stmt.lineNo));
                             }
                         }
                         else
                         {
-                            Add(Instruction.Coll(new object[] { 2, 2 }, stmt.lineNo));
+                            Add(Instruction.Coll(new object[] { Interpreter.COLL_HASH, Interpreter.COLL_SET }, stmt.lineNo));
                         }
                     }
                     else
@@ -835,7 +835,7 @@ namespace nbasic
                         seq2[0] = stmt.name.Substring(1);
                         seq2[2] = objName;
                     }
-                    seq2[4] = 0;
+                    seq2[4] = Interpreter.INVOKE_METHOD;
 
                     this.Add(Instruction.Invoke(seq2, stmt.lineNo));
                     this.Add(Instruction.Cls(1, stmt.lineNo)); // return code 1.
@@ -914,7 +914,7 @@ namespace nbasic
                 }
 
                 // array copy
-                Add(Instruction.Coll(new object[] { 1, 3 }, stmt.lineNo));
+                Add(Instruction.Coll(new object[] { Interpreter.COLL_LIST, Interpreter.COLL_LENGTH }, stmt.lineNo));
 
                 // save array
                 if (stmt.level == 0)
@@ -984,7 +984,7 @@ namespace nbasic
                     Add(Instruction.Ldl(new object[] { stmt.name }, stmt.lineNo));
                 }
 
-                Add(Instruction.Coll(new object[] { 1, 0 }, stmt.lineNo));
+                Add(Instruction.Coll(new object[] { Interpreter.COLL_LIST, Interpreter.COLL_GET }, stmt.lineNo));
 
                 Add(Instruction.Ldc(new object[] { main.value }, stmt.lineNo));
 
@@ -1608,7 +1608,7 @@ namespace nbasic
                 // enumerator.
                 this.Add(new Instruction(Instruction.LDC, new object[] { range.start }, stmt.lineNo));
                 this.Add(new Instruction(Instruction.LDC, new object[] { range.end }, stmt.lineNo));
-                this.Add(new Instruction(Instruction.ENUM, new object[] { 3 }, stmt.lineNo));
+                this.Add(new Instruction(Instruction.ENUM, new object[] { Interpreter.ENUM_RANGE }, stmt.lineNo));
                 enumerator = Guid.NewGuid().ToString();
                 this.Add(new Instruction(Instruction.STL, new object[] { enumerator }, stmt.lineNo));
             }
@@ -1618,7 +1618,7 @@ namespace nbasic
                 // GetEnumerator is invoked on a local.
                 if (fv_array.name.Count > 1)
                 {
-                    object[] A = new object[] { fv_array.name.name, null, fv_array.name.outerNames, "", 1 };
+                    object[] A = new object[] { fv_array.name.name, null, fv_array.name.outerNames, "", Interpreter.INVOKE_GET_PROP };
                     Add(Instruction.Invoke(A, stmt.lineNo));
                     arrayName = Guid.NewGuid().ToString();
                     Add(Instruction.Stl(new object[] { arrayName }, stmt.lineNo));
@@ -1628,7 +1628,7 @@ namespace nbasic
                     arrayName = fv_array.name.ToString();
                 }
 
-                object[] xxx = new object[] { "GetEnumerator", null, arrayName, "System.Collections.IEnumerable", 0 };
+                object[] xxx = new object[] { "GetEnumerator", null, arrayName, "System.Collections.IEnumerable", Interpreter.INVOKE_METHOD };
 
                 this.Add(Instruction.Invoke(xxx, stmt.lineNo));
 
@@ -1642,7 +1642,7 @@ namespace nbasic
 
             int jmpstart = this.CurrentAddr;
 
-            this.Add(new Instruction(Instruction.ENUM, new object[] { 1 }, stmt.lineNo));
+            this.Add(new Instruction(Instruction.ENUM, new object[] { Interpreter.ENUM_NEXT }, stmt.lineNo));
 
             this.Add(new Instruction(Instruction.STL, new object[] { variable }, stmt.lineNo));
             this.Add(new Instruction(Instruction.LDL, new object[] { variable }, stmt.lineNo));
@@ -2445,7 +2445,7 @@ namespace nbasic
                 A[1] = null;
                 A[2] = name;
                 A[3] = f.name.outerNames;
-                A[4] = 0;
+                A[4] = Interpreter.INVOKE_METHOD;
                 this.Add(new Instruction(Instruction.INVOKE, A, stmt.lineNo));
                 this.Add(new Instruction(Instruction.CLS, new Object[] { 1 }, stmt.lineNo));
                 this.Add(Instruction.Leave(stmt.lineNo));
@@ -2699,7 +2699,7 @@ namespace nbasic
                             inst.operand[1] = f.plist;
                             inst.operand[2] = f.name.outerNames;
                             inst.operand[3] = null;
-                            inst.operand[4] = 1;
+                            inst.operand[4] = Interpreter.INVOKE_GET_PROP;
                         }
                         else
                         {
@@ -2793,8 +2793,8 @@ namespace nbasic
                     inst = new Instruction(1, f.lineNo);
                     object[] A = new object[3];
                     inst.code = Instruction.COLL;
-                    A[0] = 1;
-                    A[1] = 20;
+                    A[0] = Interpreter.COLL_LIST;
+                    A[1] = Interpreter.COLL_NEW;
                     inst.operand = A;
                     if (f.value != null)
                     {
@@ -2813,15 +2813,15 @@ namespace nbasic
                     inst = new Instruction(1, f.lineNo);
                     object[] A = new object[3];
                     inst.code = Instruction.COLL;
-                    A[0] = 2;
+                    A[0] = Interpreter.COLL_HASH;
 
                     if (f.plist == null && f.value == null)
                     {
-                        A[1] = 20;
+                        A[1] = Interpreter.COLL_NEW;
                     }
                     else if (f.value != null && ((Dictionary<string, object>)f.value).Count > 0)
                     {
-                        A[1] = 20;
+                        A[1] = Interpreter.COLL_NEW;
                         Factor.ParamList plist = (Factor.ParamList)f.value;
                         Expr te = (Expr)plist["0"];
                         Factor tf = (Factor)te.terms[0].factors[0];
@@ -2829,7 +2829,7 @@ namespace nbasic
                     }
                     else if (f.value != null && ((Dictionary<string, object>)f.value).Count == 0)
                     {
-                        A[1] = 20;
+                        A[1] = Interpreter.COLL_NEW;
                         A[2] = new Dictionary<object, object>();
                     }
                     else
@@ -2837,7 +2837,7 @@ namespace nbasic
                         Expr te = (Expr)f.plist["0"];
                         Factor tf = (Factor)te.terms[0].factors[0];
                         Add(new Instruction(Instruction.LDL, new object[] { tf }, f.lineNo));
-                        A[1] = 0;
+                        A[1] = Interpreter.COLL_GET;
                     }
                     inst.operand = A;
                 }
@@ -2950,17 +2950,17 @@ namespace nbasic
                             switch (f.ftype)
                             {
                                 case Factor.FactorType.SCALAR:
-                                    seq[4] = 1;
+                                    seq[4] = Interpreter.INVOKE_GET_PROP;
                                     break;
                                 case Factor.FactorType.FUNC:
-                                    seq[4] = 0;
+                                    seq[4] = Interpreter.INVOKE_METHOD;
                                     if (f.name.name.ToLower().Equals("new"))
                                     {
-                                        seq[4] = 4;
+                                        seq[4] = Interpreter.INVOKE_NEW;
                                     }
                                     break;
                                 default:
-                                    seq[4] = 0;
+                                    seq[4] = Interpreter.INVOKE_METHOD;
                                     break;
                             }
                             Add(new Instruction(Instruction.INVOKE, seq, f.lineNo));
@@ -3164,7 +3164,7 @@ namespace nbasic
                         if (LetStmt)
                         {
                             inst.code = Instruction.CMP; // COMPARE statement
-                            inst.operand = new object[] { 0 };
+                            inst.operand = new object[] { Interpreter.CMP_EQ };
                         }
                         else
                         {
@@ -3176,7 +3176,7 @@ namespace nbasic
                         if (LetStmt)
                         {
                             inst.code = Instruction.CMP; // COMPARE statement
-                            inst.operand = new object[] { 1 };
+                            inst.operand = new object[] { Interpreter.CMP_NE };
                         }
                         else
                         {
@@ -3188,7 +3188,7 @@ namespace nbasic
                         if (LetStmt)
                         {
                             inst.code = Instruction.CMP; // COMPARE statement
-                            inst.operand = new object[] { 4 };
+                            inst.operand = new object[] { Interpreter.CMP_GT };
                         }
                         else
                         {
@@ -3200,7 +3200,7 @@ namespace nbasic
                         if (LetStmt)
                         {
                             inst.code = Instruction.CMP; // COMPARE statement
-                            inst.operand = new object[] { 5 };
+                            inst.operand = new object[] { Interpreter.CMP_GE };
                         }
                         else
                         {
@@ -3212,7 +3212,7 @@ namespace nbasic
                         if (LetStmt)
                         {
                             inst.code = Instruction.CMP; // COMPARE statement
-                            inst.operand = new object[] { 2 };
+                            inst.operand = new object[] { Interpreter.CMP_LT };
                         }
                         else
                         {
@@ -3224,7 +3224,7 @@ namespace nbasic
                         if (LetStmt)
                         {
                             inst.code = Instruction.CMP; // COMPARE statement
-                            inst.operand = new object[] { 3 }; 
+                            inst.operand = new object[] { Interpreter.CMP_LE }; 
                         }
                         else
                         {
