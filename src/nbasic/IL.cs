@@ -1171,7 +1171,7 @@ namespace nbasic
                 }
             }
 
-            string paramCountSym = Guid.NewGuid().ToString();
+            string newObjectSym = Guid.NewGuid().ToString();
 
             if (stmt.stmtType == Statement.StmtType.CONSTRUCTOR)
             {
@@ -1179,8 +1179,8 @@ namespace nbasic
                 // objName. The body's member accesses go to the new object, and it is left on the
                 // stack as the return value below.
                 Add(Instruction.Lds(new object[] { stmt.parentName, 1 }, stmt.lineNo));
-                Add(Instruction.Stl(new object[] { paramCountSym }, stmt.lineNo));
-                objName = paramCountSym; // as return value
+                Add(Instruction.Stl(new object[] { newObjectSym }, stmt.lineNo));
+                objName = newObjectSym; // as return value
             }
 
             // The symbol is known before the body, so the body can call the routine itself.
@@ -1250,7 +1250,7 @@ namespace nbasic
             this.objName = className = "";
             if (stmt.stmtType == Statement.StmtType.CONSTRUCTOR)
             {
-                Add(Instruction.Ldl(new object[] { paramCountSym }, stmt.lineNo));
+                Add(Instruction.Ldl(new object[] { newObjectSym }, stmt.lineNo));
             }
 
             // The copy of the last instruction is overwritten at once, so the net effect is one
