@@ -1628,9 +1628,9 @@ namespace nbasic
                     arrayName = fv_array.name.ToString();
                 }
 
-                object[] xxx = new object[] { "GetEnumerator", null, arrayName, "System.Collections.IEnumerable", Interpreter.INVOKE_METHOD };
+                object[] enumeratorCall = new object[] { "GetEnumerator", null, arrayName, "System.Collections.IEnumerable", Interpreter.INVOKE_METHOD };
 
-                this.Add(Instruction.Invoke(xxx, stmt.lineNo));
+                this.Add(Instruction.Invoke(enumeratorCall, stmt.lineNo));
 
                 enumerator = Guid.NewGuid().ToString();
                 Add(Instruction.Stl(new object[] { enumerator }, stmt.lineNo));
