@@ -3244,30 +3244,30 @@ namespace nbasic
         /// </summary>
         private byte revCmp(byte op)
         {
-            byte inst = op;
+            byte reversed = op;
 
             switch (op)
             {
                 case Instruction.BEQ:
-                    inst = Instruction.BNE;
+                    reversed = Instruction.BNE;
                     break;
                 case Instruction.BGE:
-                    inst = Instruction.BLT;
+                    reversed = Instruction.BLT;
                     break;
                 case Instruction.BNE:
-                    inst = Instruction.BEQ;
+                    reversed = Instruction.BEQ;
                     break;
                 case Instruction.BLE:
-                    inst = Instruction.BGT;
+                    reversed = Instruction.BGT;
                     break;
                 case Instruction.BGT:
-                    inst = Instruction.BLE;
+                    reversed = Instruction.BLE;
                     break;
                 case Instruction.BLT:
-                    inst = Instruction.BGE;
+                    reversed = Instruction.BGE;
                     break;
             }
-            return inst;
+            return reversed;
         }
 
         /// <summary>
