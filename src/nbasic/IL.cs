@@ -203,8 +203,8 @@ namespace nbasic
                         this.Add(Instruction.Bfa(-1, stmt.lineNo));
                         int addr2 = CurrentAddr;
                         this.Add(Instruction.Lds(new object[] { "OnTerminate" }, stmt.lineNo));
-                        this.Add(Instruction.Syscall(new object[] { (int)4 }, stmt.lineNo));
-                        this.Add(Instruction.Throw(new object[] { (int)0 }, stmt.lineNo));
+                        this.Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_CALL_ANONYMOUS }, stmt.lineNo));
+                        this.Add(Instruction.Throw(new object[] { 0 }, stmt.lineNo));
                         // Points the Bfa at the Throw, skipping the handler invocation.
                         this[addr2].operand[0] = this.CurrentAddr;
                     }
@@ -957,7 +957,7 @@ namespace nbasic
                 }
 
                 // if,0 -> exit
-                Add(Instruction.Ldc(new object[] { (int)0 }, stmt.lineNo));
+                Add(Instruction.Ldc(new object[] { 0 }, stmt.lineNo));
                 // The loop ends once the counter drops below 0. The exit target is patched to the
                 // final Nop.
                 Add(Instruction.Blt(-1, stmt.lineNo));
@@ -1531,7 +1531,7 @@ namespace nbasic
             }
 
             int stepAddr = Count;
-            Add(Instruction.Ldc((object)step, stmt.lineNo));
+            Add(Instruction.Ldc(step, stmt.lineNo));
             Add(Instruction.Ldl(new object[] { stmt.variable }, stmt.lineNo));
             inst = Instruction.Add(stmt.lineNo);
             this.Add(inst);
@@ -2126,24 +2126,24 @@ namespace nbasic
                                stmt.parent == Statement.StmtType.CLASS ? stmt.parentName + "." + stmt.name : stmt.name);
 
                 object[] obj = new object[] { name, sdef, Const == true ? 1 : 0 };
-                ((SymbolDef)obj[1]).readOnly = ((Const == true) ? true : false);
+                sdef.readOnly = Const;
                 if (stmt.plist.Count > 0)
                 {
                     Expr te = (Expr)stmt.plist["0"];
                     Factor tf = (Factor)te.terms[0].factors[0];
 
-                    ((SymbolDef)obj[1]).value = tf.value;
-                    ((SymbolDef)obj[1]).type = SymbolTable.ARRAY;
+                    sdef.value = tf.value;
+                    sdef.type = SymbolTable.ARRAY;
                 }
                 else
                 {
                     if (stmt.exprs.Count > 0)
                     {
-                        ((SymbolDef)obj[1]).value = getExprValue(stmt.exprs[0]);
+                        sdef.value = getExprValue(stmt.exprs[0]);
                     }
                     else
                     {
-                        ((SymbolDef)obj[1]).value = null;
+                        sdef.value = null;
                     }
                 }
 
@@ -2162,7 +2162,7 @@ namespace nbasic
                 // Members of a named parent are registered at level 0, so leaving a block never
                 // removes them.
                 int level = (stmt.parentName == "" ? stmt.level : 0);
-                if (((SymbolDef)obj[1]).type == SymbolTable.ARRAY)
+                if (sdef.type == SymbolTable.ARRAY)
                 {
                     rsym = new RefSymbol(name, RefSymbolType.ARRAY, level, null, CurrentAddr, Const, Shared,Private);
                 }
@@ -3289,7 +3289,7 @@ namespace nbasic
 
                         for (int i = 0; i < LR.Count; i++)
                         {
-                            int n = (int)LR[i];
+                            int n = LR[i];
                             Instruction inst = this[n];
                             inst.operand[0] = labelAddr[KEY2][0];
                             // A Goto is preceded by 0x7C carrying the Goto's nesting level.
@@ -3440,9 +3440,7 @@ namespace nbasic
         {
             Factor f = (Factor)e.terms[0].factors[0];
 
-            object value = f.value;
-
-            return value;
+            return f.value;
         }
 
         /// <summary>
@@ -3509,7 +3507,7 @@ namespace nbasic
                             // start is 10. With a conversion it holds 3 and start is 11, past the
                             // 0x77.
                             int start = this.Count + ilist.Count - 2;
-                            RefSymbol rsym = new RefSymbol((string)I.operand[0], (RefSymbolType)((sdef.type == SymbolTable.SUB) ? RefSymbolType.SUB : RefSymbolType.FUNCTION), 0, null, start, true, true,false);
+                            RefSymbol rsym = new RefSymbol((string)I.operand[0], (sdef.type == SymbolTable.SUB) ? RefSymbolType.SUB : RefSymbolType.FUNCTION, 0, null, start, true, true,false);
                             symbolList.Add(rsym);
                         }
                     }
@@ -3543,11 +3541,11 @@ namespace nbasic
                                         // RefSymbol above points at the 0x28 itself.
                                         if (X3.code == Instruction.CONVERT)
                                         {
-                                            ((SymbolDef)this[i].operand[1]).addr = j - 1;
+                                            sdef.addr = j - 1;
                                         }
                                         else
                                         {
-                                            ((SymbolDef)this[i].operand[1]).addr = j;
+                                            sdef.addr = j;
                                         }
                                         n = j + 1;
                                         break;
