@@ -149,8 +149,7 @@ namespace nbasic
                     }
                 }
             }
-            Instruction ins = new Instruction(this.code, ope, this.lineNo);
-            return ins;
+            return new Instruction(this.code, ope, this.lineNo);
         }
 
         /// <summary>
@@ -317,8 +316,7 @@ namespace nbasic
         {
             // Arithmetic and logic instructions carry no operands; their inputs are not encoded in
             // the instruction itself.
-            Instruction ins = new Instruction(ADD, null, lineNo);
-            return ins;
+            return new Instruction(ADD, null, lineNo);
         }
 
         /// <summary>
