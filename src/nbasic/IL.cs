@@ -125,7 +125,7 @@ namespace nbasic
             // Every statement of a method body, at any depth, reaches the receiving object.
             objName = objName == "" ? this.objName : objName;
             // Records the address the labeled statement will start at, along with its nesting
-            // level. setLabelLocations uses the level to adjust the preceding 0x7C of each Goto. A
+            // level. setLabelLocations uses the level to adjust the preceding Leave of each Goto. A
             // repeated label is logged and the first one kept.
             if (stmt.label > 0)
             {
@@ -1074,7 +1074,7 @@ namespace nbasic
                 this.Add(new Instruction(Instruction.BNE, new object[1], stmt.lineNo));
             }
             // jmppoint is the test branch. It is not reversed, so a true assertion skips the
-            // message and the 0x7A.
+            // message and the Throw.
             jmppoint = CurrentAddr;
 
             object[] seq2 = new object[] { "Asserted on " + stmt.lineNo.ToString() };
@@ -1604,7 +1604,7 @@ namespace nbasic
             else if (fv_array != null && fv_array.ftype == Factor.FactorType.RANGE)
             {
                 Factor.Range range = (Factor.Range)fv_array.value;
-                // A range literal pushes its start and end, and 0xFA 3 turns them into the
+                // A range literal pushes its start and end, and Enum 3 turns them into the
                 // enumerator.
                 this.Add(new Instruction(Instruction.LDC, new object[] { range.start }, stmt.lineNo));
                 this.Add(new Instruction(Instruction.LDC, new object[] { range.end }, stmt.lineNo));
@@ -1636,7 +1636,7 @@ namespace nbasic
                 Add(Instruction.Stl(new object[] { enumerator }, stmt.lineNo));
             }
 
-            // Each pass loads the enumerator, steps it with 0xFA 1, and stores the result in the
+            // Each pass loads the enumerator, steps it with Enum 1, and stores the result in the
             // loop variable. The loop ends when that value equals null.
             this.Add(new Instruction(Instruction.LDL, new object[] { enumerator }, stmt.lineNo));
 
@@ -2321,7 +2321,7 @@ namespace nbasic
                 }
                 Add(Instruction.Leave(stmt.lineNo));
                 base[enterpoint].operand[1] = catchcodestart;
-                // Every 0x7A raised in the try range and not caught by an inner Try gets the
+                // Every Throw raised in the try range and not caught by an inner Try gets the
                 // catch start as its handler.
                 for (int i = enterpoint; i <= exitpointstart; i++)
                 {
@@ -2559,7 +2559,7 @@ namespace nbasic
             if (stmt.name.Length > 0 && stmt.name[0] == '@' && jmpAddr2 < 0)
             {
                 // Count + 2 is the address of the block's Enter: the syscall lands at Count and
-                // the skipping Br at Count + 1. The block is registered for 124 events and then
+                // the skipping Br at Count + 1. The block is run in parallel up to its Leave and then
                 // jumped over.
                 Add(Instruction.Syscall(new object[] { Interpreter.SYSCALL_PARALLEL, (byte)Instruction.LEAVE, Count + 2 }, stmt.lineNo));
                 Add(Instruction.Br(-1, stmt.lineNo));
@@ -2616,7 +2616,7 @@ namespace nbasic
         /// <summary>
         /// Returns the instruction for one RPN item. It returns null when it has already emitted
         /// the code itself, and callers add only non-null results. With LetStmt set, comparisons
-        /// yield a value (0x62 plus a kind 0 to 5) and not a branch.
+        /// yield a value (Cmp plus a kind 0 to 5) and not a branch.
         /// </summary>
         protected Instruction toILInst(object x, string objName = "", bool LetStmt = false)
         {
@@ -2689,7 +2689,7 @@ namespace nbasic
                     {
                         int n = getRefSymbolIndex(f.name.ToString());
 
-                        // A dotted name not in the symbol table is read by reflection (0xF9 with
+                        // A dotted name not in the symbol table is read by reflection (Invoke with
                         // mode 1).
                         if (n < 0)
                         {
@@ -2979,7 +2979,7 @@ namespace nbasic
                                 {
                                     this.addExprCode((Expr)f.plist[i.ToString()]);
                                 }
-                                // The return address is computed before the 0x29 is added, so +2
+                                // The return address is computed before the Brs is added, so +2
                                 // is the instruction after it.
                                 A[1] = CurrentAddr + 2; // save return address
                             }
@@ -3238,8 +3238,8 @@ namespace nbasic
         }
 
         /// <summary>
-        /// Swaps each conditional branch for its opposite: 0x2E with 0x33, 0x2F with 0x3F, and 0x36
-        /// with 0x3D. Callers use this so the branch is taken when the source condition is false,
+        /// Swaps each conditional branch for its opposite: Beq with Bne, Bge with Blt, and Ble
+        /// with Bgt. Callers use this so the branch is taken when the source condition is false,
         /// skipping the guarded code. Any other code is returned unchanged.
         /// </summary>
         private byte revCmp(byte op)
@@ -3292,7 +3292,7 @@ namespace nbasic
                             int n = LR[i];
                             Instruction inst = this[n];
                             inst.operand[0] = labelAddr[KEY2][0];
-                            // A Goto is preceded by 0x7C carrying the Goto's nesting level.
+                            // A Goto is preceded by a Leave carrying the Goto's nesting level.
                             // Subtracting the label's level leaves the number of levels to unwind.
                             // For example, a jump from level 3 to a label at level 1 stores 2.
                             if (this[n - 1].code==Instruction.LEAVE && this[n-1].operand != null)
@@ -3319,7 +3319,7 @@ namespace nbasic
         }
 
         /// <summary>
-        /// Gives system FUNCTION and SUB definitions with no address the address of the last 0x28
+        /// Gives system FUNCTION and SUB definitions with no address the address of the last Call
         /// in the whole list. It then retargets every recorded call site whose name matches a
         /// compiled sub. It returns the names of the calls that are left with no target.
         /// </summary>
@@ -3383,7 +3383,7 @@ namespace nbasic
         /// Resolves loop placeholders between p0 and the last instruction. Br -2 (exit) becomes p1,
         /// the loop's Leave, and Br -1 (continue) becomes p2, or p0 when none is given. Inner loops call this before their
         /// enclosing loop does, so each placeholder is consumed by the innermost loop around it.
-        /// Every 0x2B in the range must carry an int operand, or the cast throws.
+        /// Every Br in the range must carry an int operand, or the cast throws.
         /// </summary>
         private void setPendingAddress(int p0, int p1, int p2 = -1)
         {
@@ -3444,8 +3444,8 @@ namespace nbasic
         }
 
         /// <summary>
-        /// Emits a 0xF0 definition for each system item, then a jumped-over stub block. Each
-        /// FUNCTION or SUB gets an optional 0x77 conversion, a 0x28 call and a 0x2A return.
+        /// Emits a Gsym definition for each system item, then a jumped-over stub block. Each
+        /// FUNCTION or SUB gets an optional Convert, a Call and a Ret.
         /// </summary>
         public void includeSystemCore()
         {
@@ -3502,10 +3502,10 @@ namespace nbasic
                             }
                             ilist.Add(new Instruction(Instruction.CALL, options,0));
                             ilist.Add(new Instruction(Instruction.RET, null,0)); // Return(0)
-                            // This is the address the 0x28 will have once ilist is appended. For
+                            // This is the address the Call will have once ilist is appended. For
                             // example, with Count 10 and no conversion, ilist holds 2 entries and
                             // start is 10. With a conversion it holds 3 and start is 11, past the
-                            // 0x77.
+                            // Convert.
                             int start = this.Count + ilist.Count - 2;
                             RefSymbol rsym = new RefSymbol((string)I.operand[0], (sdef.type == SymbolTable.SUB) ? RefSymbolType.SUB : RefSymbolType.FUNCTION, 0, null, start, true, true,false);
                             symbolList.Add(rsym);
@@ -3513,7 +3513,7 @@ namespace nbasic
                     }
                 }
                 // The scan starts at the first stub. The definitions and the stubs are in the same
-                // order, so each definition takes the next unclaimed 0x28.
+                // order, so each definition takes the next unclaimed Call.
                 int n = CurrentAddr + 1;
                 AddRange(ilist);
 
@@ -3537,8 +3537,8 @@ namespace nbasic
                                     if (X2.code == Instruction.CALL)
                                     {
                                         // When a conversion precedes the call, the definition
-                                        // points at the 0x77 so the conversion runs first. The
-                                        // RefSymbol above points at the 0x28 itself.
+                                        // points at the Convert so the conversion runs first. The
+                                        // RefSymbol above points at the Call itself.
                                         if (X3.code == Instruction.CONVERT)
                                         {
                                             sdef.addr = j - 1;
