@@ -897,9 +897,9 @@ namespace nbasic
 
             if (stype == RefSymbolType.ARRAY)
             {
-                // Unique names for the copied array and the counter, so nested handlers do not
+                // Unique names for the array's length and the counter, so nested handlers do not
                 // collide.
-                string array_sym = Guid.NewGuid().ToString();
+                string length_sym = Guid.NewGuid().ToString();
                 string counter_sym = Guid.NewGuid().ToString();
 
                 if (stmt.level == 0)
@@ -913,26 +913,26 @@ namespace nbasic
                     Add(Instruction.Ldl(new object[] { stmt.name }, stmt.lineNo));
                 }
 
-                // array copy
+                // array length
                 Add(Instruction.Coll(new object[] { Interpreter.COLL_LIST, Interpreter.COLL_LENGTH }, stmt.lineNo));
 
-                // save array
+                // save length
                 if (stmt.level == 0)
                 {
-                    Add(Instruction.Sts(new object[] { array_sym }, stmt.lineNo));
+                    Add(Instruction.Sts(new object[] { length_sym }, stmt.lineNo));
                 }
                 else
                 {
-                    Add(Instruction.Stl(new object[] { array_sym }, stmt.lineNo));
+                    Add(Instruction.Stl(new object[] { length_sym }, stmt.lineNo));
                 }
                 // calc index
                 if (stmt.level == 0)
                 {
-                    Add(Instruction.Lds(new object[] { array_sym }, stmt.lineNo));
+                    Add(Instruction.Lds(new object[] { length_sym }, stmt.lineNo));
                 }
                 else
                 {
-                    Add(Instruction.Ldl(new object[] { array_sym }, stmt.lineNo));
+                    Add(Instruction.Ldl(new object[] { length_sym }, stmt.lineNo));
                 }
 
                 // get count 
@@ -3453,7 +3453,7 @@ namespace nbasic
             {
                 SymbolDef sdef = new SymbolDef();
                 sdef.system = true;
-                sdef.readOnly = (si.itemType == SystemItem.SystemItemType.CONST || si.itemType == SystemItem.SystemItemType.FUNCTION || si.itemType == SystemItem.SystemItemType.SUB) ? true : false;
+                sdef.readOnly = (si.itemType == SystemItem.SystemItemType.CONST || si.itemType == SystemItem.SystemItemType.FUNCTION || si.itemType == SystemItem.SystemItemType.SUB);
                 // -1 marks a routine whose address the stub loop below fills in.
                 sdef.addr = (si.itemType == SystemItem.SystemItemType.FUNCTION || si.itemType == SystemItem.SystemItemType.SUB) ? -1 : 0;
                 sdef.type = getSymbolType(si.itemType);
@@ -3801,12 +3801,12 @@ namespace nbasic
             int codeAddr = basis;
 
             Regex resAddress = new Regex(@"^\d+");
-            Regex resNmemonics = new Regex(@"^\w+");
+            Regex resMnemonic = new Regex(@"^\w+");
             Regex resSepChar = new Regex(@"\s+|:");
 
             Dictionary<int, int> labelAddr = new Dictionary<int, int>();
 
-            string nmemonics = "";
+            string mnemonic = "";
             List<string> operands = new List<string>();
 
             foreach (string str in content)
@@ -3836,9 +3836,9 @@ namespace nbasic
                         labelAddr.Add(Int32.Parse(words[0]), codeAddr);
                         ptr = 1;
                     }
-                    if (resNmemonics.IsMatch(words[ptr]))
+                    if (resMnemonic.IsMatch(words[ptr]))
                     {
-                        nmemonics = words[ptr].ToUpper();
+                        mnemonic = words[ptr].ToUpper();
                     }
                     else
                     {
@@ -3855,7 +3855,7 @@ namespace nbasic
                         operands.Add(words[i]);
                     }
 
-                    byte code = Instruction.getCode(nmemonics);
+                    byte code = Instruction.getCode(mnemonic);
                     // LDC operands are parsed as int, then as double, and otherwise kept as
                     // strings. All other operands stay strings.
                     if (code == Instruction.LDC )
